@@ -1,0 +1,6 @@
+namespace Jaltatec.Core.Models;
+
+/// <summary>
+/// A cross-platform process memory sample.
+/// </summary>
+public sealed record ProcessMemoryUsage(string Name, ulong WorkingSetBytes);
