@@ -10,8 +10,10 @@ public sealed record ScriptResult(
   bool Ok, JsonElement? Value, ScriptError? Error, string[] Logs, bool RequestUpdate = false);
 
 /// <summary>A ScriptFailure carries its stable Code.</summary>
-public sealed class ScriptFailure(string code, string? message = null) : Exception(message ?? code)
+public sealed class ScriptFailure(string code, string? message = null, Exception? inner = null)
+  : Exception(message ?? code, inner)
 {
+  public ScriptFailure(string code, Exception cause) : this(code, null, cause) { }
   public string Code { get; } = code;
 }
 

@@ -23,6 +23,9 @@ public partial record WidgetSnapshot(
 
     public long Sequence { get; init; }
 
+    private WidgetSnapshot(DeferredPayload deferred, DateTimeOffset sampledAtUtc)
+        : this(WidgetStatus.Ready, null, sampledAtUtc) => _deferred = deferred;
+
     public static WidgetSnapshot Ready<T>(T payload, DateTimeOffset sampledAtUtc,
         JsonSerializerOptions? options = null) =>
         new(WidgetStatus.Ready, JsonSerializer.SerializeToElement(payload,
