@@ -58,6 +58,12 @@ public sealed class WidgetHostProcessTests
         return host;
     }
 
+    static void Loaded(Host host)
+    {
+        var reply = host.Read()!.Value;
+        Assert.True(reply.GetProperty("type").GetString() == "loaded", reply.GetRawText());
+    }
+
     [Fact]
     public void LoadsAModuleAndAnswersUpdateActionAndBrokerCalls()
     {
@@ -72,7 +78,7 @@ public sealed class WidgetHostProcessTests
               actions: { bump(ctx) { ctx.requestUpdate(); } }
             });
             """));
-        Assert.Equal("loaded", host.Read()!.Value.GetProperty("type").GetString());
+        Loaded(host);
 
         host.Send($$"""{"type":"invoke","id":1,"kind":"update","input":{{Input}}}""");
         var call = host.Read()!.Value;
@@ -112,7 +118,7 @@ public sealed class WidgetHostProcessTests
         {
             var load = Load("export default defineWidget({ update() { return {}; } });");
             host.Send(load);
-            Assert.Equal("loaded", host.Read()!.Value.GetProperty("type").GetString());
+            Loaded(host);
             host.Send(load);
             Assert.Null(host.Read());
             Assert.True(host.Exited());
@@ -135,7 +141,7 @@ public sealed class WidgetHostProcessTests
     {
         using var host = Started();
         host.Send(Load("export default defineWidget({ update() { for (;;) {} } });"));
-        Assert.Equal("loaded", host.Read()!.Value.GetProperty("type").GetString());
+        Loaded(host);
         host.Send($$"""{"type":"invoke","id":1,"kind":"update","input":{{Input}}}""");
         var result = host.Read()!.Value;
         Assert.False(result.GetProperty("ok").GetBoolean());
