@@ -144,7 +144,7 @@ public static class BindingResolver
         if (element.ValueKind != JsonValueKind.Number || !element.TryGetDouble(out double value) || !double.IsFinite(value))
             return Format(element, isSampledAt);
 
-        IFormatProvider culture = CultureInfo.CurrentCulture;
+        CultureInfo culture = CultureInfo.CurrentCulture;
         // Byte and rate formats take a rounded, non-negative count. For example, 1536.6 becomes
         // 1537 and -5 becomes 0.
         ulong unsigned = (ulong)Math.Clamp(Math.Round(value), 0, ulong.MaxValue);

@@ -402,10 +402,7 @@ public static partial class WidgetManifestParser
         var manifest = new WidgetManifest(id!, name!, versionText!, api,
                 isScript ? WidgetRuntimeKind.Script : WidgetRuntimeKind.Declarative, permissions)
             { ManifestVersion = manifestVersion, Category = category ?? "utilities", Summary = summary ?? string.Empty, FullTrust = script?.FullTrust ?? false };
-        var result = new DeclarativeWidgetManifest(manifest, settings, data, bar, popover);
-        result.Script = script;
-        result.Secrets = secrets;
-        return result;
+        return new DeclarativeWidgetManifest(manifest, settings, data, bar, popover) { Script = script, Secrets = secrets };
     }
 
     /// <summary>

@@ -115,7 +115,7 @@ public sealed class WidgetPackageCatalog : IDisposable
                     && existing.DirectoryPath == package.DirectoryPath
                     && existing.Errors.SequenceEqual(package.Errors)) continue;
                 changes.Add(new WidgetPackageChange(package.IsValid
-                    ? WidgetPackageChangeKind.Changed
+                    ? WidgetPackageChangeKind.Updated
                     : WidgetPackageChangeKind.Invalid, package));
             }
             foreach (var (id, package) in _packages)

@@ -270,7 +270,7 @@ public static class WidgetPackageImporter
                 // The manifest is parsed again from the staged copy so later checks use what is
                 // actually on disk.
                 var stagedManifest = WidgetManifestParser.ParseFile(
-                    Path.Combine(staging, WidgetManifestParser.Filename));
+                    Path.Combine(staging, WidgetManifestParser.FileName));
                 if (stagedManifest.Manifest is null)
                 {
                     return new WidgetImportResult(
@@ -423,7 +423,7 @@ public static class WidgetPackageImporter
         var direct = files.FirstOrDefault(file =>
             file.Parts.Length == 1
             && string.Equals(
-                file.Parts[0], WidgetManifestParser.Filename, StringComparison.OrdinalIgnoreCase));
+                file.Parts[0], WidgetManifestParser.FileName, StringComparison.OrdinalIgnoreCase));
         int prefix;
         ZipArchiveEntry manifest;
         if (direct.Entry is not null)
@@ -441,7 +441,7 @@ public static class WidgetPackageImporter
                 file.Parts.Length == 2
                 && string.Equals(
                     file.Parts[1],
-                    WidgetManifestParser.Filename,
+                    WidgetManifestParser.FileName,
                     StringComparison.OrdinalIgnoreCase));
             // Top-level files are refused in the nested layout, but junk such as a root .DS_Store
             // was already removed and does not count.
@@ -522,7 +522,7 @@ public static class WidgetPackageImporter
         try
         {
             return WidgetManifestParser
-                .ParseFile(Path.Combine(directory, WidgetManifestParser.Filename))
+                .ParseFile(Path.Combine(directory, WidgetManifestParser.FileName))
                 .Manifest?.Manifest.Version;
         }
         catch (Exception exception)

@@ -14,7 +14,6 @@ using Jaltatec.Windows.Native;
 using Jaltatec.Windows.WindowManager;
 using Jaltatec_App.Themes;
 using Jaltatec_App.Widgets;
-using Jaltatec_App.Widgets.ControlCenter;
 using Jaltatec_App.Widgets.Media;
 using Jaltatec_App.Widgets.SystemTray;
 using Jaltatec_App.Widgets.Volume;
@@ -423,7 +422,7 @@ public sealed partial class BarWindow : Window, IBarWindowController, IWidgetMod
         var theme = GlassBackdropFactory.ResolveElementTheme(settings.Appearance.Theme);
         JaltatecThemeState.Set(theme);
         RootGrid.RequestedTheme = theme;
-        var (backdrop, glass) = GlassBackdropFactory.Create(settings.Appearance.Material, theme, appWindowActive: false, _logger);
+        var (backdrop, glass) = GlassBackdropFactory.Create(settings.Appearance.Material, theme, isPopover: false, _logger);
         try
         {
             if (backdrop is GlassAcrylicBackdrop glassBackdrop)
@@ -512,7 +511,7 @@ public sealed partial class BarWindow : Window, IBarWindowController, IWidgetMod
         _popoverWindow.Hide();
         _openModuleId = id;
         ModulePopoverChanged?.Invoke(id, true);
-        content.Refresh(refreshHistory: true);
+        content.Refresh(popoverOpen: true);
         _popoverWindow.UpdateAppearance(_settings);
         // The anchor is relative to the display, so Display.Bounds.Left is added to get screen
         // pixels; with Left 1920 and anchor 40 the popover goes to 1960.
@@ -537,7 +536,7 @@ public sealed partial class BarWindow : Window, IBarWindowController, IWidgetMod
         {
             if (_popoverViews.TryGetValue(hiddenModuleId, out var view))
             {
-                view.Refresh(refreshHistory: false);
+                view.Refresh(popoverOpen: false);
             }
         }
         ModulePopoverChanged?.Invoke(hiddenModuleId, false);

@@ -1,8 +1,6 @@
 using Jaltatec_App.Localization;
-using Jaltatec.Core.Plugins;
 using Jaltatec.Core.Settings;
 using Jaltatec.Core.Telemetry;
-using Jaltatec.Core.Time;
 using Jaltatec.Widgets.Abstractions;
 using Jaltatec.Widgets.Packaging;
 using Jaltatec.Widgets.Runtime;

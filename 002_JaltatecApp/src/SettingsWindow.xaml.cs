@@ -5,6 +5,7 @@ using Jaltatec.Core.Settings;
 using Jaltatec.Core.Services;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 using Microsoft.UI.Input;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;

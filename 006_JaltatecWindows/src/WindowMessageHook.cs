@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Jaltatec.Core.Constants;
 using Jaltatec.Core.Interfaces;
 using Jaltatec.Windows.Logging;
 using Jaltatec.Windows.Native;

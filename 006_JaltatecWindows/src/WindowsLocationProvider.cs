@@ -1,7 +1,7 @@
 using Jaltatec.Core.Interfaces;
 using Jaltatec.Core.Widgets.Data;
 
-namespace Jaltatec.Windows;
+namespace Jaltatec.Windows.Weather;
 
 /// <summary>
 /// Reads the device position through the WinRT Geolocator.

@@ -130,7 +130,7 @@ public sealed class ScriptWidget : IWidget, IWidgetStateSink
         // declarative widget alike.
         if (!_allowed())
         {
-            demand = WidgetDemand.None;
+            demand = WidgetDemand.Off;
         }
         lock (_gate)
         {
@@ -138,7 +138,7 @@ public sealed class ScriptWidget : IWidget, IWidgetStateSink
             {
                 return ValueTask.CompletedTask;
             }
-            if (demand == WidgetDemand.None)
+            if (demand == WidgetDemand.Off)
             {
                 if (_active is not null)
                 {
@@ -338,8 +338,8 @@ public sealed class ScriptWidget : IWidget, IWidgetStateSink
                                 now = DateTimeOffset.UtcNow,
                                 locale = CultureInfo.CurrentUICulture.Name,
                                 theme = _theme(),
-                                instance = _context!.InstanceId,
-                                environment = Manifest.FullTrust ? "full" : "sandboxed",
+                                instanceId = _context!.InstanceId,
+                                trust = Manifest.FullTrust ? "full" : "sandboxed",
                                 secrets = _definition.Secrets.ToDictionary(secret => secret.Key, secret => secrets.ContainsKey(secret.Key)),
                             },
                             work.Action?.Name,
@@ -519,7 +519,7 @@ public sealed class ScriptWidget : IWidget, IWidgetStateSink
                     var level = separator < 0 ? WidgetLogLevel.Info : entry.AsSpan(0, separator) switch
                     {
                         var value when value.SequenceEqual("error") => WidgetLogLevel.Error,
-                        var value when value.SequenceEqual("warn") => WidgetLogLevel.Warn,
+                        var value when value.SequenceEqual("warn") => WidgetLogLevel.Warning,
                         _ => WidgetLogLevel.Info,
                     };
                     // Falls back to the whole line when trimming removed everything after the
@@ -673,7 +673,7 @@ public sealed class ScriptWidget : IWidget, IWidgetStateSink
                 }
                 catch (ScriptFailure invalid)
                 {
-                    _widgetLogs?.Write(new(DateTimeOffset.UtcNow, Manifest.Id, WidgetLogLevel.Warn, op, invalid.Code));
+                    _widgetLogs?.Write(new(DateTimeOffset.UtcNow, Manifest.Id, WidgetLogLevel.Warning, op, invalid.Code));
                     throw;
                 }
             }
@@ -810,7 +810,7 @@ public sealed class ScriptWidget : IWidget, IWidgetStateSink
         _widgetLogs?.Write(new(DateTimeOffset.UtcNow, Manifest.Id, WidgetLogLevel.Info, "notify", $"{result}: {request.Title}"));
         if (result == NotificationPostStatus.RateLimited)
         {
-            _widgetLogs?.Write(new(DateTimeOffset.UtcNow, Manifest.Id, WidgetLogLevel.Warn, "notify",
+            _widgetLogs?.Write(new(DateTimeOffset.UtcNow, Manifest.Id, WidgetLogLevel.Warning, "notify",
                 "notification.rate-limited: more than 5 notifications in a minute."));
         }
         return new { result = result == NotificationPostStatus.RateLimited ? "rate-limited" : result.ToString().ToLowerInvariant() };

@@ -1,6 +1,5 @@
 using Jaltatec.Core.Interfaces;
 using Jaltatec.Core.Models;
-using Jaltatec_App.Services;
 
 namespace Jaltatec_App.Widgets;
 

@@ -1,5 +1,4 @@
 using Jaltatec.Core.Interfaces;
-using Jaltatec_App.Services;
 
 namespace Jaltatec_App.Widgets;
 

@@ -137,8 +137,7 @@ public sealed partial class WidgetPopoverWindow : Microsoft.UI.Xaml.Window, IDis
         var (windowBackdrop, usesGlass) = GlassBackdropFactory.Create(
             material,
             theme,
-            transparent: true,
-            transparencyTintColor: null);
+            isPopover: true);
         // If the window rejects the backdrop, the panel falls back to no backdrop and the solid
         // layer, so it never renders fully transparent.
         try
@@ -257,7 +256,7 @@ public sealed partial class WidgetPopoverWindow : Microsoft.UI.Xaml.Window, IDis
         // The native handle is configured once, before the first show; later shows reuse it.
         if (!_started)
         {
-            _windowService.Configure(WindowNative.GetWindowHandle(this), isTopLevel: false);
+            _windowService.Configure(WindowNative.GetWindowHandle(this), noActivate: false);
         }
 
         // Installed before the first Resize so SizeChanged during measuring can queue a follow-up

@@ -14,7 +14,7 @@ public sealed record AiUsageWindow(
 /// <summary>
 /// Pay-as-you-go overage spend, kept separate from the rate-limit windows.
 /// </summary>
-public sealed record AiExtraUsage(string Label, string SummaryText, double? UsedPercent);
+public sealed record AiExtraUsage(string Label, string SummaryText, double? UsedPercent = null);
 
 /// <summary>
 /// Today's and the trailing 30 days' estimated API spend for a provider.

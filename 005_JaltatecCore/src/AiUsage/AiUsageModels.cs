@@ -7,6 +7,11 @@ public enum AiPaceKind
     Behind,
     OnTrack,
     Ahead,
+
+    // The App's names: using more than the pace runs a deficit, using less leaves a reserve.
+    NotApplicable = None,
+    Reserve = Behind,
+    Deficit = Ahead,
 }
 
 /// <summary>

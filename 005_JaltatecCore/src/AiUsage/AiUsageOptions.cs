@@ -55,8 +55,8 @@ public sealed class AiUsageOptions
             : AiProviderIds.Find(BarProvider)?.Id ?? AutoProvider;
         // Values off the list, such as 0 or 7, become 5.
         var refresh = RefreshMinuteChoices.Contains(RefreshMinutes) ? RefreshMinutes : 5;
-        // A value outside the enum, such as an out-of-range number, becomes PercentTime.
-        var display = System.Enum.IsDefined(BarDisplay) ? BarDisplay : AiUsageBarDisplay.PercentTime;
+        // A value outside the enum, such as an out-of-range number, becomes Session.
+        var display = System.Enum.IsDefined(BarDisplay) ? BarDisplay : AiUsageBarDisplay.Session;
 
         return new AiUsageOptions
         {

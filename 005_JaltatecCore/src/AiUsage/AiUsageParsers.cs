@@ -59,8 +59,8 @@ public static class AiUsageParsers
             windows,
             extra,
             cost,
-            Error: null,
-            UpdatedAt: now);
+            ErrorMessage: null,
+            FetchedAt: now);
     }
 
     private static AiUsageWindow? TryParseCodexWindow(
@@ -134,8 +134,8 @@ public static class AiUsageParsers
             windows,
             extra,
             cost,
-            Error: null,
-            UpdatedAt: now);
+            ErrorMessage: null,
+            FetchedAt: now);
     }
 
     private static AiUsageWindow? TryParseClaudeWindow(

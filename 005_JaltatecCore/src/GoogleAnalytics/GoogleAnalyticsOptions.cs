@@ -77,7 +77,7 @@ public sealed class GoogleAnalyticsOptions
 
         var barMode = Enum.IsDefined(BarMode)
             ? BarMode
-            : GoogleAnalyticsBarMode.OnlyRealTime;
+            : GoogleAnalyticsBarMode.Realtime;
 
         // Refresh intervals are clamped, so 10 seconds becomes 30 and 90 minutes becomes 60.
         return new GoogleAnalyticsOptions

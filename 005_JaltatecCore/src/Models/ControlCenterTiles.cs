@@ -13,7 +13,7 @@ public static class ControlCenterTiles
     public const string Hide = "hide";
 
     /// <summary>
-    /// For example, the tag "Wifi" gives the option key "tile.Wifi".
+    /// For example, the tag "Network" gives the option key "tile.Network".
     /// </summary>
     public static string Key(string tag) => "tile." + tag;
 
@@ -27,14 +27,14 @@ public static class ControlCenterTiles
     /// <summary>Tile tags with their default labels, in default order.</summary>
     private static readonly (string Tag, string Label)[] Tiles =
     [
-        ("Wifi", "Network"),
+        ("Network", "Network"),
         ("Bluetooth", "Bluetooth"),
         ("Focus", "Focus"),
         ("NightLight", "Night light"),
         ("Accessibility", "Accessibility"),
         ("Project", "Project"),
-        ("EnergySaver", "Power"),
-        ("NearbySharing", "Nearby sharing"),
+        ("Power", "Power"),
+        ("Nearby", "Nearby sharing"),
         ("DarkMode", "Dark mode")
     ];
 

@@ -57,7 +57,7 @@ public sealed class FullscreenVisibilityPolicy
         nint monitor,
         long nowMilliseconds)
     {
-        if (state == FullscreenWindowState.Fullscreen)
+        if (state == FullscreenWindowState.Application)
         {
             // Fullscreen always captures the monitor and window again and cancels any pending
             // restore.
@@ -65,7 +65,7 @@ public sealed class FullscreenVisibilityPolicy
             _fullscreenWindow = foregroundWindow;
             _restoreSince = null;
         }
-        else if (state == FullscreenWindowState.Switching
+        else if (state == FullscreenWindowState.Unknown
             || foregroundWindow == 0
             || monitor == 0)
         {

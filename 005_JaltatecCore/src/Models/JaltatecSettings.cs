@@ -2,6 +2,7 @@ using System.Text.Json;
 using Jaltatec.Core.AiUsage;
 using Jaltatec.Core.GitHub;
 using Jaltatec.Core.GoogleAnalytics;
+using Jaltatec.Core.Services;
 
 namespace Jaltatec.Core.Models;
 

@@ -109,7 +109,11 @@ public static class RateFormatter
     }
 }
 
-public sealed record TrafficInterface(string Name, string Type, string IPv4, long LinkBitsPerSecond);
+public sealed record TrafficInterface(string Name, string Type, string IPv4, long LinkBitsPerSecond)
+{
+    /// <summary>No interface: blank names and no link speed, the starting point of a search.</summary>
+    public static TrafficInterface None { get; } = new(string.Empty, string.Empty, string.Empty, 0);
+}
 
 public sealed record NetworkTrafficState(
     TrafficBytes Rates,

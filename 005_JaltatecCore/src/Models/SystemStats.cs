@@ -18,10 +18,3 @@ public static class ByteFormatter
         return value.ToString(decimals, culture) + " " + Units[u];
     }
 }
-
-public sealed record ProcessMemoryUsage(
-    int ProcessId,
-    string ProcessName,
-    string DisplayName,
-    string? ExecutablePath,
-    ulong WorkingSetBytes);

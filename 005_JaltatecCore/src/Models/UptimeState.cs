@@ -11,7 +11,7 @@ public sealed record UptimeState(
     string WindowsVersion)
 {
     /// <summary>
-    /// Empty is not available, so the first Ok snapshot always produces a new state.
+    /// Empty is not available, so the first Ready snapshot always produces a new state.
     /// </summary>
     public static UptimeState Empty { get; } = new(false, TimeSpan.Zero, default, "—", "—", "");
 }
@@ -68,9 +68,9 @@ public sealed record UptimePayload(
 
 public static class UptimeProjection
 {
-    public static UptimeState Project(Widgets.Abstractions.WidgetSnapshot snapshot, UptimeState current)
+    public static UptimeState Project(global::Jaltatec.Widgets.Abstractions.WidgetSnapshot snapshot, UptimeState current)
     {
-        if (snapshot.Status != Widgets.Abstractions.WidgetStatus.Ok
+        if (snapshot.Status != global::Jaltatec.Widgets.Abstractions.WidgetStatus.Ready
             || snapshot.ReadPayload<UptimePayload>() is not { } payload)
         {
             // A failed or unreadable snapshot keeps the last state instead of resetting to Empty.

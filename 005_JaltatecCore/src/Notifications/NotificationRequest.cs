@@ -343,11 +343,11 @@ public static partial class NotificationRequestParser
                         throw new ArgumentException($"\"{path}.url\" must be an http or https URL.");
                     }
 
-                    return new NotificationAction(NotificationActionKind.OpenUrl, label, parsed.AbsoluteUri);
+                    return new NotificationAction(NotificationActionKind.OpenUri, label, parsed.AbsoluteUri);
                 }
 
             case "openWidget":
-                return new NotificationAction(NotificationActionKind.OpenWidget, label, null);
+                return new NotificationAction(NotificationActionKind.OpenWidgetSettings, label, null);
 
             case "event":
                 {
@@ -359,7 +359,7 @@ public static partial class NotificationRequestParser
                         throw new ArgumentException($"\"{path}.name\" must be the name of a widget action (letters, digits, \"_\", \".\" or \"-\").");
                     }
 
-                    return new NotificationAction(NotificationActionKind.Event, label, name);
+                    return new NotificationAction(NotificationActionKind.WidgetEvent, label, name);
                 }
 
             default:

@@ -309,7 +309,62 @@ public sealed class SettingsViewModel : SettingsObservable
     {
         // Keeps the schema version and turns startup off. Load does not save, so the save is
         // scheduled explicitly afterwards.
-        Load(new JaltatecSettings { SchemaVersion = _schemaVersion }, false);
+        Load(new JaltatecSettings { SchemaVersion = _schemaVersion, LastSeenVersion = _currentSettings.LastSeenVersion }, false);
+        ApplyAndScheduleSave();
+    }
+
+    /// <summary>
+    /// Restores only what the selected page edits and keeps everything else. License and About
+    /// edit no settings, so they restore nothing.
+    /// </summary>
+    public void RestoreDefaultsForSelectedCategory()
+    {
+        var defaults = new JaltatecSettings();
+        var settings = _currentSettings.Clone();
+        var startupEnabled = StartupEnabled;
+        switch (SelectedCategory.Id)
+        {
+            case "general":
+                startupEnabled = defaults.Startup.Enabled;
+                settings.Appearance.Language = defaults.Appearance.Language;
+                break;
+            case "appearance":
+                settings.Appearance.Theme = defaults.Appearance.Theme;
+                settings.Appearance.Material = defaults.Appearance.Material;
+                break;
+            case "bar":
+                settings.Bar = defaults.Bar;
+                settings.Displays = defaults.Displays;
+                settings.Appearance.Density = defaults.Appearance.Density;
+                settings.Appearance.Spacing = defaults.Appearance.Spacing;
+                break;
+            case "widgets":
+                // The developer switches belong to the Advanced page and the guide stays dismissed.
+                defaults.Widgets.AllowScriptWidgets = settings.Widgets.AllowScriptWidgets;
+                defaults.Widgets.AllowDeveloperWidgets = settings.Widgets.AllowDeveloperWidgets;
+                defaults.Widgets.AllowFullTrustWidgets = settings.Widgets.AllowFullTrustWidgets;
+                defaults.Widgets.GuideDismissed = settings.Widgets.GuideDismissed;
+                settings.Widgets = defaults.Widgets;
+                settings.TrayIcons = defaults.TrayIcons;
+                settings.Appearance.ClockFormat = defaults.Appearance.ClockFormat;
+                settings.Appearance.ClockOptions = defaults.Appearance.ClockOptions;
+                break;
+            case "notifications":
+                settings.Notifications = defaults.Notifications;
+                break;
+            case "privacy":
+                settings.Privacy = defaults.Privacy;
+                break;
+            case "advanced":
+                settings.Widgets.AllowScriptWidgets = defaults.Widgets.AllowScriptWidgets;
+                settings.Widgets.AllowDeveloperWidgets = defaults.Widgets.AllowDeveloperWidgets;
+                settings.Widgets.AllowFullTrustWidgets = defaults.Widgets.AllowFullTrustWidgets;
+                break;
+            default:
+                return;
+        }
+
+        Load(settings, startupEnabled);
         ApplyAndScheduleSave();
     }
     /// <summary>
@@ -599,6 +654,7 @@ public sealed class SettingsViewModel : SettingsObservable
         var settings = new JaltatecSettings
         {
             SchemaVersion = _schemaVersion,
+            LastSeenVersion = _currentSettings.LastSeenVersion,
             Bar = new BarSettings { Height = (int)BarHeight },
             Appearance = new()
             {

@@ -216,12 +216,12 @@ public sealed class OpenMeteoWeatherService : IWeatherService
             locations.Add(new WeatherLocation(
                 Id: id,
                 Name: name,
-                Admin1: GetOptionalString(element, "admin1"),
+                Region: GetOptionalString(element, "admin1"),
                 Country: GetOptionalString(element, "country"),
                 Latitude: latitude,
                 Longitude: longitude,
                 TimeZone: GetOptionalString(element, "timezone"),
-                IsFavorite: false));
+                IsCurrentLocation: false));
         }
 
         return locations;
@@ -282,12 +282,12 @@ public sealed class OpenMeteoWeatherService : IWeatherService
 
         return new CurrentWeather(
             Time: time,
-            TemperatureC: temperature,
-            ApparentTemperatureC: apparentTemperature,
-            RelativeHumidity: humidity,
+            Temperature: temperature,
+            ApparentTemperature: apparentTemperature,
+            Humidity: humidity,
             WindSpeed: windSpeed,
             WindDirection: windDirection,
-            PrecipitationMm: precipitation,
+            Precipitation: precipitation,
             WeatherCode: weatherCode,
             IsDay: isDay);
     }
@@ -339,11 +339,11 @@ public sealed class OpenMeteoWeatherService : IWeatherService
 
             allHours.Add(new HourlyForecast(
                 Time: time,
-                TemperatureC: temperature,
+                Temperature: temperature,
                 PrecipitationProbability: probability,
                 WeatherCode: weatherCode,
                 IsDay: isDay,
-                PrecipitationMm: precipitation));
+                Precipitation: precipitation));
         }
 
         // Keeps hours at or after the current reading, up to 24. If the current time is 14:15, the
@@ -451,14 +451,14 @@ public sealed class OpenMeteoWeatherService : IWeatherService
 
             days.Add(new DailyForecast(
                 Date: date,
-                TemperatureMinC: min,
-                TemperatureMaxC: max,
-                PrecipitationProbabilityMax: probability,
+                Min: min,
+                Max: max,
+                PrecipitationProbability: probability,
                 WeatherCode: weatherCode,
                 Sunrise: sunrise,
                 Sunset: sunset,
                 UvIndexMax: uvIndex,
-                PrecipitationSumMm: precipSum));
+                PrecipitationSum: precipSum));
         }
 
         return days;

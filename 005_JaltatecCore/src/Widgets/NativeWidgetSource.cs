@@ -113,8 +113,7 @@ public sealed class NativeWidgetSource<TState> : IWidgetSource<TState>, IWidgetC
 			if (_disposed) return;
 			// The snapshot is copied before Sequence is stamped, so the caller's instance is left
 			// unchanged.
-			var incoming = snapshot with { };
-			incoming.Sequence = ++_sequence;
+			var incoming = snapshot with { Sequence = ++_sequence };
 			var retained = _snapshot;
 			// Ready and Stale snapshots replace the retained one. Any other status keeps the last
 			// payload and marks it Stale with the new error code and sequence. With no payload

@@ -25,12 +25,12 @@ public sealed class StateBridgeSource<TState> : IWidgetSource<TState>, ISharedWi
 	public event Action? SnapshotChanged;
 
 	/// <summary>
-	/// Returns false and raises nothing when the state Equals the current one. With notify false,
-	/// Changed is suppressed but SnapshotChanged still fires.
+	/// Returns false and raises nothing when the state Equals the current one, unless force is set.
+	/// With notify false, Changed is suppressed but SnapshotChanged still fires.
 	/// </summary>
-	public bool Publish(TState state, bool notify = true)
+	public bool Publish(TState state, bool notify = true, bool force = false)
 	{
-		if (Equals(Volatile.Read(ref _current), state)) return false;
+		if (!force && Equals(Volatile.Read(ref _current), state)) return false;
 		Volatile.Write(ref _current, state);
 		Volatile.Write(ref _snapshot, WidgetSnapshot.ReadyDeferred(state, DateTimeOffset.UtcNow));
 		if (notify) Changed?.Invoke();

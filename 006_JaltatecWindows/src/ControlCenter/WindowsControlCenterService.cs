@@ -15,8 +15,8 @@ public sealed class WindowsControlCenterService
 
     public void Execute(ControlCenterAction action)
     {
-        // Actions without a settings page map to null and are ignored. Brightness and AutoRotate
-        // share the display page; ColorFilter opens the ease-of-access page.
+        // Actions without a settings page map to null and are ignored. Brightness, AutoRotate and
+        // Project share the display page; ColorFilter opens the ease-of-access page.
         var uri = action switch
         {
             ControlCenterAction.AirplaneMode => "ms-settings:network-airplanemode",
@@ -30,6 +30,7 @@ public sealed class WindowsControlCenterService
             ControlCenterAction.NearbyDevices => "ms-settings:crossdevice",
             ControlCenterAction.MobileHotspot => "ms-settings:network-mobilehotspot",
             ControlCenterAction.AutoRotate => "ms-settings:display",
+            ControlCenterAction.Project => "ms-settings:display",
             _ => null,
         };
 

@@ -4,10 +4,10 @@ namespace Jaltatec.Windows.ControlCenter;
 
 public enum DisplayProjectionMode
 {
-    Internal,
+    InternalOnly,
     Clone,
     Extend,
-    External,
+    ExternalOnly,
 }
 
 /// <summary>Switches how displays are projected, via Windows' built-in DisplaySwitch.exe.</summary>
@@ -21,10 +21,10 @@ public static class WindowsDisplaySwitch
     {
         var option = mode switch
         {
-            DisplayProjectionMode.Internal => "/internal",
+            DisplayProjectionMode.InternalOnly => "/internal",
             DisplayProjectionMode.Clone => "/clone",
             DisplayProjectionMode.Extend => "/extend",
-            DisplayProjectionMode.External => "/external",
+            DisplayProjectionMode.ExternalOnly => "/external",
             _ => null,
         };
         if (option is null) return false;

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using Jaltatec.Core.Interfaces;
-using Jaltatec.Core.Trace;
 
 namespace Jaltatec.Windows.Tray;
 

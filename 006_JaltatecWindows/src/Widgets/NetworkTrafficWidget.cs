@@ -125,7 +125,7 @@ public sealed class NetworkTrafficWidget : SampledWidget<NetworkTrafficState> {
     _sampled = true;
     // Totals keep accumulating under summarised demand, but they and the interface are published
     // only when detailed.
-    return new NetworkTrafficState(perSecond, detailed ? _totals : default, history, detailed ? best : null);
+    return new NetworkTrafficState(perSecond, detailed ? _totals : default, history, detailed && bestRank >= 0 ? best : null);
   }
 
   /// <summary>

@@ -14,7 +14,7 @@ public sealed class UptimeWidget : IWidget {
   private readonly object _gate = new();
   private readonly Timer _timer;
   private IWidgetStateSink? _state;
-  private WidgetDemand _demand = WidgetDemand.None;
+  private WidgetDemand _demand = WidgetDemand.Off;
   /// <summary>
   /// Fixed on the first tick and reused, so later wall-clock changes do not move the boot time.
   /// </summary>
@@ -28,7 +28,7 @@ public sealed class UptimeWidget : IWidget {
 
   public WidgetManifest Manifest { get; } = new(
       "uptime",
-      "Uptime",
+      WidgetCatalog.Find("uptime")?.Name ?? "uptime",
       "1.0.0",
       WidgetApi.Current,
       WidgetRuntimeKind.Native,
@@ -47,11 +47,11 @@ public sealed class UptimeWidget : IWidget {
 
       _demand = demand;
       var interval = demand switch {
-        WidgetDemand.Detailed => TimeSpan.FromSeconds(5),
-        WidgetDemand.Summarized => TimeSpan.FromSeconds(30),
+        WidgetDemand.Detail => TimeSpan.FromSeconds(5),
+        WidgetDemand.Bar => TimeSpan.FromSeconds(30),
         _ => (TimeSpan?)null
       };
-      // A due time of zero gives a fresh reading the moment the widget becomes held. None parks
+      // A due time of zero gives a fresh reading the moment the widget becomes held. Off parks
       // the timer without disposing it.
       _ = _timer.Change(interval is null ? Timeout.InfiniteTimeSpan : TimeSpan.Zero, interval ?? Timeout.InfiniteTimeSpan);
     }
@@ -61,7 +61,7 @@ public sealed class UptimeWidget : IWidget {
 
   private void Tick() {
     lock (_gate) {
-      if (_disposed || _demand == WidgetDemand.None || _state is null) {
+      if (_disposed || _demand == WidgetDemand.Off || _state is null) {
         return;
       }
     }

@@ -51,6 +51,7 @@ public sealed class HugeIconDataTests
             }
         foreach (var key in keys) names.Remove(key);
         names.Remove("DefaultIcon"); // registry key in 006 DeepLinkProtocolRegistration
+        names.Remove("SystemTrayIcon"); // UI Automation id in 006 WindowsNotificationArea
         return names;
     }
 

@@ -4,13 +4,18 @@ using Xunit;
 
 namespace Jaltatec.Tests.WidgetHost;
 
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class WidgetHostCollection { public const string Name = "widget host process"; }
+
 /// <summary>
 /// Runs the real Jaltatec.WidgetHost executable as a child process and speaks the line protocol
-/// on its standard input and output, as the runtime does.
+/// on its standard input and output, as the runtime does. The host measures its time budget by the
+/// wall clock off Windows, so these run alone.
 /// </summary>
+[Collection(WidgetHostCollection.Name)]
 public sealed class WidgetHostProcessTests
 {
-    const string Input = """{"settings":{"name":"Ana"},"data":{},"now":"2026-12-13T12:00:00Z","locale":"pt-BR","theme":"dark","instance":"w-1","environment":"sandboxed","secrets":{}}""";
+    const string Input = """{"settings":{"name":"Ana"},"data":{},"now":"2026-12-13T12:00:00Z","locale":"pt-BR","theme":"dark","instanceId":"w-1","trust":"sandboxed","secrets":{}}""";
 
     static string Load(string main) => JsonSerializer.Serialize(new
     {
@@ -73,7 +78,7 @@ public sealed class WidgetHostProcessTests
               async update(ctx) {
                 console.log("tick", ctx.locale);
                 const greeting = await ctx.storage.get("greeting");
-                return { text: greeting + ", " + ctx.settings.name };
+                return { text: greeting + ", " + ctx.settings.name, instance: ctx.instanceId, trust: ctx.trust };
               },
               actions: { bump(ctx) { ctx.requestUpdate(); } }
             });
@@ -90,6 +95,8 @@ public sealed class WidgetHostProcessTests
         Assert.Equal(1, result.GetProperty("id").GetInt32());
         Assert.True(result.GetProperty("ok").GetBoolean());
         Assert.Equal("Hello, Ana", result.GetProperty("value").GetProperty("text").GetString());
+        Assert.Equal("w-1", result.GetProperty("value").GetProperty("instance").GetString());
+        Assert.Equal("sandboxed", result.GetProperty("value").GetProperty("trust").GetString());
         Assert.Equal("info tick pt-BR", result.GetProperty("logs")[0].GetString());
 
         host.Send($$"""{"type":"invoke","id":2,"kind":"action","name":"bump","input":{{Input}}}""");

@@ -178,7 +178,7 @@ internal sealed class AiUsageOptionsPanel : UserControl
         // becomes header, providers, display, accounts, about, and the counts passed to
         // MoveIntoTabs depend on it.
         layout.Children.Insert(layout.Children.Count - 1, BuildAccountsSection());
-        WidgetConfigurationPanel.MoveIntoTabs(layout, first: 3, options: 0, about: 1);
+        WidgetConfigurationPanel.MoveIntoTabs(layout, settings: 3, permissions: 0, leading: 1);
         return layout;
     }
 

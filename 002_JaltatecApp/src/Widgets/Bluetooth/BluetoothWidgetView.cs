@@ -77,7 +77,7 @@ internal sealed class BluetoothWidgetView : IWidgetModuleView, IPopoverView, ICo
         // The connected device with the lowest battery drives the bar text, the tooltip and the
         // low-battery tone.
         var primary = state.Devices
-            .Where(static device => device.IsConnected)
+            .Where(static device => device.IsConnected && device.BatteryPercent is not null)
             .OrderBy(static device => device.BatteryPercent!.Value)
             .FirstOrDefault();
         // "icon" shows no text and "count" shows only the connected count. Any other value,

@@ -77,7 +77,7 @@ internal sealed class ClipboardWidgetSource : IWidgetSource, IDisposable {
         else if (entry.Text is { } text) {
             data.SetText(text);
             // Links that parse as absolute URIs also go out as a web link, alongside the text.
-            if (entry.Kind == ClipKind.Url && Uri.TryCreate(text.Trim(), UriKind.Absolute, out var link)) data.SetWebLink(link);
+            if (entry.Kind == ClipKind.Link && Uri.TryCreate(text.Trim(), UriKind.Absolute, out var link)) data.SetWebLink(link);
         }
         Clipboard.SetContent(data); Clipboard.Flush();
     }

@@ -4,7 +4,6 @@ using Jaltatec_App.Widgets.Common;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Jaltatec_App.Localization;
-using Jaltatec_App.Services;
 using Jaltatec.Core.Models;
 
 namespace Jaltatec_App.Widgets.ClipboardHistory;
@@ -78,9 +77,9 @@ internal sealed class ClipboardWidgetView : IWidgetModuleView, IPopoverView, ICo
         if (key != _lastBar)
         {
             _lastBar = key;
-            _barItem.Update(glyph: paused ? "PauseIcon" : "ClipboardListIcon",
+            _barItem.Update(icon: paused ? "PauseIcon" : "ClipboardListIcon",
                 text: text, tooltip: tooltip, accessibleName: tooltip,
-                tintToken: paused ? "JaltatecToneWarmBrush" : null);
+                iconBrushKey: paused ? "JaltatecToneWarmBrush" : null);
         }
 
         // Reading PopoverContent rebuilds the popover after ReleasePopover, so this never gets

@@ -7,6 +7,7 @@ using Jaltatec.Core.Models;
 using Jaltatec.Core.Reminders;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;

@@ -1,5 +1,4 @@
 using System;
-using Jaltatec_App.Widgets.Abstractions;
 using Jaltatec_App.Widgets.Reminders;
 using Jaltatec.Core.Models;
 using Microsoft.UI.Xaml;

@@ -183,9 +183,12 @@ internal sealed class NativeBarItem : UserControl
     /// <summary>
     /// The popover text builder. <paramref name="style"/> names an optional style resource;
     /// <paramref name="size"/> and <paramref name="weight"/> override it when given.
+    /// <paramref name="fontSize"/> and <paramref name="resourceKey"/> are other names for size and style.
     /// </summary>
-    internal static TextBlock Text(string text, string? style = null, double? size = null, Windows.UI.Text.FontWeight? weight = null)
+    internal static TextBlock Text(string text, string? style = null, double? size = null, Windows.UI.Text.FontWeight? weight = null, double? fontSize = null, string? resourceKey = null)
     {
+        style ??= resourceKey;
+        size ??= fontSize;
         var block = new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
         // A missing style key, or a resource that is not a Style, is ignored.
         if (style != null && Application.Current.Resources.TryGetValue(style, out var resource) && resource is Style s)
@@ -194,9 +197,9 @@ internal sealed class NativeBarItem : UserControl
         }
 
         // Size and weight are set after the style, so they override it.
-        if (size is { } fontSize)
+        if (size is { } textSize)
         {
-            block.FontSize = fontSize;
+            block.FontSize = textSize;
         }
 
         if (weight is { } fontWeight)

@@ -30,14 +30,26 @@ internal static class PopoverKit
         return Application.Current.Resources.TryGetValue(key, out object? value) ? value as Style : null;
     }
 
-    public static Button IconButton(string icon, string label, Action onClick, bool small = true, double size = 12)
+    /// <param name="fill">Sets the button on a tile background.</param>
+    /// <param name="quiet">Draws the glyph in the secondary text colour.</param>
+    /// <param name="hugeIcon">Uses the full-size icon button (same as small: false).</param>
+    /// <param name="iconSize">Another name for size.</param>
+    public static Button IconButton(string icon, string label, Action onClick, bool small = true, double size = 12, bool fill = false, bool quiet = false, bool hugeIcon = false, double? iconSize = null)
     {
         var button = new Button
         {
-            Style = Style(small ? "JaltatecPopoverSmallIconButtonStyle" : "JaltatecPopoverIconButtonStyle"),
-            Content = new HugeIcon { Icon = icon, FontSize = size },
+            Style = Style(small && !hugeIcon ? "JaltatecPopoverSmallIconButtonStyle" : "JaltatecPopoverIconButtonStyle"),
+            Content = new HugeIcon { Icon = icon, FontSize = iconSize ?? size },
             VerticalAlignment = VerticalAlignment.Center
         };
+        if (fill)
+        {
+            button.Background = NativeBarItem.ResolveBrush(ElementTheme.Default, "JaltatecPopoverTileBackgroundBrush");
+        }
+        if (quiet)
+        {
+            button.Foreground = NativeBarItem.ResolveBrush(ElementTheme.Default, "JaltatecTextSecondaryBrush");
+        }
         // The label is the only text an icon-only button has, so it serves as both the accessible
         // name and the tooltip.
         AutomationProperties.SetName(button, label);
@@ -47,13 +59,15 @@ internal static class PopoverKit
         return button;
     }
 
-    public static Button ActionButton(string label, Action onClick, bool primary = false)
+    /// <param name="fill">False keeps the button at its own width instead of stretching it.</param>
+    /// <param name="accent">Another name for primary.</param>
+    public static Button ActionButton(string label, Action onClick, bool primary = false, bool fill = true, bool accent = false)
     {
         var button = new Button
         {
-            Style = Style(primary ? "JaltatecPopoverPrimaryButtonStyle" : "JaltatecPopoverActionButtonStyle"),
+            Style = Style(primary || accent ? "JaltatecPopoverPrimaryButtonStyle" : "JaltatecPopoverActionButtonStyle"),
             Content = label,
-            HorizontalAlignment = HorizontalAlignment.Stretch
+            HorizontalAlignment = fill ? HorizontalAlignment.Stretch : HorizontalAlignment.Left
         };
         PointerCursor.SetIsEnabled(button, true);
         button.Click += (_, _) => onClick();

@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Jaltatec.Widgets.Runtime;
-using Jaltatec_App.Widgets.Infrastructure;
 
 namespace Jaltatec_App.Widgets.Cpu;
 

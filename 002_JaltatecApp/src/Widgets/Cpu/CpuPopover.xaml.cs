@@ -1,13 +1,11 @@
 using System.Globalization;
 
-using Jaltatec_App.Converters;
 using Jaltatec_App.Localization;
 
 using WinRT;
 
 using Jaltatec.Core.Localization;
 
-using Jaltatec.Core.Metrics;
 using Jaltatec.Core.Models;
 
 using Microsoft.UI;

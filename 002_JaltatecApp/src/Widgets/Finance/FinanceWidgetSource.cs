@@ -203,7 +203,7 @@ internal sealed class FinanceWidgetSource : IWidgetSource, IDisposable
     public bool Contains(string symbol) =>
         _watchlist.Any(item => string.Equals(item.Symbol, symbol, StringComparison.OrdinalIgnoreCase));
 
-    public bool Add(string symbol, string? name)
+    public bool Add(string symbol, string? name = null)
     {
         var canonical = FinanceWatchlist.NormalizeSymbol(symbol);
         // Rejects symbols that normalise to null, duplicates (case-insensitive) and additions

@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.UI.ViewManagement;
 using Windows.UI.Text;
-using Jaltatec_App.Theming;
 
 namespace Jaltatec_App.Widgets.GoogleAnalytics;
 

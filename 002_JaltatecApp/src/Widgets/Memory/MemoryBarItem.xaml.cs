@@ -43,6 +43,6 @@ public sealed partial class MemoryBarItem : UserControl
 
     private string FormatTooltip()
         => _state.IsAvailable
-            ? L.F("memory.tooltip", _state.UsedBytes.Format(), _state.TotalBytes.Format())
+            ? L.F("memory.tooltip", ByteFormatter.Format(_state.UsedBytes), ByteFormatter.Format(_state.TotalBytes))
             : L.T("common.memory");
 }

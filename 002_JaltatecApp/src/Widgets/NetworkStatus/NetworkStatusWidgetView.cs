@@ -1,6 +1,5 @@
 using Jaltatec.Core.Interfaces;
 using Jaltatec.Core.Models;
-using Jaltatec_App.Widgets.Abstractions;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;

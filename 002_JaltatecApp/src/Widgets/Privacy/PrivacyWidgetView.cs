@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using Jaltatec_App.Localization;
-using Jaltatec_App.Widgets.Abstractions;
 using Jaltatec.Core.Interfaces;
 using Jaltatec.Core.Models;
 using Microsoft.UI.Dispatching;

@@ -293,7 +293,7 @@ internal sealed class RemindersPopover : UserControl
         ReminderRecurrence.Weekdays => L.T("reminders.repeatWeekdays"),
         ReminderRecurrence.Weekly => reminder.Days.Count == 0 ? L.T("reminders.repeatWeekly") : string.Join(", ", reminder.Days.Select(static day => CultureInfo.CurrentCulture.DateTimeFormat.GetAbbreviatedDayName(day))),
         ReminderRecurrence.Monthly => L.T("reminders.repeatMonthly"),
-        ReminderRecurrence.EveryDays => L.F("reminders.repeatEveryDays", reminder.IntervalDays),
+        ReminderRecurrence.EveryNDays => L.F("reminders.repeatEveryDays", reminder.IntervalDays),
         _ => L.T("reminders.repeatNone"),
     };
 

@@ -214,21 +214,23 @@ internal sealed class RemindersWidgetSource : IWidgetSource, IDisposable
 
     private void Notify(Reminder reminder)
     {
+        // DurationMs 0 keeps the toast until it is acted on. The default action opens the reminders
+        // popover; the buttons come back as widget events to HandleNotificationAction.
         var request = new NotificationRequest(
-            sourceId: Id,
-            applicationName: Localization.L.T("reminders.title"),
-            key: reminder.Id.ToString(),
-            title: NotificationText.Clean(reminder.Title, 80) ?? reminder.Title,
-            body: NotificationText.Clean(reminder.Note ?? FormatWhen(reminder.FireAt), 240),
-            icon: "AlarmClockIcon",
-            iconBackground: 0,
-            priority: NotificationPriority.High,
-            sticky: true,
-            action: new NotificationAction(NotificationActionKind.Panel, null, null),
-            actions:
+            SourceId: Id,
+            SourceName: Localization.L.T("reminders.title"),
+            Key: reminder.Id.ToString(),
+            Title: NotificationText.Clean(reminder.Title, 80) ?? reminder.Title,
+            Body: NotificationText.Clean(reminder.Note ?? FormatWhen(reminder.FireAt), 240),
+            Icon: "AlarmClockIcon",
+            DurationMs: 0,
+            Priority: NotificationPriority.High,
+            Sound: false,
+            Action: new NotificationAction(NotificationActionKind.OpenWidgetSettings, string.Empty, string.Empty),
+            Actions:
             [
-                new NotificationAction(NotificationActionKind.Activate, Localization.L.T("reminders.complete"), ActionComplete),
-                new NotificationAction(NotificationActionKind.Activate, Localization.L.T("reminders.snooze10"), ActionSnooze),
+                new NotificationAction(NotificationActionKind.WidgetEvent, Localization.L.T("reminders.complete"), ActionComplete),
+                new NotificationAction(NotificationActionKind.WidgetEvent, Localization.L.T("reminders.snooze10"), ActionSnooze),
             ])
         {
             BypassDoNotDisturb = _bypassDoNotDisturb,

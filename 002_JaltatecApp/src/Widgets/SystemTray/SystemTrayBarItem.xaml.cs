@@ -256,7 +256,7 @@ public sealed partial class SystemTrayBarItem : UserControl
             else
             {
                 slot = SystemTrayIconHelper.CreateSlot(
-                    item, iconStyle, fallbackStyle, decodeSize: decodePixels,
+                    item, iconStyle, fallbackStyle, SystemTrayIconHelper.IconSizeDip, decodePixels,
                     onInteracted: OnSlotInteracted);
                 // Transitions are set only on new slots, and only when system animations are on.
                 // Reused slots keep whatever they had.

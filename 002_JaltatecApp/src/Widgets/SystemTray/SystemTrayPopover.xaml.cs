@@ -300,7 +300,7 @@ public sealed partial class SystemTrayPopover : UserControl
         ItemInteracted?.Invoke(item, interaction);
         // Subscribers see the interaction before the close request. Other interactions leave the
         // popover open.
-        if (interaction is TrayItemInteraction.LeftClick or TrayItemInteraction.DoubleClick)
+        if (interaction is TrayItemInteraction.Invoke or TrayItemInteraction.DoubleClick)
         {
             CloseRequested?.Invoke();
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Jaltatec.Core.Interfaces;
 using Jaltatec.Core.Models;
+using Jaltatec.Core.Services;
 using Microsoft.UI.Dispatching;
 
 namespace Jaltatec_App.Widgets.SystemTray;

@@ -11,6 +11,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.Foundation;
 using Windows.UI.ViewManagement;
+using FontWeight = Windows.UI.Text.FontWeight;
 
 namespace Jaltatec_App.Widgets.Weather;
 
@@ -77,8 +78,7 @@ internal sealed class WeatherPopover : UserControl
                     ? options.CurrentLocationName ?? _source.GetEntry(location.Id)?.Snapshot?.Location.Name ?? location.Name
                     : location.Name,
                     page.Host,
-                    icon: location.IsCurrentLocation ? "Location01Icon" : null,
-                    badge: null);
+                    icon: location.IsCurrentLocation ? "Location01Icon" : null);
             }
             // Keep the user's tab if its id survived the rebuild; otherwise fall back to the
             // primary location.

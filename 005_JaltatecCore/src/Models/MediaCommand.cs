@@ -1,0 +1,10 @@
+namespace Jaltatec.Core.Models;
+
+public enum MediaCommand
+{
+    Play,
+    Pause,
+    PlayPause,
+    Next,
+    Previous,
+}
