@@ -11,7 +11,6 @@ namespace Jaltatec.Widgets.Runtime;
 /// </summary>
 public sealed class JsonWidgetGrantStore
 {
-    public const string FileName = "widget-grants.json";
     public const int FileSchemaVersion = 1;
 
     private static readonly JsonSerializerOptions Options = new()

@@ -17,10 +17,10 @@ public sealed partial class ControlCenterWindow : Window, IDisposable
     /// Fixed panel sizes in DIPs. They are converted per display with its DPI and capped by the
     /// space that display has free under the bar.
     /// </summary>
-    private const double PanelWidthDip = 320;
+    private const double PanelWidthDip = 360;
     private const double PanelMaxHeightDip = 600;
     private const double PanelGapDip = 6;
-    private const double PanelCornerRadiusDip = 8;
+    private const double PanelCornerRadiusDip = 12;
     private readonly ILogger _logger;
     private readonly ControlCenter _controlCenter;
     private readonly WindowsOverlayWindowService _windowService = new();

@@ -577,7 +577,7 @@ public sealed partial class JaltatecCoordinator
             }
         }
 
-        LogWidget(package.Id, WidgetLogLevel.Information, "lifecycle", $"Loaded version {manifest.Version}.");
+        LogWidget(package.Id, WidgetLogLevel.Info, "lifecycle", $"Loaded version {manifest.Version}.");
         _logger.Information($"Widget package {package.Id} {manifest.Version} loaded from {package.DirectoryPath}.");
 
         // A revoked package is still loaded, so its status is visible, but CanRun keeps it from
@@ -768,7 +768,7 @@ public sealed partial class JaltatecCoordinator
         try
         {
             _grants.Grant(manifest);
-            LogWidget(id, WidgetLogLevel.Information, "consent", "Permissions granted.");
+            LogWidget(id, WidgetLogLevel.Info, "consent", "Permissions granted.");
             _logger.Information($"Permissions granted to widget package {id}.");
             UpdateModuleDemand();
             QueueVisibleRefresh(refreshWidgets: true);
@@ -794,7 +794,7 @@ public sealed partial class JaltatecCoordinator
         try
         {
             _grants.Revoke(id);
-            LogWidget(id, WidgetLogLevel.Information, "consent", "Permissions revoked.");
+            LogWidget(id, WidgetLogLevel.Info, "consent", "Permissions revoked.");
             _logger.Information($"Permissions revoked from widget package {id}.");
         }
         catch (Exception exception)

@@ -2030,7 +2030,7 @@ public sealed partial class JaltatecCoordinator : IDisposable
 
         if (!_activeAppRefreshRunning && _requestedActiveAppVersion != _activeAppVersion)
         {
-            if (_foregroundState != FullscreenWindowState.Foreground || !_settings.Widgets.ActiveApp)
+            if (_foregroundState != FullscreenWindowState.Unknown || !_settings.Widgets.ActiveApp)
             {
                 RefreshActiveApplication();
             }

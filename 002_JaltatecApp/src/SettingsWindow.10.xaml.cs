@@ -91,12 +91,12 @@ public sealed partial class SettingsWindow : Window
                 return;
             }
 
-            await ImportArchiveAsync(archivePath, "marketplace").ConfigureAwait(true);
+            await RunWidgetImportAsync(archivePath, "marketplace").ConfigureAwait(true);
         }
         catch (Exception ex)
         {
             // Lookup and download errors were already shown in a dialog. Anything else, including
-            // exceptions escaping ImportArchiveAsync, is only logged.
+            // exceptions escaping RunWidgetImportAsync, is only logged.
             _logger.Error(
                 "Marketplace install of " + widgetId + " failed.", ex);
         }
@@ -127,14 +127,16 @@ public sealed partial class SettingsWindow : Window
             {
                 SuggestedStartLocation = PickerLocationId.Downloads
             };
-            picker.FileTypeFilter.Add(".zip");
+            picker.FileTypeFilter.Add(JaltatecWidgetPackage.Extension);
+            picker.FileTypeFilter.Add(".lwpack");
+            picker.FileTypeFilter.Add(JaltatecWidgetPackage.ZipExtension);
             // In a desktop app the picker needs the window handle, or showing it fails.
             InitializeWithWindow.Initialize(
                 picker, WindowNative.GetWindowHandle(this));
             var file = await picker.PickSingleFileAsync();
             if (file is null) return;
             // The picked file belongs to the user and is not deleted afterwards.
-            await ImportArchiveAsync(file.Path, "zip");
+            await RunWidgetImportAsync(file.Path, "zip");
         }
         catch (Exception ex)
         {

@@ -2,7 +2,6 @@ using Jaltatec_App.Localization;
 using Jaltatec.Core.Settings;
 using Jaltatec.Core.Telemetry;
 using Jaltatec.Widgets.Abstractions;
-using Jaltatec.Widgets.Packaging;
 using Jaltatec.Widgets.Runtime;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -16,7 +15,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using TelemetrySnapshot = Jaltatec.Core.Telemetry.TelemetrySnapshot;
 using StorageFile = Windows.Storage.StorageFile;
-using TelemetryStatus = Jaltatec.Core.Telemetry.TelemetryStatus;
 #pragma warning disable CS0419, CS8714
 
 namespace Jaltatec_App
@@ -33,7 +31,7 @@ namespace Jaltatec_App
             var result = await System.Threading.Tasks.Task.Run(() =>
                 WidgetPackageImporter.Import(path, root, false, revocations));
 
-            if (result.Status == WidgetImportStatus.ReplaceRequired)
+            if (result.Status == WidgetImportStatus.AlreadyInstalled)
             {
                 // An empty installed version leaves that part blank in the prompt.
                 var installedVersion = string.IsNullOrEmpty(result.InstalledVersion) ? string.Empty :
@@ -71,7 +69,7 @@ namespace Jaltatec_App
             string message;
             if (result.Succeeded)
             {
-                title = result.Status == WidgetImportStatus.Updated ?
+                title = result.Status == WidgetImportStatus.Replaced ?
                     L.T("settings.widgets.import.updatedTitle") :
                     L.T("settings.widgets.import.importedTitle");
                 message = L.F("settings.widgets.import.successMessage", result.Name, result.Version);

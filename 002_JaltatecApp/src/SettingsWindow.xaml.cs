@@ -64,7 +64,7 @@ public sealed partial class SettingsWindow : Window
         // This drops the " (" and the closing ')'. "Main (A)" gives "A", and " ()" gives an empty
         // string. The ')' always lies past the separator, so the range is never inverted.
         var details = label[(screenSeparator + 2)..^1];
-        return details.Replace(" @ ", " ·", StringComparison.Ordinal);
+        return details.Replace(" @ ", " · ", StringComparison.Ordinal);
     }
 
     private string FormatVersionBadge(string version)
@@ -573,217 +573,18 @@ public sealed partial class SettingsWindow : Window
             ViewModel.RestoreDefaultsForSelectedCategory();
     }
 
-    private async void ImportWidgetZip_Click(object sender, RoutedEventArgs e)
-    {
-        ContentDialog? progressDialog = null;
-        try
-        {
-            var picker = new Windows.Storage.Pickers.FileOpenPicker();
-            WinRT.Interop.InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-            picker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary;
-            picker.FileTypeFilter.Add(".lwe");
-            picker.FileTypeFilter.Add(".lwpack");
-            picker.FileTypeFilter.Add(".zip");
-            var file = await picker.PickSingleFileAsync();
-            if (file is null) return;
+    /// <summary>
+    /// The import button runs the archive import of SettingsWindow.10 (picker, then
+    /// RunWidgetImportAsync with its replace prompt and result dialog).
+    /// </summary>
+    private void ImportWidgetZip_Click(object sender, RoutedEventArgs e) => ImportWidget_Click(sender, e);
 
-            progressDialog = new ContentDialog
-            {
-                Title = file.Name,
-                Content = new StackPanel
-                {
-                    Spacing = 12,
-                    Children =
-                    {
-                        new TextBlock { Text = L.T("settings.widgets.myWidgets.import.verifyingSecurity"), TextWrapping = TextWrapping.Wrap },
-                        new ProgressBar { IsIndeterminate = true }
-                    }
-                },
-                XamlRoot = RootGrid.XamlRoot
-            };
-            // The progress dialog is not awaited. The outer finally hides it on every exit,
-            // including exceptions.
-            _ = progressDialog.ShowAsync();
-
-            var workingPath = file.Path;
-
-            string? extracted = null;
-            WidgetSecurityReport? report = null;
-            try
-            {
-                // A package holding several widgets goes straight to WidgetLibrary.ImportAsync. It
-                // skips this method's extraction, analysis and confirmation dialog.
-                if (WidgetArchive.ContainsMultipleWidgets(workingPath))
-                {
-                    progressDialog.Hide();
-                    await ReportWidgetImportResultAsync(await new WidgetLibrary(_context.WidgetRegistry, _logger).ImportAsync(workingPath));
-                    return;
-                }
-
-                try { extracted = WidgetArchive.Extract(workingPath); }
-                catch (InvalidOperationException ex)
-                {
-                    progressDialog.Hide();
-                    // InvalidOperationException from extraction is split by message into "too
-                    // large" and "invalid archive". Other exception types propagate.
-                    var message = ex.Message.Contains("too large", StringComparison.OrdinalIgnoreCase)
-                        ? L.T("settings.widgets.myWidgets.import.tooLarge")
-                        : L.T("settings.widgets.myWidgets.import.invalidZip");
-                    await new ContentDialog
-                    {
-                        Title = L.T("settings.widgets.myWidgets.import.title"),
-                        Content = message,
-                        CloseButtonText = L.T("common.close"),
-                        XamlRoot = RootGrid.XamlRoot
-                    }.ShowAsync();
-                    return;
-                }
-
-                var inspectionRoot = WidgetArchive.FindWidgetRoot(extracted);
-                var result = WidgetSecurityAnalyzer.Analyze(inspectionRoot);
-                report = result.Report;
-                if (!result.CanInstall)
-                {
-                    progressDialog.Hide();
-                    await new ContentDialog
-                    {
-                        Title = L.T("settings.widgets.myWidgets.import.securityBlockedTitle"),
-                        Content = new TextBlock
-                        {
-                            Text = FormatSecurityFindings(report.Findings),
-                            TextWrapping = TextWrapping.Wrap
-                        },
-                        CloseButtonText = L.T("common.close"),
-                        XamlRoot = RootGrid.XamlRoot
-                    }.ShowAsync();
-                    return;
-                }
-
-                progressDialog.Hide();
-                var confirmed = await new ContentDialog
-                {
-                    Title = L.T("settings.widgets.myWidgets.import.confirmTitle"),
-                    Content = new TextBlock
-                    {
-                        Text = L.F("settings.widgets.myWidgets.import.confirm", "ZIP"),
-                        TextWrapping = TextWrapping.Wrap
-                    },
-                    PrimaryButtonText = L.T("settings.widgets.myWidgets.import.confirmButton"),
-                    CloseButtonText = L.T("common.cancel"),
-                    DefaultButton = ContentDialogButton.Close,
-                    XamlRoot = RootGrid.XamlRoot
-                }.ShowAsync() == ContentDialogResult.Primary;
-                if (!confirmed) return;
-
-                // The loading dialog is shown, not awaited, while the import runs.
-                _ = ReopenWidgetLoadingDialogAsync();
-                // The import reads the original file, not the extracted copy. The confirmation
-                // carries the SHA-256 fingerprint from the analysis, so the check and the install
-                // are tied to the same content.
-                var r = await new WidgetLibrary(_context.WidgetRegistry, _logger).ImportAsync(
-                    workingPath,
-                    WidgetConfirmation.Accepted(result.FingerprintSha256));
-                if (r.IsSuccess)
-                    await ReloadWidgetsAsync();
-                await ReportWidgetImportResultAsync(r);
-            }
-            finally { if (extracted is not null) Directory.Delete(extracted, true); }
-        }
-        finally { progressDialog?.Hide(); }
-    }
-
-    public async Task InstallFromMarketplaceAsync(string widgetId, MarketplaceClient client)
-    {
-        var status = new TextBlock
-        {
-            Text = L.T("settings.widgets.myWidgets.import.downloading"),
-            TextWrapping = TextWrapping.Wrap
-        };
-        var progress = new ProgressBar();
-        var progressDialog = new ContentDialog
-        {
-            Title = widgetId,
-            Content = new StackPanel
-            {
-                Spacing = 12,
-                Children = { status, progress }
-            },
-            CloseButtonText = L.T("common.cancel"),
-            XamlRoot = RootGrid.XamlRoot
-        };
-        using var downloadCts = new CancellationTokenSource();
-        // Cancel only stops the download. Once the import has started, the token is no longer
-        // passed on.
-        progressDialog.CloseButtonClick += (_, _) => downloadCts.Cancel();
-        _ = progressDialog.ShowAsync();
-        // The package is saved as "<widgetId>.lwe" in the user widgets directory.
-        var packagePath = Path.Combine(WidgetSdk.WidgetSdk.UserWidgetsDirectory, widgetId + ".lwe");
-        Task<WidgetImportResult> loading;
-        try
-        {
-            await client.DownloadAsync(
-                new Uri(MarketplaceWidgetCatalog.DownloadUrlPrefix + widgetId),
-                packagePath,
-                new Progress<double>(value => progress.Value = Math.Clamp(value * 100, 0, 100)),
-                downloadCts.Token);
-
-            _ = ReopenWidgetLoadingDialogAsync();
-            var library = new WidgetLibrary(_context.WidgetRegistry, _logger);
-            var fingerprint = library.PendingFingerprint(widgetId);
-            var importProgress = new Progress<string>(v => status.Text = v);
-            // A fingerprint that WidgetLibrary already has pending for this id selects the
-            // marketplace import path. Otherwise the downloaded file is imported on the thread
-            // pool, and its progress strings go to the status text.
-            loading = fingerprint is not null
-                ? library.ImportAllowedMarketplacePackageAsync(fingerprint)
-                : Task.Run(() => library.Import(packagePath, importProgress));
-        }
-        catch (OperationCanceledException)
-        {
-            progressDialog.Hide();
-            return;
-        }
-        catch (MarketplaceInstallException exception)
-        {
-            progressDialog.Hide();
-            await new ContentDialog
-            {
-                Title = L.T("settings.widgets.myWidgets.import.title"), Content = MarketplaceError(exception, widgetId),
-                CloseButtonText = L.T("common.close"), XamlRoot = RootGrid.XamlRoot
-            }.ShowAsync();
-            return;
-        }
-        catch (HttpRequestException)
-        {
-            progressDialog.Hide();
-            await new ContentDialog
-            {
-                Title = L.T("settings.widgets.myWidgets.import.title"), Content = L.T("settings.widgets.marketplace.unavailable"),
-                CloseButtonText = L.T("common.close"), XamlRoot = RootGrid.XamlRoot
-            }.ShowAsync();
-            return;
-        }
-
-        WidgetImportResult r;
-        try
-        {
-            // Errors from the import task surface here, not where it was started. Only IOException
-            // gets its own message.
-            r = await loading;
-        }
-        catch (IOException ex)
-        {
-            progressDialog.Hide();
-            await new ContentDialog
-            {
-                Title = L.T("settings.widgets.myWidgets.import.title"), Content = WidgetIoErrorMessage(ex),
-                CloseButtonText = L.T("common.close"), XamlRoot = RootGrid.XamlRoot
-            }.ShowAsync();
-            return;
-        }
-        progressDialog.Hide();
-        if (r.IsSuccess) { await ReloadWidgetsAsync(); await ReportWidgetImportResultAsync(r); }
-    }
+    /// <summary>
+    /// Called by the coordinator for a jaltatec:// install link: looks the widget up, asks for
+    /// confirmation, downloads and imports it (SettingsWindow.10).
+    /// </summary>
+    public Task InstallFromMarketplaceAsync(string widgetId, MarketplaceClient client) =>
+        ImportFromMarketplaceAsync(client, widgetId);
 
     /// <summary>
     /// Any code not listed, or a null code, shows the generic "invalid" message.

@@ -40,8 +40,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
         string? statePath = null,
         HttpClient? http = null,
         string? apiBaseUrl = null,
-        Func<DateTimeOffset>? now = null,
-        string? machineId = null)
+        Func<DateTimeOffset>? now = null)
     {
         _logger = logger;
         _statePath = statePath ?? Path.Combine(
@@ -50,7 +49,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
         _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
         _apiBaseUrl = (apiBaseUrl ?? LicenseConstants.ResolveApiBaseUrl()).TrimEnd('/');
         _now = now ?? (() => DateTimeOffset.UtcNow);
-        _machineId = machineId ?? ComputeMachineId();
+        _machineId = ComputeMachineId();
         _state = LoadState();
         _lastReported = Status.State;
         _trialTimer = new Timer(_ => ReportIfChanged());
@@ -80,9 +79,12 @@ public sealed class LicenseService : ILicenseService, IDisposable
                 return LicenseStatus.ActiveLicense(trialEnds, payload.Key, payload.Email, payload.Tier, state.LastValidatedUtc);
             }
 
-            // A clock set back before the last run does not give trial days back.
-            var now = Max(_now(), state.LastSeenUtc);
-            if (now < trialEnds)
+            // A clock set back before the last run does not give trial days back; set back by more
+            // than a day it ends the trial, so a first run with the date moved ahead cannot keep the
+            // trial open once the date is put right.
+            var clock = _now();
+            var now = Max(clock, state.LastSeenUtc);
+            if (now < trialEnds && state.LastSeenUtc - clock < TimeSpan.FromDays(1))
             {
                 return LicenseStatus.ActiveTrial(trialEnds, (int)Math.Ceiling((trialEnds - now).TotalDays));
             }

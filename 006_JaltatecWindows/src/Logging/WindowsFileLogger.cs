@@ -47,8 +47,6 @@ public sealed class WindowsFileLogger : ILogger, IDisposable
         _writer.Start();
     }
 
-    public string FilePath => _path;
-
     public void Debug(string message) => Enqueue("DBG", message, null, null);
 
     public void Information(string message) => Enqueue("INF", message, null, null);

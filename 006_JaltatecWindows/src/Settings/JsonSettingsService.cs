@@ -21,17 +21,12 @@ public sealed class JsonSettingsService : ISettingsService
     private readonly object _gate = new();
 
     public JsonSettingsService(ILogger logger)
-        : this(logger, Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "Jaltatec",
-            "settings.json"))
-    {
-    }
-
-    public JsonSettingsService(ILogger logger, string filePath)
     {
         _logger = logger;
-        FilePath = filePath;
+        FilePath = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            "Jaltatec",
+            "settings.json");
     }
 
     public string FilePath { get; }

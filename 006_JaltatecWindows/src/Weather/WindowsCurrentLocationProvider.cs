@@ -11,7 +11,7 @@ namespace Jaltatec.Windows.Weather;
 public sealed class WindowsCurrentLocationProvider
 {
     /// <summary>Id of the saved current-location entry; forecasts stay keyed by it.</summary>
-    public const string CurrentLocationId = "current";
+    private const string CurrentLocationId = "current";
     private static readonly TimeSpan MaximumAge = TimeSpan.FromMinutes(15);
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(10);
 

@@ -10,7 +10,7 @@ namespace Jaltatec.Windows.Widgets;
 /// <see cref="ReadState"/> serves sources that pause their polling while the user is away.
 /// </summary>
 public sealed class IdleWidget : SampledWidget<IdleState> {
-  public const string WidgetId = "idle";
+  private const string WidgetId = "idle";
 
   [StructLayout(LayoutKind.Sequential)]
   private struct LastInputInfo {

@@ -153,7 +153,7 @@ public sealed class NetworkTrafficWidget : SampledWidget<NetworkTrafficState> {
     }
   }
 
-  private static string InterfaceType(NetworkInterfaceType type) => type switch {
+  internal static string InterfaceType(NetworkInterfaceType type) => type switch {
     NetworkInterfaceType.Wireless80211 => "Wi-Fi",
     NetworkInterfaceType.Ethernet or NetworkInterfaceType.Ethernet3Megabit or NetworkInterfaceType.FastEthernetT or
       NetworkInterfaceType.FastEthernetFx or NetworkInterfaceType.GigabitEthernet => "Ethernet",

@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Jaltatec.Core.Interfaces;
-using Jaltatec.Core.Localization;
 using Jaltatec.Core.Models;
 using NAudio.CoreAudioApi;
 
@@ -243,18 +242,8 @@ public sealed class WindowsSystemWidgetService : ISystemWidgetService, IDisposab
 
         return best is null
             ? new NetworkState(false, string.Empty)
-            : new NetworkState(true, ConnectionType(best.NetworkInterfaceType), bestAddress?.Address.ToString());
+            : new NetworkState(true, NetworkTrafficWidget.InterfaceType(best.NetworkInterfaceType), bestAddress?.Address.ToString());
     }
-
-    private static string ConnectionType(NetworkInterfaceType type) => type switch
-    {
-        NetworkInterfaceType.Wireless80211 => "Wi-Fi",
-        NetworkInterfaceType.Ethernet or NetworkInterfaceType.Ethernet3Megabit or NetworkInterfaceType.FastEthernetT or
-            NetworkInterfaceType.FastEthernetFx or NetworkInterfaceType.GigabitEthernet => "Ethernet",
-        NetworkInterfaceType.Ppp => "PPP",
-        NetworkInterfaceType.Wwanpp or NetworkInterfaceType.Wwanpp2 => Strings.Get("network.type.cellular"),
-        _ => Strings.Get("network.type.other")
-    };
 
     private VolumeState ReadVolume()
     {

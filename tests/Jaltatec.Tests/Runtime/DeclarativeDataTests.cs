@@ -66,7 +66,7 @@ public sealed class DeclarativeDataTests : IDisposable
         var broker = new WidgetDataBroker([new HttpGetDataProvider()], grants, logs);
         var client = broker.CreateClient(definition.Manifest, definition.Id);
         var source = new NativeWidgetSource<WidgetSnapshot>(new DeclarativeWidget(definition, TimeSpan.FromMilliseconds(10), logs),
-            WidgetSnapshot.Loading, static (snapshot, _) => snapshot, new TestLogger(), client, definition.DefaultSettings());
+            WidgetSnapshot.Loading, static (snapshot, _) => snapshot, new Jaltatec.Tests.Services.NullLogger(), client, definition.DefaultSettings());
         client.SetDemand(WidgetDemand.Bar);
         source.SetDemand(CoreDemand.Bar);
         return (source, client);

@@ -57,15 +57,6 @@ internal static class Manifests
     public const string ScriptMain = "export default { update(ctx) { return { text: 'hi' }; } };";
 }
 
-internal sealed class TestLogger : ILogger
-{
-    public void Debug(string message) { }
-    public void Information(string message) { }
-    public void Warning(string message) { }
-    public void Error(string message, Exception? exception = null, IReadOnlyDictionary<string, object?>? context = null) { }
-    public void Critical(string message, Exception? exception = null, IReadOnlyDictionary<string, object?>? context = null) { }
-}
-
 /// <summary>The context a host hands a widget: settings, a data client and a sink that keeps the last snapshot.</summary>
 internal sealed class TestContext(IWidgetDataClient data, WidgetSettingsSnapshot? settings = null) : IWidgetContext, IWidgetStateSink
 {

@@ -7,6 +7,7 @@ using Jaltatec.Widgets.Abstractions;
 using Jaltatec.Widgets.Runtime;
 using Jaltatec.Widgets.Runtime.Scripting;
 using Microsoft.UI.Dispatching;
+using WidgetDemand = Jaltatec.Core.Models.WidgetDemand;
 
 namespace Jaltatec_App.Widgets.Declarative;
 

@@ -10,6 +10,7 @@ using Jaltatec_App.Widgets.Common;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Markup;
@@ -424,7 +425,7 @@ internal sealed partial class DeclarativeWidgetView
     // the widget's diagnostics rather than being invisible at every call site.
     private string Resolve(string? template, JsonElement root)
     {
-        return BindingResolver.Resolve(template, root, reportMissing: _reportMissingBinding);
+        return BindingResolver.Resolve(template, root, onMissing: _reportMissingBinding);
     }
 
     // Misses inside a data envelope that is still pending stay quiet; every other miss counts

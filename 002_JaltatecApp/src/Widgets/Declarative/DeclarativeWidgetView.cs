@@ -448,7 +448,7 @@ internal sealed partial class DeclarativeWidgetView : IWidgetModuleView, IPopove
         content.Children.Clear();
         _popoverUpdaters.Clear();
         // Without a template, the popover shows a single title holding the widget name.
-        var items = template?.Items ?? [new WidgetPopoverItem("title", Text: _definition.Manifest.Name)];
+        var items = template?.Items ?? [new WidgetPopoverItem("title", Text: _definition.Manifest.Name, Label: string.Empty, Value: string.Empty, Raw: default)];
         AddItems(content, items, "popover.items", true);
     }
 

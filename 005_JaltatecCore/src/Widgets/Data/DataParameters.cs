@@ -4,7 +4,7 @@ using Jaltatec.Widgets.Abstractions;
 namespace Jaltatec.Core.Widgets.Data;
 
 /// <summary>Reads a data source's <c>params</c> block and a permission's <c>scope.hosts</c>.</summary>
-internal static class DataParameters
+public static class DataParameters
 {
     public static string? String(WidgetDataQuery query, string name)
         => query.Parameters is { ValueKind: JsonValueKind.Object } parameters
