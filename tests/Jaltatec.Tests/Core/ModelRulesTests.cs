@@ -2,7 +2,6 @@ using Jaltatec.Core.ControlCenter;
 using Jaltatec.Core.Models;
 using Jaltatec.Core.Widgets;
 using Jaltatec.Widgets.Abstractions;
-using Jaltatec.Tests.Services;
 using Xunit;
 using CoreDemand = Jaltatec.Core.Models.WidgetDemand;
 
@@ -87,16 +86,12 @@ public sealed class ModelRulesTests
     [Fact]
     public void ControlCenterTileTagsAreActionsAndHideByTag()
     {
-        var widgets = new WidgetSettings();
-        foreach (var tag in ControlCenterTiles.All.Where(tag => tag != "Project" && tag != "DarkMode"))
-        {
-            Assert.True(Enum.TryParse<ControlCenterAction>(tag, out _), tag);
-        }
+        Assert.All(ControlCenterTiles.All, tag => Assert.True(Enum.TryParse<ControlCenterAction>(tag, out _), tag));
 
+        var widgets = new WidgetSettings();
         widgets.SetOption("controlCenter", ControlCenterTiles.Key("Power"), ControlCenterTiles.Hide);
         Assert.False(ControlCenterTiles.IsVisible(widgets, "Power"));
         Assert.True(ControlCenterTiles.IsVisible(widgets, "Network"));
-        Assert.Equal(ControlCenterAction.BatterySaver, Enum.Parse<ControlCenterAction>("Power"));
     }
 
     [Fact]

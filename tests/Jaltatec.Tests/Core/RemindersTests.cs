@@ -1,5 +1,4 @@
 using Jaltatec.Core.Reminders;
-using Jaltatec.Tests.Services;
 using Xunit;
 
 namespace Jaltatec.Tests.Core;

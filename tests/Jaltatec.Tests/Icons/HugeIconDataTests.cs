@@ -17,13 +17,6 @@ public sealed class HugeIconDataTests
     static readonly Regex XamlName = new("\\bIcon=\"([A-Z][A-Za-z0-9]*Icon)\"|Property=\"Icon\"\\s+Value=\"([A-Z][A-Za-z0-9]*Icon)\"");
     static readonly Regex XamlKey = new("x:Key=\"([^\"]+)\"");
 
-    static string RepoRoot()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "Directory.Build.props"))) return dir.FullName;
-        throw new DirectoryNotFoundException("Directory.Build.props not found above " + AppContext.BaseDirectory);
-    }
-
     static IEnumerable<string> Sources(string root, string pattern) =>
         Directory.EnumerateFiles(root, pattern, SearchOption.AllDirectories).Where(file =>
         {
@@ -58,7 +51,7 @@ public sealed class HugeIconDataTests
     [Fact]
     public void EveryIconNameTheSourcesUseResolves()
     {
-        var names = SourceIconNames(RepoRoot());
+        var names = SourceIconNames(Repo.Root());
 
         // The walk itself must find the names the App is known to draw.
         Assert.Contains("Clock01Icon", names.Keys);

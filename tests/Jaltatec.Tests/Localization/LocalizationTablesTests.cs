@@ -26,7 +26,7 @@ public sealed class LocalizationTablesTests
     [Fact]
     public void EveryKeyTheSourcesLookUpHasAnEntryInEachTableWithMatchingPlaceholders()
     {
-        var uses = ScanSources(FindRepoRoot());
+        var uses = ScanSources(Repo.Root());
         var tables = LoadTables();
         Assert.True(uses.Count > 1000, $"only {uses.Count} keys found; the source scan is broken");
 
@@ -109,13 +109,6 @@ public sealed class LocalizationTablesTests
             tables[language] = JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
         }
         return tables;
-    }
-
-    private static string FindRepoRoot()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "Directory.Build.props"))) return dir.FullName;
-        throw new InvalidOperationException("Directory.Build.props not found above " + AppContext.BaseDirectory);
     }
 
     /// <summary>Key → argument counts passed by format callers (empty when only read as plain text).</summary>

@@ -1,6 +1,3 @@
-using System.Net;
-using System.Text;
-using System.Text.Json;
 using Jaltatec.Core.Widgets;
 using Jaltatec.Core.Widgets.Data;
 using Jaltatec.Core.Widgets.Diagnostics;
@@ -17,44 +14,15 @@ namespace Jaltatec.Tests.Runtime;
 /// </summary>
 public sealed class DeclarativeDataTests : IDisposable
 {
-    private readonly HttpListener _server = new();
-    private readonly TempRoot _temp = new();
-    private readonly int _port;
-    private string? _lastQuery;
-
-    public DeclarativeDataTests()
-    {
-        // A free port, then a listener on it; only 127.0.0.1 is ever served.
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        _port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _server.Prefixes.Add($"http://127.0.0.1:{_port}/");
-        _server.Start();
-        _ = ServeAsync();
-    }
-
-    private async Task ServeAsync()
-    {
-        while (_server.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _server.GetContextAsync(); }
-            catch (Exception) { return; }
-            _lastQuery = context.Request.Url!.Query;
-            var body = Encoding.UTF8.GetBytes("""{"temp":21.5,"label":"ok"}""");
-            context.Response.ContentType = "application/json";
-            await context.Response.OutputStream.WriteAsync(body);
-            context.Response.Close();
-        }
-    }
+    private readonly LocalServer _server = new((_, _) => (200, """{"temp":21.5,"label":"ok"}"""));
+    private readonly TempFolder _temp = new();
 
     private DeclarativeWidgetManifest Definition() => WidgetManifestParser.Parse($$"""
         { "manifestVersion": 1, "apiVersion": "1.1", "id": "com.example.temp", "name": "Temp", "version": "1",
           "runtime": "declarative",
           "permissions": [ { "capability": "http.get", "scope": { "hosts": ["127.0.0.1"] } } ],
           "settings": { "fields": [ { "key": "city", "type": "text", "label": "City", "default": "São Paulo" } ] },
-          "data": { "now": { "capability": "http.get", "params": { "url": "http://127.0.0.1:{{_port}}/now?city={settings.city}" } } },
+          "data": { "now": { "capability": "http.get", "params": { "url": "{{_server.BaseAddress}}now?city={settings.city}" } } },
           "bar": { "text": "{now.temp} em {settings.city}" } }
         """).Manifest!;
 
@@ -66,7 +34,7 @@ public sealed class DeclarativeDataTests : IDisposable
         var broker = new WidgetDataBroker([new HttpGetDataProvider()], grants, logs);
         var client = broker.CreateClient(definition.Manifest, definition.Id);
         var source = new NativeWidgetSource<WidgetSnapshot>(new DeclarativeWidget(definition, TimeSpan.FromMilliseconds(10), logs),
-            WidgetSnapshot.Loading, static (snapshot, _) => snapshot, new Jaltatec.Tests.Services.NullLogger(), client, definition.DefaultSettings());
+            WidgetSnapshot.Loading, static (snapshot, _) => snapshot, new NullLogger(), client, definition.DefaultSettings());
         client.SetDemand(WidgetDemand.Bar);
         source.SetDemand(CoreDemand.Bar);
         return (source, client);
@@ -89,7 +57,7 @@ public sealed class DeclarativeDataTests : IDisposable
             Assert.Equal("21.5 em São Paulo", BindingResolver.Resolve(definition.Bar.Text, root));
             Assert.Equal("ready", BindingResolver.Resolve("{now.$status}", root));
             // The setting was percent-encoded into the url before the request.
-            Assert.Equal("?city=S%C3%A3o%20Paulo", _lastQuery);
+            Assert.Equal("/now?city=S%C3%A3o%20Paulo", _server.Requests[0].Target);
         }
     }
 
@@ -106,14 +74,13 @@ public sealed class DeclarativeDataTests : IDisposable
             Assert.Equal("permission.denied", root.GetProperty("now").GetProperty("errorCode").GetString());
             Assert.Equal(BindingResolver.Missing, BindingResolver.Resolve("{now.temp}", root));
             Assert.Equal(WidgetStatus.Stale, source.Current.Status);
-            Assert.Null(_lastQuery);
+            Assert.Empty(_server.Requests);
         }
     }
 
     public void Dispose()
     {
-        _server.Stop();
-        _server.Close();
+        _server.Dispose();
         _temp.Dispose();
     }
 }

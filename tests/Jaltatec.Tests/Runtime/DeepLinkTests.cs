@@ -6,7 +6,7 @@ namespace Jaltatec.Tests.Runtime;
 public sealed class DeepLinkTests
 {
     [Fact]
-    public void InstallLinkIsFoundAndParsed()
+    public void InstallLinkIsFoundAndParsedAndOtherLinksAreRefused()
     {
         var link = JaltatecDeepLink.FindInArguments(["--minimized", "\"jaltatec://install/com.example.clock\""]);
 
@@ -14,11 +14,7 @@ public sealed class DeepLinkTests
         Assert.Equal("com.example.clock", JaltatecDeepLink.TryParseInstall(link!));
         Assert.Equal("com.example.clock", JaltatecDeepLink.TryParseInstall("JALTATEC://install?id=com.example.clock"));
         Assert.Null(JaltatecDeepLink.FindInArguments(["--minimized", "https://example.com"]));
-    }
 
-    [Fact]
-    public void OtherLinksAndMalformedIdsAreRefused()
-    {
         Assert.Null(JaltatecDeepLink.TryParseInstall("jaltatec://settings/general"));
         Assert.Null(JaltatecDeepLink.TryParseInstall("jaltatec://install/Not%20An%20Id"));
         Assert.Null(JaltatecDeepLink.TryParseInstall("jaltatec://install/..%2F..%2Fwidgets"));

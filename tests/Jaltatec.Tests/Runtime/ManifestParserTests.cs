@@ -13,34 +13,6 @@ public sealed class ManifestParserTests
             """);
 
     [Fact]
-    public void DeclarativeManifestWithDataAndSettingsParses()
-    {
-        var result = Parse("""
-            "permissions": [ { "capability": "http.get", "scope": { "hosts": ["api.example.com"] } } ],
-            "settings": { "fields": [ { "key": "city", "type": "text", "label": "City", "default": "Lisboa" } ] },
-            "data": { "now": { "capability": "http.get", "params": { "url": "https://api.example.com/?q={settings.city}" } } },
-            """);
-
-        Assert.True(result.IsValid, string.Join("; ", result.Errors));
-        var manifest = result.Manifest!;
-        Assert.Equal(WidgetRuntimeKind.Declarative, manifest.Manifest.Runtime);
-        Assert.Equal("http.get", Assert.Single(manifest.Data).Capability);
-        Assert.Equal("Lisboa", manifest.DefaultSettings().Values["city"].GetString());
-        Assert.Null(manifest.Script);
-    }
-
-    [Fact]
-    public void ScriptManifestKeepsScriptAndSecrets()
-    {
-        var result = WidgetManifestParser.Parse(Manifests.Script());
-
-        Assert.True(result.IsValid, string.Join("; ", result.Errors));
-        Assert.Equal(new WidgetScriptDefinition("main.js", 30), result.Manifest!.Script);
-        Assert.Equal(["api.example.com"], Assert.Single(result.Manifest.Secrets).Hosts);
-        Assert.Equal(WidgetRuntimeKind.Script, result.Manifest.Manifest.Runtime);
-    }
-
-    [Fact]
     public void UndeclaredDataCapabilityAndScriptOnOldApiAreErrors()
     {
         var undeclared = Parse("\"data\": { \"cpu\": { \"capability\": \"system.cpu\" } },");

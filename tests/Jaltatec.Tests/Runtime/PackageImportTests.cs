@@ -8,7 +8,7 @@ public sealed class PackageImportTests
     [Fact]
     public void ImportedZipIsLoadedByTheCatalogAndAReplacementIsReportedAsUpdated()
     {
-        using var temp = new TempRoot();
+        using var temp = new TempFolder();
         var root = temp.File("widgets");
         var first = temp.Zip("v1.zip", ("clock/widget.json", Manifests.Declarative(version: "1.0.0")));
 
@@ -35,7 +35,7 @@ public sealed class PackageImportTests
     [Fact]
     public void ScriptPackageCarriesItsVerifiedFilesAndGeneration()
     {
-        using var temp = new TempRoot();
+        using var temp = new TempFolder();
         var root = temp.File("widgets");
         var zip = temp.Zip("script.zip", ("widget.json", Manifests.Script()), ("main.js", Manifests.ScriptMain));
 
@@ -46,14 +46,16 @@ public sealed class PackageImportTests
         Assert.True(package.IsValid);
         Assert.Equal(Manifests.ScriptMain, package.ScriptFiles!["main.js"]);
         Assert.NotNull(package.Manifest!.Manifest.GenerationHash);
-        Assert.Equal("main.js", package.Manifest.Script!.Entry);
-        Assert.Equal("token", Assert.Single(package.Manifest.Secrets).Key);
+        Assert.Equal(new WidgetScriptDefinition("main.js", 30), package.Manifest.Script);
+        var secret = Assert.Single(package.Manifest.Secrets);
+        Assert.Equal("token", secret.Key);
+        Assert.Equal(["api.example.com"], secret.Hosts);
     }
 
     [Fact]
     public void BrokenPackagesAreRejectedOrReportedInvalid()
     {
-        using var temp = new TempRoot();
+        using var temp = new TempFolder();
         var root = temp.File("widgets");
         var broken = temp.Zip("broken.zip", ("widget.json", "{ \"manifestVersion\": 1 "));
         var result = WidgetPackageImporter.Import(broken, root, false);
@@ -76,7 +78,7 @@ public sealed class PackageImportTests
     [Fact]
     public void RevokedPackageIsNotInstalled()
     {
-        using var temp = new TempRoot();
+        using var temp = new TempFolder();
         var root = temp.File("widgets");
         var zip = temp.Zip("clock.zip", ("widget.json", Manifests.Declarative()));
         var revocations = new WidgetRevocationList([new WidgetRevocationEntry("com.example.clock", Reason: "malware")]);

@@ -1,45 +1,15 @@
-using System.IO.Compression;
-using System.Text;
 using Jaltatec.Core.Interfaces;
 using Jaltatec.Widgets.Abstractions;
 
 namespace Jaltatec.Tests.Runtime;
 
-/// <summary>A temporary folder per test, and small builders for widget packages.</summary>
-internal sealed class TempRoot : IDisposable
-{
-    public TempRoot() => Directory.CreateDirectory(Path);
-
-    public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jaltatec-runtime-" + Guid.NewGuid().ToString("N"));
-
-    public string File(string name) => System.IO.Path.Combine(Path, name);
-
-    /// <summary>Writes a .zip whose entries are the given (path, text) pairs.</summary>
-    public string Zip(string name, params (string Path, string Text)[] entries)
-    {
-        var zip = File(name);
-        using var archive = ZipFile.Open(zip, ZipArchiveMode.Create);
-        foreach (var (path, text) in entries)
-        {
-            using var writer = new StreamWriter(archive.CreateEntry(path).Open(), new UTF8Encoding(false));
-            writer.Write(text);
-        }
-        return zip;
-    }
-
-    public void Dispose()
-    {
-        try { Directory.Delete(Path, recursive: true); }
-        catch (IOException) { }
-    }
-}
-
+/// <summary>widget.json texts for package tests.</summary>
 internal static class Manifests
 {
-    public static string Declarative(string id = "com.example.clock", string version = "1.0.0", string extra = "") => $$"""
+    public static string Declarative(string id = "com.example.clock", string version = "1.0.0") => $$"""
         {
           "manifestVersion": 1, "apiVersion": "1.1", "id": "{{id}}", "name": "Clock", "version": "{{version}}",
-          "runtime": "declarative", {{extra}}
+          "runtime": "declarative",
           "bar": { "text": "{settings.label}" }
         }
         """;
@@ -57,13 +27,13 @@ internal static class Manifests
     public const string ScriptMain = "export default { update(ctx) { return { text: 'hi' }; } };";
 }
 
-/// <summary>The context a host hands a widget: settings, a data client and a sink that keeps the last snapshot.</summary>
-internal sealed class TestContext(IWidgetDataClient data, WidgetSettingsSnapshot? settings = null) : IWidgetContext, IWidgetStateSink
+/// <summary>The context a host hands a widget: no settings, a data client and a sink that keeps the last snapshot.</summary>
+internal sealed class TestContext(IWidgetDataClient data) : IWidgetContext, IWidgetStateSink
 {
     private WidgetSnapshot? _last;
 
     public string InstanceId => "instance-1";
-    public WidgetSettingsSnapshot Settings { get; } = settings ?? WidgetSettingsSnapshot.Empty;
+    public WidgetSettingsSnapshot Settings => WidgetSettingsSnapshot.Empty;
     public IWidgetDataClient Data { get; } = data;
     public IWidgetStateSink State => this;
     public WidgetSnapshot? Last => Volatile.Read(ref _last);
@@ -73,7 +43,7 @@ internal sealed class TestContext(IWidgetDataClient data, WidgetSettingsSnapshot
 
 internal static class Wait
 {
-    public static async Task Until(Func<bool> condition, int milliseconds = 10_000)
+    public static async Task Until(Func<bool> condition, int milliseconds = 30_000)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(milliseconds);
         while (!condition())

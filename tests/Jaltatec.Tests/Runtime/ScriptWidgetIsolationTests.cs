@@ -17,7 +17,7 @@ public sealed class ScriptWidgetIsolationTests
     public async Task ScriptWidgetIsSuspendedWhenIsolationIsUnavailable()
     {
         if (OperatingSystem.IsWindows()) return;
-        using var temp = new TempRoot();
+        using var temp = new TempFolder();
         var root = temp.File("widgets");
         var zip = temp.Zip("script.zip", ("widget.json", Manifests.Script()), ("main.js", Manifests.ScriptMain));
         Assert.True(WidgetPackageImporter.Import(zip, root, false).Succeeded);

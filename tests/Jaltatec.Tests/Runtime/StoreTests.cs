@@ -14,9 +14,9 @@ public sealed class StoreTests
         { FullTrust = fullTrust };
 
     [Fact]
-    public void GrantCoversOnlyWhatWasAllowedAndSurvivesRestart()
+    public void GrantCoversOnlyWhatWasAllowedSurvivesRestartAndFailsClosed()
     {
-        using var temp = new TempRoot();
+        using var temp = new TempFolder();
         var path = temp.File("widget-grants.json");
         var store = new JsonWidgetGrantStore(path);
         var manifest = Manifest("[\"a.example.com\"]");
@@ -34,22 +34,16 @@ public sealed class StoreTests
 
         foreach (var id in reloaded.ScriptWidgetIds) reloaded.Revoke(id);
         Assert.False(new JsonWidgetGrantStore(path).Covers(manifest));
-    }
 
-    [Fact]
-    public void UnreadableGrantFileFailsClosed()
-    {
-        using var temp = new TempRoot();
-        var path = temp.File("widget-grants.json");
+        // An unreadable grant file fails closed.
         File.WriteAllText(path, "{ not json");
-
-        Assert.False(new JsonWidgetGrantStore(path).Covers(Manifest("[\"a.example.com\"]")));
+        Assert.False(new JsonWidgetGrantStore(path).Covers(manifest));
     }
 
     [Fact]
     public void SecretsPersistPerWidgetAndClear()
     {
-        using var temp = new TempRoot();
+        using var temp = new TempFolder();
         var path = temp.File("widget-secrets.json");
         var store = new WidgetSecretStore(path);
         store.Set("com.example.w", "token", "s3cr3t");

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text;
-using Jaltatec.Core.Interfaces;
 
 namespace Jaltatec.Tests.Services;
 
@@ -21,38 +20,5 @@ internal sealed class StubHandler(Func<HttpRequestMessage, HttpResponseMessage> 
         }
 
         return answer(request);
-    }
-}
-
-internal sealed class NullLogger : ILogger
-{
-    public void Debug(string message) { }
-    public void Information(string message) { }
-    public void Warning(string message) { }
-    public void Error(string message, Exception? exception = null, IReadOnlyDictionary<string, object?>? context = null) { }
-    public void Critical(string message, Exception? exception = null, IReadOnlyDictionary<string, object?>? context = null) { }
-}
-
-/// <summary>A folder under the temp directory, deleted with the test.</summary>
-internal sealed class TempFolder : IDisposable
-{
-    public string Path { get; } = Directory.CreateDirectory(
-        System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jaltatec-tests-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    public string File(string relative, string? content = null)
-    {
-        var full = System.IO.Path.Combine(Path, relative);
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(full)!);
-        if (content is not null)
-        {
-            System.IO.File.WriteAllText(full, content);
-        }
-
-        return full;
-    }
-
-    public void Dispose()
-    {
-        try { Directory.Delete(Path, recursive: true); } catch (IOException) { }
     }
 }
