@@ -1,6 +1,8 @@
 using System;
 using System.ComponentModel;
 using System.Text.Json;
+using Jaltatec.Core.Branding;
+using Jaltatec.Core.I18n;
 using Jaltatec.Core.Settings;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;

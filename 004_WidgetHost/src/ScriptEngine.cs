@@ -17,6 +17,191 @@ using ScriptFailure = Jaltatec.Widgets.Abstractions.ScriptFailure;
 
 internal sealed class ScriptEngine
 {
+    /// <summary>
+    /// Evaluated once before any widget module. It captures the intrinsics it uses before widget
+    /// code can replace them, removes the constructor path to Function from every function
+    /// prototype, and deletes the listed globals. It returns parse, stringify, initial and run.
+    /// </summary>
+    private const string Bootstrap = """
+    (bridge => {
+      "use strict";
+      const freeze = Object.freeze;
+      const keys = Object.keys;
+      const own = Object.hasOwn;
+      const create = Object.create;
+      const define = Object.defineProperty;
+      const parse = JSON.parse;
+      const stringify = JSON.stringify;
+      const getPrototype = Object.getPrototypeOf;
+      const asString = String;
+      const arrayFrom = Array.from;
+      const NativeDate = Date;
+      const NativeError = Error;
+      const NativePromise = Promise;
+      const then = Function.call.bind(Promise.prototype.then);
+      const resolve = Promise.resolve.bind(Promise);
+      const apply = Reflect.apply;
+      const handles = new WeakMap();
+      const setHandle = WeakMap.prototype.set.bind(handles);
+      const getHandle = WeakMap.prototype.get.bind(handles);
+
+      for (const prototype of [Function.prototype, getPrototype(async function() {}),
+        getPrototype(function* () {}), getPrototype(async function* () {})]) {
+        define(prototype, "constructor", { value: undefined, configurable: false, writable: false });
+      }
+      for (const name of ["eval", "Function", "WebAssembly", "SharedArrayBuffer", "Atomics",
+        "setTimeout", "setInterval", "fetch", "require", "gc", "print"]) {
+        delete globalThis[name];
+      }
+      define(globalThis, "defineWidget", { value: freeze(definition => definition) });
+
+      function immutable(value) {
+        if (value !== null && typeof value === "object") {
+          for (const key of keys(value)) immutable(value[key]);
+          freeze(value);
+        }
+        return value;
+      }
+      function failure(detail) {
+        return Object.assign(new NativeError(detail?.message ?? "Broker call failed"), { code: detail?.code ?? "script.execution-failed" });
+      }
+      function call(op, args) {
+        const promise = new NativePromise((ok, fail) => {
+          const code = bridge(op, args, ok, detail => fail(failure(detail)));
+          if (code) fail(failure({ code, message: code }));
+        });
+        // Fire-and-forget calls still complete; their rejection never leaks into another invocation.
+        then(promise, undefined, () => {});
+        return promise;
+      }
+      function http(method, url, options) {
+        const headers = create(null);
+        if (options?.headers) {
+          for (const key of keys(options.headers)) {
+            const value = options.headers[key];
+            headers[key] = getHandle(value) ?? asString(value);
+          }
+        }
+        return call(method, { url, headers, json: options?.json, text: options?.text });
+      }
+      function secret(key, template = "{}") {
+        key = asString(key);
+        template = asString(template);
+        const handle = create(null);
+        define(handle, "toJSON", { value: () => "[secret]" });
+        define(handle, Symbol.toPrimitive, { value: () => "[secret]" });
+        setHandle(handle, freeze({ $secret: key, template }));
+        return freeze(handle);
+      }
+      const log = freeze({
+        info: (...args) => bridge("log", "info " + args.map(asString).join(" ")),
+        warn: (...args) => bridge("log", "warn " + args.map(asString).join(" ")),
+        error: (...args) => bridge("log", "error " + args.map(asString).join(" ")),
+      });
+      define(globalThis, "console", { value: freeze({ ...log, log: log.info }) });
+
+      return {
+        parse,
+        stringify,
+        initial(widget) {
+          const state = widget.initialState?.() ?? {};
+          if (typeof state !== "object" || state === null) throw new NativeError("initialState must return an object");
+          return state;
+        },
+        run(widget, state, kind, name, input, payload, widgetId) {
+          const ctx = freeze({
+            settings: immutable(input.settings),
+            data: immutable(input.data),
+            state,
+            storage: freeze({
+              get: key => call("storage.get", { key }),
+              set: (key, value) => then(call("storage.set", { key, value }), () => undefined),
+              remove: key => then(call("storage.remove", { key }), () => undefined),
+            }),
+            http: freeze({
+              get: (url, options) => http("http.get", url, options),
+              post: (url, options) => http("http.post", url, options),
+            }),
+            fs: freeze({
+              read: (path, options) => call("fs.read", { path: asString(path), encoding: options?.encoding == null ? undefined : asString(options.encoding) }),
+              list: path => call("fs.list", { path: asString(path) }),
+              write: (path, text, options) => then(call("fs.write", { path: asString(path), text: asString(text), encoding: options?.encoding == null ? undefined : asString(options.encoding) }), () => undefined),
+              watch: (path, options) => then(call("fs.watch", { path: asString(path), recursive: options?.recursive === true }), () => undefined),
+              unwatch: path => then(call("fs.unwatch", { path: asString(path) }), () => undefined),
+            }),
+            process: freeze({
+              run: (file, args, options) => call("process.run", {
+                file: asString(file),
+                args: args == null ? [] : arrayFrom(args, asString),
+                cwd: options?.cwd == null ? undefined : asString(options.cwd),
+                timeoutMs: options?.timeoutMs,
+              }),
+              spawn: (id, file, args, options) => call("process.spawn", {
+                id: asString(id),
+                file: asString(file),
+                args: args == null ? [] : arrayFrom(args, asString),
+                cwd: options?.cwd == null ? undefined : asString(options.cwd),
+              }),
+              output: id => call("process.output", { id: asString(id) }),
+              kill: id => call("process.kill", { id: asString(id) }),
+            }),
+            trust: input.trust === "full" ? "full" : "sandboxed",
+            system: freeze({
+              cpu: () => call("system.cpu", {}),
+              memory: () => call("system.memory", {}),
+              network: () => call("system.network", {}),
+              disk: () => call("system.disk", {}),
+              uptime: () => call("system.uptime", {}),
+              battery: () => call("system.battery", {}),
+              volume: () => call("system.volume", {}),
+              media: () => call("system.media", {}),
+              gpu: () => call("system.gpu", {}),
+              bluetooth: () => call("system.bluetooth", {}),
+              privacy: () => call("system.privacy", {}),
+              focus: () => call("system.focus", {}),
+              keyboard: () => call("system.keyboard", {}),
+              idle: () => call("system.idle", {}),
+            }),
+            now: () => new NativeDate(input.now),
+            hasSecret: key => input.secrets?.[asString(key)] === true,
+            secret,
+            log,
+            notify: options => call("notify", options === undefined ? {} : options),
+            dismissNotification: id => call("notify.dismiss", { id: asString(id) }),
+            requestUpdate: () => { bridge("requestUpdate"); return resolve(); },
+            instanceId: input.instanceId ?? widgetId,
+            widgetId,
+            locale: input.locale,
+            theme: input.theme,
+          });
+          const outcome = { done: false, failed: false };
+          const rejected = err => {
+            outcome.failed = true;
+            outcome.done = true;
+            outcome.errorInfo = () => ({
+              code: typeof err?.code === "string" ? err.code.slice(0, 128) : "script.execution-failed",
+              message: asString(err?.message ?? err).slice(0, 2048),
+              stack: typeof err?.stack === "string" ? err.stack.slice(0, 2048) : ""
+            });
+          };
+          try {
+            const update = kind === "update";
+            const receiver = update ? widget : widget.actions;
+            if (!receiver || (!update && !own(receiver, name))) {
+              throw failure({ code: "script.action-not-found", message: "Action not found" });
+            }
+            const fn = update ? receiver.update : receiver[name];
+            const result = apply(fn, receiver, update ? [ctx] : [ctx, immutable(payload ?? {})]);
+            then(resolve(result), value => { outcome.value = value; outcome.done = true; }, rejected);
+          } catch (error) {
+            rejected(error);
+          }
+          return outcome;
+        }
+      };
+    })
+    """;
+
     private readonly ScriptProtocol _protocol;
     private readonly Engine _engine;
     /// <summary>
@@ -77,7 +262,7 @@ internal sealed class ScriptEngine
         });
 
         // Evaluated with the budget inactive, so it counts against Jint's own limits only.
-        _run = _engine.Evaluate(Jaltatec.WidgetHost.ScriptBootstrap.Source)!;
+        _run = _engine.Evaluate(Bootstrap)!;
         var api = _engine.Invoke(_run, new ClrFunction(_engine, "bridge", Bridge))!.AsObject();
         _run = api.Get("run");
         _parse = api.Get("parse");

@@ -32,8 +32,7 @@ public sealed class JsonSettingsService : ISettingsService
     public string FilePath { get; }
 
     /// <summary>
-    /// Reads and normalises the settings file. A missing file gives the defaults; an unreadable
-    /// one is kept aside as <c>settings.json.bad</c> so the next save does not destroy it.
+    /// Reads and normalises the settings file. A missing or unreadable file gives the defaults.
     /// </summary>
     public JaltatecSettings Load()
     {
@@ -51,7 +50,6 @@ public sealed class JsonSettingsService : ISettingsService
             catch (Exception exception) when (exception is JsonException or NotSupportedException)
             {
                 _logger.Warning($"The settings file could not be read and was replaced by the defaults: {exception.Message}");
-                TryKeepAside();
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
@@ -101,18 +99,6 @@ public sealed class JsonSettingsService : ISettingsService
 
                 throw;
             }
-        }
-    }
-
-    private void TryKeepAside()
-    {
-        try
-        {
-            File.Copy(FilePath, FilePath + ".bad", overwrite: true);
-        }
-        catch (Exception exception)
-        {
-            _logger.Debug($"Could not keep the unreadable settings file: {exception.Message}");
         }
     }
 }

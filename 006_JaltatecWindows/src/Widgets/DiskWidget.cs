@@ -19,7 +19,7 @@ public sealed class DiskWidget : SampledWidget<DiskState> {
   private readonly MetricHistory<DiskActivity> _history = new(DiskState.HistoryCapacity);
   private readonly string? _systemDriveLetter;
   private MetricSeries<DiskVolume> _drives = MetricSeries<DiskVolume>.Empty;
-  private long _drivesReadAt = long.MinValue;
+  private long _drivesReadAt = long.MinValue / 2;
   private PerformanceCounter? _read;
   private PerformanceCounter? _write;
   private PerformanceCounter? _idle;

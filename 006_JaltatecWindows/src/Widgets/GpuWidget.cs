@@ -22,7 +22,7 @@ public sealed class GpuWidget : SampledWidget<GpuState> {
 
   private readonly ILogger _logger;
   private Adapter? _adapter;
-  private long _adapterReadAt = long.MinValue;
+  private long _adapterReadAt = long.MinValue / 2;
   /// <summary>Last raw engine sample per counter instance, the baseline for utilisation.</summary>
   private Dictionary<string, CounterSample> _previousEngines = new(StringComparer.Ordinal);
   private bool _countersUnavailable;

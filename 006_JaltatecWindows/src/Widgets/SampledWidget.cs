@@ -18,7 +18,7 @@ public abstract class SampledWidget<TState> : IWidget where TState : class {
   private readonly object _sampleGate = new();
   private readonly Action _tickAction;
   private IWidgetStateSink? _state;
-  private WidgetDemand _demand = WidgetDemand.Off;
+  private WidgetDemand _demand = WidgetDemand.None;
   private TState _current;
   private bool _hasPublished;
   private bool _failing;
@@ -49,11 +49,11 @@ public abstract class SampledWidget<TState> : IWidget where TState : class {
   }
 
   public ValueTask SetDemandAsync(Jaltatec.Widgets.Abstractions.WidgetDemand demand, CancellationToken cancellationToken) {
-    // Any unrecognised demand value is treated as Off, which stops sampling.
+    // Any unrecognised demand value is treated as None, which stops sampling.
     var normalized = demand switch {
-      Jaltatec.Widgets.Abstractions.WidgetDemand.Bar => WidgetDemand.Bar,
-      Jaltatec.Widgets.Abstractions.WidgetDemand.Detail => WidgetDemand.Detail,
-      _ => WidgetDemand.Off
+      Jaltatec.Widgets.Abstractions.WidgetDemand.Bar => WidgetDemand.Summarized,
+      Jaltatec.Widgets.Abstractions.WidgetDemand.Detail => WidgetDemand.Detailed,
+      _ => WidgetDemand.None
     };
 
     lock (_gate) {
@@ -119,7 +119,7 @@ public abstract class SampledWidget<TState> : IWidget where TState : class {
     lock (_gate) {
       // Demand is read under the lock, but Sample runs outside it, so SetDemandAsync never waits
       // on a slow sensor.
-      if (_disposed || _demand == WidgetDemand.Off || _state is null) {
+      if (_disposed || _demand == WidgetDemand.None || _state is null) {
         return;
       }
 
@@ -128,7 +128,7 @@ public abstract class SampledWidget<TState> : IWidget where TState : class {
 
     TState value;
     try {
-      value = Sample(demand == WidgetDemand.Detail);
+      value = Sample(demand == WidgetDemand.Detailed);
       _failing = false;
     } catch (Exception error) {
       // Only the first failure of a run is logged; a successful sample resets the flag.
