@@ -32,15 +32,15 @@ public static partial class JaltatecDeepLink
         }
         text = text[(Scheme.Length + 1)..].TrimStart('/');
         string? id;
-        if (text.StartsWith("install/", StringComparison.OrdinalIgnoreCase))
-        {
-            id = text["install/".Length..].TrimEnd('/');
-        }
-        else if (text.StartsWith("install?", StringComparison.OrdinalIgnoreCase) || text.StartsWith("install/?", StringComparison.OrdinalIgnoreCase))
+        if (text.StartsWith("install?", StringComparison.OrdinalIgnoreCase) || text.StartsWith("install/?", StringComparison.OrdinalIgnoreCase))
         {
             id = text[(text.IndexOf('?') + 1)..].Split('&')
                 .Select(pair => pair.Split('=', 2))
                 .FirstOrDefault(pair => pair.Length == 2 && pair[0] == "id")?[1];
+        }
+        else if (text.StartsWith("install/", StringComparison.OrdinalIgnoreCase))
+        {
+            id = text["install/".Length..].TrimEnd('/');
         }
         else
         {

@@ -73,8 +73,6 @@ public sealed class JsonWidgetGrantStore
                 Runtime = manifest.Runtime,
                 FullTrust = manifest.FullTrust,
                 DeveloperScopeHash = manifest.DeveloperScopeHash,
-                Version = manifest.Version,
-                GrantedAt = DateTimeOffset.UtcNow,
                 Permissions = manifest.Permissions
                     .Select(permission => new GrantedPermission { Capability = permission.Capability, Scope = permission.Scope?.Clone() })
                     .ToList()
@@ -170,8 +168,6 @@ public sealed class JsonWidgetGrantStore
         public WidgetRuntimeKind Runtime { get; set; }
         public bool FullTrust { get; set; }
         public string? DeveloperScopeHash { get; set; }
-        public string? Version { get; set; }
-        public DateTimeOffset GrantedAt { get; set; }
         public List<GrantedPermission> Permissions { get; set; } = [];
     }
 

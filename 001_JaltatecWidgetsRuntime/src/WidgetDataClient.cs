@@ -23,10 +23,7 @@ public sealed class WidgetDataClient : IWidgetDataClient, IDisposable
     {
         _broker = broker;
         _manifest = manifest;
-        InstanceId = instanceId;
     }
-
-    public string InstanceId { get; }
 
     public void SetDemand(WidgetDemand demand)
     {

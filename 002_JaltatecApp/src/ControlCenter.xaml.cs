@@ -891,10 +891,10 @@ namespace Jaltatec_App
             {
                 Items =
             {
-                ProjectMenuItem(L.T("control.projectInternal"), DisplayProjectionMode.InternalOnly),
+                ProjectMenuItem(L.T("control.projectInternal"), DisplayProjectionMode.Internal),
                 ProjectMenuItem(L.T("control.projectClone"), DisplayProjectionMode.Clone),
                 ProjectMenuItem(L.T("control.projectExtend"), DisplayProjectionMode.Extend),
-                ProjectMenuItem(L.T("control.projectExternal"), DisplayProjectionMode.ExternalOnly),
+                ProjectMenuItem(L.T("control.projectExternal"), DisplayProjectionMode.External),
                 new MenuFlyoutSeparator()
             }
             };

@@ -28,7 +28,7 @@ public sealed class ProcessScriptHost : IScriptHost
     /// Parent-side watchdog for one invocation, broker calls included. The worker's own budgets
     /// are far smaller; this only catches a worker that stopped answering.
     /// </summary>
-    private static readonly TimeSpan InvokeTimeout = TimeSpan.FromSeconds(60);
+    internal static readonly TimeSpan InvokeTimeout = TimeSpan.FromSeconds(60);
     private static readonly TimeSpan ShutdownWait = TimeSpan.FromSeconds(2);
 
     private int _live;

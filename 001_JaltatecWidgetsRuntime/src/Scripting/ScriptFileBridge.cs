@@ -13,7 +13,6 @@ namespace Jaltatec.Widgets.Runtime.Scripting;
 public static class ScriptFileBridge
 {
     public const int MaxFileBytes = 1024 * 1024;
-    public const int MaxListEntries = 1000;
     private static readonly UTF8Encoding Utf8 = new(false, true);
     private static readonly StringComparison PathComparison =
         OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
@@ -112,7 +111,6 @@ public static class ScriptFileBridge
                 throw new DirectoryNotFoundException(path);
             }
             return Task.FromResult<object>(directory.EnumerateFileSystemInfos()
-                .Take(MaxListEntries)
                 .Select(entry => new
                 {
                     name = entry.Name,

@@ -11,8 +11,6 @@ namespace Jaltatec.Widgets.Runtime.Scripting;
 /// </summary>
 public sealed class ScriptTrustedResources : IDisposable
 {
-    public const int MaxWatchers = 16;
-    public const int MaxProcesses = 8;
     /// <summary>Output buffered per process between two <c>output</c> calls.</summary>
     public const int MaxBufferedChars = 64 * 1024;
 
@@ -37,10 +35,6 @@ public sealed class ScriptTrustedResources : IDisposable
             if (_watchers.Remove(path, out var previous))
             {
                 previous.Dispose();
-            }
-            if (_watchers.Count >= MaxWatchers)
-            {
-                throw new ScriptFailure("fs.limit", $"No máximo {MaxWatchers} caminhos observados.");
             }
             // A file is watched through its folder, filtered to its name.
             var isDirectory = Directory.Exists(path);
@@ -86,10 +80,6 @@ public sealed class ScriptTrustedResources : IDisposable
             }
             existing?.Dispose();
             _processes.Remove(id);
-            if (_processes.Count >= MaxProcesses)
-            {
-                throw new ScriptFailure("process.limit", $"No máximo {MaxProcesses} processos por widget.");
-            }
             var spawned = new Spawned(info, _changed);
             _processes[id] = spawned;
             return new { id, pid = spawned.ProcessId };

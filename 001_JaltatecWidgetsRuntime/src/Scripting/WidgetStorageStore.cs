@@ -6,15 +6,12 @@ using Jaltatec.Widgets.Abstractions;
 namespace Jaltatec.Widgets.Runtime.Scripting;
 
 /// <summary>
-/// The key/value store behind a script's <c>ctx.storage</c>: one JSON file per widget, bounded in
-/// size, written through a side file so a failed write keeps the previous contents.
+/// The key/value store behind a script's <c>ctx.storage</c>: one JSON file per widget, written
+/// through a side file so a failed write keeps the previous contents.
 /// </summary>
 public sealed class WidgetStorageStore
 {
     public const string DirectoryName = "widget-storage";
-    /// <summary>Serialized size of one widget's whole store.</summary>
-    public const int MaxBytes = 256 * 1024;
-    public const int MaxKeys = 1024;
 
     private readonly object _gate = new();
     private readonly Dictionary<string, Dictionary<string, JsonElement>> _cache = new(StringComparer.OrdinalIgnoreCase);
@@ -47,10 +44,6 @@ public sealed class WidgetStorageStore
                 case "storage.set" when value is { ValueKind: not (JsonValueKind.Undefined or JsonValueKind.Null) } next:
                 {
                     var updated = new Dictionary<string, JsonElement>(entries, StringComparer.Ordinal) { [key] = next.Clone() };
-                    if (updated.Count > MaxKeys)
-                    {
-                        throw new ScriptFailure("storage.quota", $"O armazenamento aceita no máximo {MaxKeys} chaves.");
-                    }
                     Commit(widgetId, updated, canCommit);
                     return null;
                 }
@@ -89,10 +82,6 @@ public sealed class WidgetStorageStore
     private void Commit(string widgetId, Dictionary<string, JsonElement> entries, Func<bool> canCommit)
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(entries);
-        if (bytes.Length > MaxBytes)
-        {
-            throw new ScriptFailure("storage.quota", $"O armazenamento do widget excede {MaxBytes / 1024} KB.");
-        }
         if (!canCommit())
         {
             throw new ScriptFailure("permission.denied");

@@ -25,9 +25,9 @@ internal static class AiProviderIcons
     };
 
     /// <summary>
-    /// Unknown ids get their first letter. A null foreground inherits the parent's.
+    /// Unknown ids get their first letter.
     /// </summary>
-    public static FrameworkElement Create(string providerId, double size, Brush? foreground)
+    public static FrameworkElement Create(string providerId, double size, Brush foreground)
     {
         var monogram = Monograms.TryGetValue(providerId, out var known)
             ? known
@@ -35,6 +35,7 @@ internal static class AiProviderIcons
         var text = new TextBlock
         {
             Text = monogram,
+            Foreground = foreground,
             FontSize = Math.Max(6, size * (monogram.Length > 1 ? 0.45 : 0.6)),
             FontWeight = FontWeights.SemiBold,
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -47,20 +48,11 @@ internal static class AiProviderIcons
             Height = size,
             CornerRadius = new CornerRadius(size / 4),
             BorderThickness = new Thickness(Math.Max(1, size / 14)),
+            BorderBrush = foreground,
             Child = text,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        if (foreground is not null)
-        {
-            text.Foreground = foreground;
-            mark.BorderBrush = foreground;
-        }
-        else
-        {
-            // Without a brush the outline follows the text colour the parent hands down.
-            mark.BorderBrush = text.Foreground;
-        }
 
         // The provider's name is read next to the mark, so the mark itself stays silent.
         AutomationProperties.SetAccessibilityView(mark, AccessibilityView.Raw);

@@ -130,7 +130,7 @@ public sealed class AiUsageService : IAiUsageService
 
     private Task<AiProviderSnapshot> FetchProviderAsync(string id, string? accountHome, CancellationToken ct) => id switch
     {
-        AiProviderIds.Codex => FetchCodexAsync(accountHome ?? DefaultHome(id), ct),
+        AiProviderIds.Codex => FetchCodexAsync(accountHome ?? DefaultHome(id), accountHome is not null, ct),
         AiProviderIds.Claude => FetchClaudeAsync(accountHome ?? DefaultHome(id), accountHome is not null, ct),
         AiProviderIds.Cursor => FetchCursorAsync(ct),
         AiProviderIds.Antigravity => FetchAntigravityAsync(ct),
@@ -155,7 +155,7 @@ public sealed class AiUsageService : IAiUsageService
     }
 
     // Codex: auth.json of the Codex CLI (ChatGPT login), usage from the ChatGPT backend.
-    private async Task<AiProviderSnapshot> FetchCodexAsync(string home, CancellationToken ct)
+    private async Task<AiProviderSnapshot> FetchCodexAsync(string home, bool isExtraAccount, CancellationToken ct)
     {
         using var auth = ReadJson(Path.Combine(home, "auth.json"), "Not signed in to Codex (auth.json not found).");
         var tokens = Object(auth.RootElement, "tokens");
@@ -170,8 +170,9 @@ public sealed class AiUsageService : IAiUsageService
         }
 
         using var answer = await SendAsync(request, "Codex", ct).ConfigureAwait(false);
-        var roots = new[] { Path.Combine(home, "sessions"), Path.Combine(home, "archived_sessions") };
-        var cost = _scanner.ScanCodex(Today(), roots);
+        var cost = isExtraAccount
+            ? _scanner.ScanCodex(Today(), [Path.Combine(home, "sessions"), Path.Combine(home, "archived_sessions")])
+            : _scanner.ScanCodex(Today());
         return AiUsageParsers.ParseCodexUsage(answer.RootElement, email, cost, _now());
     }
 
@@ -190,12 +191,9 @@ public sealed class AiUsageService : IAiUsageService
         // run on Claude models, as the scanner does by default.
         var cost = isExtraAccount
             ? _scanner.ScanClaude(Today(), [Path.Combine(home, "projects")], [])
-            : _scanner.ScanClaude(Today(), ClaudeRoots(home), [Path.Combine(DefaultHome(AiProviderIds.Codex), "sessions"), Path.Combine(DefaultHome(AiProviderIds.Codex), "archived_sessions")]);
+            : _scanner.ScanClaude(Today());
         return AiUsageParsers.ParseClaudeUsage(answer.RootElement, AiUsageParsers.GetString(oauth, "subscriptionType"), cost, _now());
     }
-
-    private IEnumerable<string> ClaudeRoots(string home) =>
-        [Path.Combine(home, "projects"), Path.Combine(_home, ".config", "claude", "projects")];
 
     // Cursor: the editor's session token from its state database; usage summary, or the older
     // per-model request counts when the summary is not offered.
@@ -359,13 +357,7 @@ public sealed class AiUsageService : IAiUsageService
         quota.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         quota.Content = JsonContent.Create(new { project });
         using var answer = await SendAsync(quota, "Gemini", ct).ConfigureAwait(false);
-        return AiUsageParsers.ParseGeminiQuota(answer.RootElement, plan, email, _now(), _scanner.ScanGemini(Today(), CodexRoots()));
-    }
-
-    private IEnumerable<string> CodexRoots()
-    {
-        var home = DefaultHome(AiProviderIds.Codex);
-        return [Path.Combine(home, "sessions"), Path.Combine(home, "archived_sessions")];
+        return AiUsageParsers.ParseGeminiQuota(answer.RootElement, plan, email, _now(), _scanner.ScanGemini(Today()));
     }
 
     // Copilot: the GitHub token the GitHub widget keeps, else GH_TOKEN / GITHUB_TOKEN.

@@ -33,11 +33,6 @@ public sealed class GitHubApiService : IGitHubService
         var rate = new RateLimit();
         var hasToken = !string.IsNullOrWhiteSpace(token);
         var personal = options.Scope == GitHubScope.All;
-        if (personal && !hasToken)
-        {
-            throw new GitHubServiceException("auth.required", "A token is required for the personal scope.");
-        }
-
         var login = hasToken ? await GetLoginAsync(token!, rate, ct).ConfigureAwait(false) : string.Empty;
         var qualifiers = new List<string> { "is:open", "archived:false" };
         var failed = new List<string>();

@@ -171,8 +171,8 @@ public sealed class LicenseService : ILicenseService, IDisposable
 
     /// <summary>
     /// Asks the API again when the last validation is older than the revalidation interval. A
-    /// revoked or unknown key, or a token that no longer verifies, drops the licence; an
-    /// unreachable server keeps it until the next attempt.
+    /// revoked or unknown key, or a token that no longer verifies, drops the licence; any other
+    /// answer keeps it until the next attempt.
     /// </summary>
     public async Task RevalidateIfDueAsync(string appVersion)
     {
@@ -205,11 +205,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
                     next.LastValidatedUtc = _now();
                 });
             }
-            else if (answer.Code is "network_error" or "server_error")
-            {
-                _logger.Information($"Licence revalidation postponed ({answer.Code}).");
-            }
-            else
+            else if (answer.Ok || answer.Code is "not_found" or "revoked")
             {
                 _logger.Warning($"Licence revalidation refused ({answer.Code}); the licence is removed.");
                 Update(next =>
@@ -217,6 +213,10 @@ public sealed class LicenseService : ILicenseService, IDisposable
                     next.SignedToken = null;
                     next.LastValidatedUtc = null;
                 });
+            }
+            else
+            {
+                _logger.Information($"Licence revalidation postponed ({answer.Code}).");
             }
         }
         catch (Exception exception)

@@ -11,7 +11,7 @@ public sealed record UptimeState(
     string WindowsVersion)
 {
     /// <summary>
-    /// Empty is not available, so the first Ready snapshot always produces a new state.
+    /// Empty is not available, so the first Ok snapshot always produces a new state.
     /// </summary>
     public static UptimeState Empty { get; } = new(false, TimeSpan.Zero, default, "—", "—", "");
 }

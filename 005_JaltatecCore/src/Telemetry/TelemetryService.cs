@@ -24,8 +24,6 @@ public sealed class TelemetryService : ITelemetryService
 
     public const string StateFileName = "telemetry.json";
 
-    private const int MaxQueued = 200;
-    private const int MaxErrorsPerSession = 50;
     private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromHours(24);
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
@@ -41,7 +39,6 @@ public sealed class TelemetryService : ITelemetryService
     private readonly SemaphoreSlim _flush = new(1, 1);
     private readonly List<TelemetryEvent> _queue = new();
     private readonly Dictionary<string, int> _widgetOpens = new(StringComparer.OrdinalIgnoreCase);
-    private readonly HashSet<string> _reportedFingerprints = new(StringComparer.Ordinal);
     private readonly TelemetryState _state;
 
     public TelemetryService(
@@ -63,7 +60,7 @@ public sealed class TelemetryService : ITelemetryService
             stateDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Jaltatec"),
             StateFileName);
         _now = now ?? (() => DateTimeOffset.UtcNow);
-        _forcedOff = forcedOff || IsDisabledByEnvironment();
+        _forcedOff = forcedOff;
         var loaded = LoadState();
         IsNewInstall = loaded is null;
         _state = loaded ?? new TelemetryState { InstallId = Guid.NewGuid().ToString("N") };
@@ -134,20 +131,11 @@ public sealed class TelemetryService : ITelemetryService
         Enqueue(new TelemetryEvent(eventName, _now(), Clean(properties)));
     }
 
-    /// <summary>Each fingerprint is reported once per run, and at most 50 reports per run.</summary>
     public void ReportError(ErrorReport report)
     {
         if (!Allowed())
         {
             return;
-        }
-
-        lock (_gate)
-        {
-            if (_reportedFingerprints.Count >= MaxErrorsPerSession || !_reportedFingerprints.Add(report.Fingerprint))
-            {
-                return;
-            }
         }
 
         Enqueue(new TelemetryEvent("error", _now(), new Dictionary<string, object?>
@@ -207,8 +195,7 @@ public sealed class TelemetryService : ITelemetryService
     }
 
     /// <summary>
-    /// Sends the queued events. Without consent the queue and counts are dropped, not sent; a
-    /// failed send keeps the events for the next flush.
+    /// Sends the queued events. Without consent the queue and counts are dropped, not sent.
     /// </summary>
     public async Task FlushAsync()
     {
@@ -254,11 +241,6 @@ public sealed class TelemetryService : ITelemetryService
             catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
             {
                 _logger.Debug($"Telemetry not sent: {exception.Message}");
-                lock (_gate)
-                {
-                    _queue.InsertRange(0, batch);
-                    Trim();
-                }
             }
         }
         finally
@@ -289,16 +271,6 @@ public sealed class TelemetryService : ITelemetryService
         lock (_gate)
         {
             _queue.Add(item);
-            Trim();
-        }
-    }
-
-    /// <summary>Keeps the newest events when the queue is full. Caller holds the lock.</summary>
-    private void Trim()
-    {
-        if (_queue.Count > MaxQueued)
-        {
-            _queue.RemoveRange(0, _queue.Count - MaxQueued);
         }
     }
 

@@ -4,10 +4,10 @@ namespace Jaltatec.Windows.ControlCenter;
 
 public enum DisplayProjectionMode
 {
-    InternalOnly,
+    Internal,
     Clone,
     Extend,
-    ExternalOnly,
+    External,
 }
 
 /// <summary>Switches how displays are projected, via Windows' built-in DisplaySwitch.exe.</summary>
@@ -21,10 +21,10 @@ public static class WindowsDisplaySwitch
     {
         var option = mode switch
         {
-            DisplayProjectionMode.InternalOnly => "/internal",
+            DisplayProjectionMode.Internal => "/internal",
             DisplayProjectionMode.Clone => "/clone",
             DisplayProjectionMode.Extend => "/extend",
-            DisplayProjectionMode.ExternalOnly => "/external",
+            DisplayProjectionMode.External => "/external",
             _ => null,
         };
         if (option is null) return false;

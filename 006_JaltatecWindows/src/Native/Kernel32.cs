@@ -51,22 +51,11 @@ public static class Kernel32
 
         try
         {
-            var buffer = new StringBuilder(1024);
-            uint size = (uint)buffer.Capacity;
+            var buffer = new StringBuilder(MaxPath);
+            uint size = MaxPath;
             if (!QueryFullProcessImageName(process, 0, buffer, ref size))
             {
-                // A path longer than the first buffer is retried once at the long-path limit.
-                if (Marshal.GetLastWin32Error() != 122)
-                {
-                    return null;
-                }
-
-                buffer = new StringBuilder(MaxPath);
-                size = MaxPath;
-                if (!QueryFullProcessImageName(process, 0, buffer, ref size))
-                {
-                    return null;
-                }
+                return null;
             }
 
             return size == 0 ? null : buffer.ToString(0, (int)size);

@@ -221,20 +221,7 @@ public sealed class SystemMessageWindow : IDisposable
 
         _ = User32.GetWindowThreadProcessId(owner, out var processId);
         var path = Kernel32.TryGetProcessImagePath(processId);
-        if (!string.IsNullOrWhiteSpace(path))
-        {
-            return Path.GetFileName(path);
-        }
-
-        try
-        {
-            using var process = Process.GetProcessById((int)processId);
-            return process.ProcessName + ".exe";
-        }
-        catch (Exception)
-        {
-            return string.Empty;
-        }
+        return string.IsNullOrWhiteSpace(path) ? string.Empty : Path.GetFileName(path);
     }
 
     private static uint Modifiers(HotkeyGesture gesture) =>

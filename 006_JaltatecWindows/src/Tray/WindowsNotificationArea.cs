@@ -48,23 +48,12 @@ public sealed class WindowsNotificationArea : INotificationArea
         public nuint ExtraInfo;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct Point
-    {
-        public int X;
-        public int Y;
-    }
-
     [DllImport("user32.dll", SetLastError = true)]
     private static extern uint SendInput(uint count, Input[] inputs, int size);
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool SetCursorPos(int x, int y);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetCursorPos(out Point point);
 
     [DllImport("user32.dll", EntryPoint = "FindWindowW", CharSet = CharSet.Unicode)]
     private static extern nint FindWindow(string className, string? windowName);
@@ -393,7 +382,7 @@ public sealed class WindowsNotificationArea : INotificationArea
 
     private bool Perform(AutomationElement icon, NotificationAreaAction action, NotificationMenuAnchor? anchor)
     {
-        GetCursorPos(out var before);
+        User32.GetCursorPos(out var before);
         try
         {
             return Click(icon, action);

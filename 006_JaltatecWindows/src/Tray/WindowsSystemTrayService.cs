@@ -18,7 +18,6 @@ public sealed class WindowsSystemTrayService : IDisposable
     private const uint CallbackMessage = 0x8001;
     private const uint IconId = 1;
     private const uint NimAdd = 0x0;
-    private const uint NimModify = 0x1;
     private const uint NimDelete = 0x2;
     private const uint NimSetVersion = 0x4;
     private const uint NifMessage = 0x1;
@@ -38,8 +37,6 @@ public sealed class WindowsSystemTrayService : IDisposable
     private const uint TpmNoNotify = 0x80;
     private const int SmCxSmIcon = 49;
     private const int SmCySmIcon = 50;
-    /// <summary>IDI_APPLICATION, the generic application icon.</summary>
-    private const nint IdiApplication = 32512;
     private const uint CommandSettings = 1;
     private const uint CommandRestart = 2;
     private const uint CommandExit = 3;
@@ -88,32 +85,13 @@ public sealed class WindowsSystemTrayService : IDisposable
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool DestroyMenu(nint menu);
 
-    [DllImport("user32.dll", EntryPoint = "PostMessageW")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool PostMessage(nint hwnd, uint message, nint wParam, nint lParam);
-
-    [DllImport("user32.dll", EntryPoint = "LoadIconW")]
-    private static extern nint LoadIcon(nint instance, nint name);
-
     [DllImport("user32.dll")]
     private static extern int GetSystemMetrics(int index);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetCursorPos(out Point point);
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct Point
-    {
-        public int X;
-        public int Y;
-    }
 
     /// <summary>Explorer broadcasts this after it starts, so every tray icon must be added again.</summary>
     private readonly uint _taskbarCreated = RegisterWindowMessage("TaskbarCreated");
     private nint _owner;
     private nint _icon;
-    private bool _ownsIcon;
     private bool _initialized;
     private bool _added;
     private bool _disposed;
@@ -216,7 +194,7 @@ public sealed class WindowsSystemTrayService : IDisposable
             AppendMenu(menu, MfSeparator, 0, null);
             AppendMenu(menu, MfString, CommandRestart, Strings.Get("settings.general.language.restart"));
             AppendMenu(menu, MfString, CommandExit, Strings.Get("bar.exit"));
-            if (x == 0 && y == 0 && GetCursorPos(out var cursor))
+            if (x == 0 && y == 0 && User32.GetCursorPos(out var cursor))
             {
                 (x, y) = (cursor.X, cursor.Y);
             }
@@ -225,7 +203,7 @@ public sealed class WindowsSystemTrayService : IDisposable
             User32.SetForegroundWindow(_owner);
             command = TrackPopupMenuEx(menu, TpmRightButton | TpmReturnCmd | TpmNoNotify, x, y, _owner, 0);
             // Documented workaround: a posted message lets the menu's modal loop settle.
-            PostMessage(_owner, WmNull, 0, 0);
+            User32.PostMessage(_owner, WmNull, 0, 0);
         }
         finally
         {
@@ -259,11 +237,6 @@ public sealed class WindowsSystemTrayService : IDisposable
         data.HIcon = GetIcon();
         data.SzTip = "Jaltatec";
         _added = ShellNotifyIcon(NimAdd, ref data);
-        if (!_added)
-        {
-            // The icon may survive from an earlier owner registration; modify it in place.
-            _added = ShellNotifyIcon(NimModify, ref data);
-        }
 
         if (_added)
         {
@@ -295,38 +268,13 @@ public sealed class WindowsSystemTrayService : IDisposable
         SzInfoTitle = string.Empty,
     };
 
-    /// <summary>The app icon at the small-icon size: Assets\AppIcon.ico, else the executable's own icon, else the generic one.</summary>
+    /// <summary>The app icon at the small-icon size, from Assets\AppIcon.ico.</summary>
     private nint GetIcon()
     {
-        if (_icon != 0)
-        {
-            return _icon;
-        }
-
-        var width = GetSystemMetrics(SmCxSmIcon);
-        var height = GetSystemMetrics(SmCySmIcon);
-        var assetPath = Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.ico");
-        if (File.Exists(assetPath))
-        {
-            _icon = User32.LoadImage(0, assetPath, User32.ImageIcon, width, height, User32.LoadImageLoadFromFile);
-        }
-
-        if (_icon == 0 && Environment.ProcessPath is { } executable)
-        {
-            var icons = new nint[1];
-            var ids = new uint[1];
-            var extracted = User32.PrivateExtractIcons(executable, 0, width, height, icons, ids, 1, 0);
-            if (extracted != 0 && extracted != uint.MaxValue)
-            {
-                _icon = icons[0];
-            }
-        }
-
-        _ownsIcon = _icon != 0;
         if (_icon == 0)
         {
-            // Shared system icon: never destroyed.
-            _icon = LoadIcon(0, IdiApplication);
+            var assetPath = Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.ico");
+            _icon = User32.LoadImage(0, assetPath, User32.ImageIcon, GetSystemMetrics(SmCxSmIcon), GetSystemMetrics(SmCySmIcon), User32.LoadImageLoadFromFile);
         }
 
         return _icon;
@@ -341,7 +289,7 @@ public sealed class WindowsSystemTrayService : IDisposable
 
         Remove();
         _disposed = true;
-        if (_ownsIcon && _icon != 0)
+        if (_icon != 0)
         {
             User32.DestroyIcon(_icon);
         }

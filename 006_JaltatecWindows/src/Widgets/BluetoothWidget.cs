@@ -35,13 +35,6 @@ public sealed class BluetoothWidget : SampledWidget<BluetoothState> {
     _logger = logger;
   }
 
-  /// <summary>Device enumeration is a round trip to the PnP service, so it runs far slower than the CPU-style cadence.</summary>
-  protected override TimeSpan? GetSamplingInterval(WidgetDemand demand) => demand switch {
-    WidgetDemand.Bar => TimeSpan.FromSeconds(10),
-    WidgetDemand.Detail => TimeSpan.FromSeconds(3),
-    _ => null
-  };
-
   protected override BluetoothState Sample(bool detailed) {
     var radio = Radio.GetRadiosAsync().AsTask().GetAwaiter().GetResult()
       .FirstOrDefault(static item => item.Kind == RadioKind.Bluetooth);

@@ -34,10 +34,6 @@ public static class KeyboardControl {
   [DllImport("user32.dll")]
   internal static extern short GetKeyState(int virtualKey);
 
-  [DllImport("user32.dll", EntryPoint = "PostMessageW")]
-  [return: MarshalAs(UnmanagedType.Bool)]
-  private static extern bool PostMessage(nint hwnd, uint message, nint wParam, nint lParam);
-
   [DllImport("shlwapi.dll", CharSet = CharSet.Unicode)]
   private static extern int SHLoadIndirectString(string source, StringBuilder output, int capacity, nint reserved);
 
@@ -78,7 +74,7 @@ public static class KeyboardControl {
   public static void SwitchLayout(nint handle) {
     var foreground = Jaltatec.Windows.Native.User32.GetForegroundWindow();
     if (foreground != 0) {
-      PostMessage(foreground, WmInputLangChangeRequest, 0, handle);
+      Jaltatec.Windows.Native.User32.PostMessage(foreground, WmInputLangChangeRequest, 0, handle);
     }
   }
 

@@ -28,7 +28,7 @@ public sealed class UptimeWidget : IWidget {
 
   public WidgetManifest Manifest { get; } = new(
       "uptime",
-      WidgetCatalog.Find("uptime")?.Name ?? "uptime",
+      "Uptime",
       "1.0.0",
       WidgetApi.Current,
       WidgetRuntimeKind.Native,

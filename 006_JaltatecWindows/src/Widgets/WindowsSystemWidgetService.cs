@@ -190,8 +190,8 @@ public sealed class WindowsSystemWidgetService : ISystemWidgetService, IDisposab
             return new BatteryState(false, 0, false);
         }
 
-        // Flag 8 is "charging"; on AC power the battery counts as charging until it is full.
-        var charging = (status.BatteryFlag & 8) != 0 || (status.AcLineStatus == 1 && status.BatteryLifePercent < 100);
+        // Flag 8 is "charging".
+        var charging = (status.BatteryFlag & 8) != 0;
         return new BatteryState(true, status.BatteryLifePercent, charging);
     }
 

@@ -13,6 +13,8 @@ public sealed class DeepLinkTests
         Assert.Equal("jaltatec://install/com.example.clock", link);
         Assert.Equal("com.example.clock", JaltatecDeepLink.TryParseInstall(link!));
         Assert.Equal("com.example.clock", JaltatecDeepLink.TryParseInstall("JALTATEC://install?id=com.example.clock"));
+        // The form Uri.AbsoluteUri gives for a protocol activation of install?id=.
+        Assert.Equal("com.example.clock", JaltatecDeepLink.TryParseInstall(new Uri("jaltatec://install?id=com.example.clock").AbsoluteUri));
         Assert.Null(JaltatecDeepLink.FindInArguments(["--minimized", "https://example.com"]));
 
         Assert.Null(JaltatecDeepLink.TryParseInstall("jaltatec://settings/general"));

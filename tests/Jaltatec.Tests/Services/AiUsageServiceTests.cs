@@ -2,18 +2,39 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using Jaltatec.Core.AiUsage;
+using Jaltatec.Tests.Core;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace Jaltatec.Tests.Services;
 
+// The token scanner finds this computer's logs from HOME, CODEX_HOME and CLAUDE_CONFIG_DIR, which
+// point at the test's folder while these tests run alone.
+[Collection(CoreCollection.Name)]
 public sealed class AiUsageServiceTests : IDisposable
 {
+    private readonly Dictionary<string, string?> _saved = new[] { "HOME", "CODEX_HOME", "CLAUDE_CONFIG_DIR" }
+        .ToDictionary(name => name, Environment.GetEnvironmentVariable);
     private readonly TempFolder _home = new();
     // The service's clock, in whole seconds so that absolute reset times give exact second counts.
     private readonly DateTimeOffset _now = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
 
-    public void Dispose() => _home.Dispose();
+    public AiUsageServiceTests()
+    {
+        Environment.SetEnvironmentVariable("HOME", _home.Path);
+        Environment.SetEnvironmentVariable("CODEX_HOME", null);
+        Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", null);
+    }
+
+    public void Dispose()
+    {
+        foreach (var (name, value) in _saved)
+        {
+            Environment.SetEnvironmentVariable(name, value);
+        }
+
+        _home.Dispose();
+    }
 
     private static string Jwt(string payloadJson) =>
         "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes(payloadJson)).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".sig";

@@ -10,10 +10,7 @@ public sealed class TelemetryServiceTests : IDisposable
 {
     private readonly TempFolder _folder = new();
     private bool _consent = true;
-    private HttpStatusCode _answer = HttpStatusCode.OK;
-    private readonly StubHandler _handler;
-
-    public TelemetryServiceTests() => _handler = new StubHandler(_ => new HttpResponseMessage(_answer));
+    private readonly StubHandler _handler = new(_ => new HttpResponseMessage(HttpStatusCode.OK));
 
     // The coordinator's eight arguments, with the four optional ones filled in for a local endpoint.
     private TelemetryService Create(bool forcedOff = false) => new(
@@ -39,7 +36,6 @@ public sealed class TelemetryServiceTests : IDisposable
         service.TrackHeartbeatIfDue();
         var report = ErrorSanitizer.FromMessage("logged", "boom");
         service.ReportError(report);
-        service.ReportError(report);
         await service.FlushAsync();
 
         var (request, body) = Assert.Single(_handler.Requests);
@@ -55,16 +51,9 @@ public sealed class TelemetryServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task WithoutConsentNothingIsSentAndFailedSendsAreRetried()
+    public async Task WithoutConsentNothingIsSent()
     {
         var service = Create();
-        _answer = HttpStatusCode.InternalServerError;
-        service.Track("widget_enabled");
-        await service.FlushAsync();
-        _answer = HttpStatusCode.OK;
-        await service.FlushAsync();
-        Assert.Equal(2, _handler.Requests.Count);
-        Assert.Contains("widget_enabled", _handler.Requests[1].Body);
 
         // Opting out drops what is queued instead of sending it.
         service.Track("widget_disabled");
@@ -73,12 +62,12 @@ public sealed class TelemetryServiceTests : IDisposable
         await service.FlushAsync();
         _consent = true;
         await service.FlushAsync();
-        Assert.Equal(2, _handler.Requests.Count);
+        Assert.Empty(_handler.Requests);
 
         var forcedOff = Create(forcedOff: true);
         forcedOff.Track("app_started");
         await forcedOff.FlushAsync();
-        Assert.Equal(2, _handler.Requests.Count);
+        Assert.Empty(_handler.Requests);
 
         Environment.SetEnvironmentVariable(TelemetryService.DisabledVariable, "1");
         try

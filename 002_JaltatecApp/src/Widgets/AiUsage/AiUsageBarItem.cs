@@ -48,7 +48,12 @@ internal sealed class AiUsageBarItem : UserControl
             Content = _content
         };
         Content = _button;
-        ActualThemeChanged += (_, _) => _text.Foreground = TextBrush();
+        ActualThemeChanged += (_, _) =>
+        {
+            _text.Foreground = TextBrush();
+            // The mark takes its colours when built, so the next update rebuilds it.
+            _iconProviderId = null;
+        };
         _text.Foreground = TextBrush();
     }
 
@@ -63,14 +68,14 @@ internal sealed class AiUsageBarItem : UserControl
 
     public void Update(AiUsageEntry entry, AiUsageOptions options, string barProviderId)
     {
-        // The mark is rebuilt only when the bar provider changes.
+        // The mark is rebuilt only when the bar provider or the theme changes.
         if (!string.Equals(_iconProviderId, barProviderId, StringComparison.OrdinalIgnoreCase))
         {
             if (_content.Children.Count > 1)
             {
                 _content.Children.RemoveAt(0);
             }
-            _content.Children.Insert(0, AiProviderIcons.Create(barProviderId, IconSize, null));
+            _content.Children.Insert(0, AiProviderIcons.Create(barProviderId, IconSize, TextBrush()));
             _iconProviderId = barProviderId;
         }
 

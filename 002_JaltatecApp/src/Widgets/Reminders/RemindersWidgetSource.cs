@@ -226,7 +226,7 @@ internal sealed class RemindersWidgetSource : IWidgetSource, IDisposable
             DurationMs: 0,
             Priority: NotificationPriority.High,
             Sound: false,
-            Action: new NotificationAction(NotificationActionKind.OpenWidgetSettings, string.Empty, string.Empty),
+            Action: new NotificationAction(NotificationActionKind.OpenWidgetSettings, null, null),
             Actions:
             [
                 new NotificationAction(NotificationActionKind.WidgetEvent, Localization.L.T("reminders.complete"), ActionComplete),

@@ -35,10 +35,6 @@ public sealed class SystemDataProvider : IDataProvider
     /// <summary>One provider per source, in the order of <see cref="Capabilities"/>.</summary>
     public static IReadOnlyList<IDataProvider> CreateAll(params ISharedWidgetSnapshotSource[] sources)
     {
-        if (sources.Length != Capabilities.Count)
-        {
-            throw new ArgumentException($"Expected {Capabilities.Count} system sources, got {sources.Length}.", nameof(sources));
-        }
         return sources.Select((source, index) => (IDataProvider)new SystemDataProvider(Capabilities[index], source)).ToArray();
     }
 
@@ -49,10 +45,7 @@ public sealed class SystemDataProvider : IDataProvider
         WidgetPermission permission,
         CancellationToken cancellationToken)
     {
-        if (query.SchemaVersion != 1)
-        {
-            throw new NotSupportedException($"{Capability} serves schema version 1 only.");
-        }
+        DataParameters.RequireSchema(query, Capability);
         cancellationToken.ThrowIfCancellationRequested();
         return ValueTask.FromResult<IWidgetDataSubscription>(new Subscription(_source));
     }

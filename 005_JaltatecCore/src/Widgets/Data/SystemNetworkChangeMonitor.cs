@@ -43,17 +43,7 @@ public sealed class SystemNetworkChangeMonitor : IDisposable
         }
     }
 
-    private void Raise()
-    {
-        // A timer thread must not end the process because of one handler.
-        try
-        {
-            Changed?.Invoke();
-        }
-        catch (Exception)
-        {
-        }
-    }
+    private void Raise() => Changed?.Invoke();
 
     public void Dispose()
     {

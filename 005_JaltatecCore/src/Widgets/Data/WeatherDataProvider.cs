@@ -52,7 +52,7 @@ public sealed class WeatherDataProvider : IDataProvider
         try
         {
             forecast = await _weather.GetForecastAsync(
-                new WeatherLocation("approximate", name, place.Region ?? string.Empty, place.Country ?? string.Empty,
+                new WeatherLocation(string.Empty, name, place.Region ?? string.Empty, place.Country ?? string.Empty,
                     place.Latitude, place.Longitude, "auto", IsCurrentLocation: true),
                 units, cancellationToken).ConfigureAwait(false);
         }
