@@ -1,4 +1,7 @@
+using System.Net;
 using System.Text.Json;
+using Jaltatec.Core.Widgets.Diagnostics;
+using Jaltatec.Tests.Services;
 using Jaltatec.Widgets.Abstractions;
 using Jaltatec.Widgets.Runtime;
 using Jaltatec.Widgets.Runtime.Scripting;
@@ -68,5 +71,36 @@ public sealed class StoreTests
 
         Assert.Equal("key=[secret]; short=[secret]", redactor.Text("key=abcdef; short=abc"));
         Assert.Equal("""{"[secret]":"x [secret] y","n":1}""", redactor.Json(json).GetRawText());
+    }
+
+    [Fact]
+    public async Task HttpBridgeSendsASecretOnlyToItsHostsAndMasksWhatComesBack()
+    {
+        using var temp = new TempFolder();
+        var definition = WidgetManifestParser.Parse(Manifests.Script().Replace("\"secrets\"",
+            "\"permissions\": [ { \"capability\": \"http.get\", \"scope\": { \"hosts\": [\"api.example.com\", \"other.example.com\"] } } ], \"secrets\"")).Manifest!;
+        var grants = new JsonWidgetGrantStore(temp.File("grants.json"));
+        grants.Grant(definition.Manifest);
+        // The server echoes the Authorization header in its body and in a header.
+        var handler = new StubHandler(request =>
+        {
+            var echo = request.Headers.Authorization?.ToString() ?? "";
+            var response = StubHandler.Json(JsonSerializer.Serialize(new { echo }));
+            response.Headers.Add("X-Echo", echo);
+            return response;
+        });
+        var bridge = new ScriptHttpBridge(new WidgetDataBroker([], grants, new FileWidgetLogStore(temp.File("logs"))), new HttpClient(handler), null);
+        var secrets = new Dictionary<string, string> { ["token"] = "s3cr3t" };
+        JsonElement Args(string host) => JsonDocument.Parse("{\"url\":\"https://" + host
+            + "/me\",\"headers\":{\"Authorization\":{\"$secret\":\"token\",\"template\":\"Bearer {}\"}}}").RootElement;
+
+        var result = JsonSerializer.Serialize(await bridge.SendAsync(definition, "http.get", Args("api.example.com"), secrets, CancellationToken.None));
+        Assert.Equal("Bearer s3cr3t", Assert.Single(handler.Requests).Request.Headers.Authorization!.ToString());
+        Assert.DoesNotContain("s3cr3t", result);
+        Assert.Contains("Bearer [secret]", result);
+
+        var denied = await Assert.ThrowsAsync<ScriptFailure>(() => bridge.SendAsync(definition, "http.get", Args("other.example.com"), secrets, CancellationToken.None));
+        Assert.Equal("secret.host-denied", denied.Code);
+        Assert.Single(handler.Requests);
     }
 }
