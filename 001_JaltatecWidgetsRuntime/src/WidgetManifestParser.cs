@@ -101,6 +101,8 @@ public static partial class WidgetManifestParser
             return Fail($"Manifesto excede {MaxManifestBytes / 1024} KB ({utf8.Length} bytes).");
         // Byte Order Mark de editores Windows.
         if (utf8.StartsWith((ReadOnlySpan<byte>)[0xEF, 0xBB, 0xBF])) utf8 = utf8[3..];
+        if (!System.Text.Unicode.Utf8.IsValid(utf8))
+            return Fail("JSON inválido: o conteúdo não está codificado em UTF-8.");
         JsonDocument document;
         try
         {

@@ -21,6 +21,10 @@ public sealed class ManifestParserTests
 
         var old = WidgetManifestParser.Parse(Manifests.Script().Replace("\"1.1\"", "\"1.0\""));
         Assert.Contains(old.Errors, error => error.Contains("exige \"apiVersion\" 1.1"));
+
+        // A manifest saved in a legacy 8-bit encoding is refused, not thrown on.
+        var latin1 = WidgetManifestParser.Parse(System.Text.Encoding.Latin1.GetBytes(Manifests.Script().Replace("Counter", "Café")));
+        Assert.False(latin1.IsValid);
     }
 
     [Fact]
