@@ -322,7 +322,7 @@ public static class WidgetMarkdown
 				var close = text.IndexOf("](", index + 1, StringComparison.Ordinal);
 				var end = close > 0 ? text.IndexOf(')', close + 2) : -1;
 				// An empty label stays text. An unsafe destination keeps the label without a link.
-				if (close > index + 1 && end > close)
+				if (close > index + 1 && end > close && text.IndexOf(']', index + 1) == close)
 				{
 					var label = text[(index + 1)..close];
 					var destination = text[(close + 2)..end].Trim();
