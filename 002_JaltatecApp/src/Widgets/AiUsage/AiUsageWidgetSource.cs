@@ -259,6 +259,7 @@ internal sealed class AiUsageWidgetSource : IWidgetSource, IDisposable
 
     public void Dispose()
     {
+        _enabled = false;
         _timer.Stop();
         _request?.Cancel();
         _request?.Dispose();
