@@ -77,8 +77,8 @@ internal sealed class BluetoothWidgetView : IWidgetModuleView, IPopoverView, ICo
         // The connected device with the lowest battery drives the bar text, the tooltip and the
         // low-battery tone.
         var primary = state.Devices
-            .Where(static device => device.IsConnected && device.BatteryPercent is not null)
-            .OrderBy(static device => device.BatteryPercent!.Value)
+            .Where(static device => device.IsConnected)
+            .OrderBy(static device => device.BatteryPercent ?? int.MaxValue)
             .FirstOrDefault();
         // "icon" shows no text and "count" shows only the connected count. Any other value,
         // including the default "both", prefers the lowest battery percent and falls back to the
