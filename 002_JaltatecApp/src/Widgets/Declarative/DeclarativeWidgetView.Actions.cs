@@ -433,7 +433,7 @@ internal sealed partial class DeclarativeWidgetView
     private void ReportMissingBinding(string path)
     {
         var snapshot = _source.Current;
-        if (snapshot.Status is not (WidgetStatus.Loading or WidgetStatus.Stale)
+        if (snapshot.Status is WidgetStatus.Loading or WidgetStatus.Stale
             || path.EndsWith(".$errorCode", StringComparison.Ordinal)
             || path.EndsWith(".$sampledAt", StringComparison.Ordinal))
         {
