@@ -406,6 +406,12 @@ internal sealed partial class FinancePopover : UserControl
             return;
         }
 
+        // A page drawn from the live list quote keeps its chart; there is no loading body to replace.
+        if (range == FinanceRange.Day && _source.Entries.Any (item => string.Equals (item.Item.Symbol, symbol, StringComparison.OrdinalIgnoreCase) && item.Quote is not null))
+        {
+            return;
+        }
+
         // The header stays in place; only the body says why the chart is gone.
         _root.Children.RemoveAt (_root.Children.Count - 1);
         var failed = NativeBarItem.Text (L.T ("finance.chartFailed"), style: "JaltatecPopoverLabel");
@@ -439,7 +445,7 @@ internal sealed partial class FinancePopover : UserControl
         return range switch
         {
             FinanceRange.Day => local.ToString ("t", CultureInfo.CurrentCulture),
-            FinanceRange.Week => local.ToString ("ddd t", CultureInfo.CurrentCulture),
+            FinanceRange.Week => local.ToString ("ddd ", CultureInfo.CurrentCulture) + local.ToString ("t", CultureInfo.CurrentCulture),
             FinanceRange.Year => local.ToString ("MMM yyyy", CultureInfo.CurrentCulture),
             _ => local.ToString ("MMM d", CultureInfo.CurrentCulture),
         };
