@@ -410,6 +410,7 @@ internal sealed class GoogleAnalyticsWidgetSource : IWidgetSource, IDisposable
         // Timers are stopped first so no tick starts a new fetch.
         _realtimeTimer.Stop();
         _reportTimer.Stop();
+        _enabled = false;
         _realtimeCts?.Cancel();
         _reportCts?.Cancel();
         _realtimeCts?.Dispose();
