@@ -317,6 +317,8 @@ internal sealed class ScriptEngine
             // is outstanding.
             while (!result.Get("done").AsBoolean() || _pending.Count > 0)
             {
+                // With no call outstanding, no reply can ever settle the handler.
+                if (_pending.Count == 0) throw new ScriptFailure("script.execution-failed", "The handler did not settle.");
                 var reply = _protocol.ReadAsync().GetAwaiter().GetResult()
                     ?? throw new ScriptFailure("script.protocol");
                 // A reply of another type, or one whose id is unknown or already answered, is a

@@ -80,7 +80,7 @@ public sealed class WidgetHostProcessTests
                 const greeting = await ctx.storage.get("greeting");
                 return { text: greeting + ", " + ctx.settings.name, instance: ctx.instanceId, trust: ctx.trust };
               },
-              actions: { bump(ctx) { ctx.requestUpdate(); } }
+              actions: { bump(ctx) { ctx.requestUpdate(); }, wait() { return new Promise(() => {}); } }
             });
             """));
         Loaded(host);
@@ -106,6 +106,11 @@ public sealed class WidgetHostProcessTests
 
         host.Send($$"""{"type":"invoke","id":3,"kind":"action","name":"missing","input":{{Input}}}""");
         Assert.Equal("script.action-not-found",
+            host.Read()!.Value.GetProperty("error").GetProperty("code").GetString());
+
+        // A handler that awaits nothing the broker can settle fails instead of waiting for replies.
+        host.Send($$"""{"type":"invoke","id":4,"kind":"action","name":"wait","input":{{Input}}}""");
+        Assert.Equal("script.execution-failed",
             host.Read()!.Value.GetProperty("error").GetProperty("code").GetString());
 
         host.Send("""{"type":"shutdown"}""");
