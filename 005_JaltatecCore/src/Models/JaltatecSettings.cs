@@ -80,7 +80,8 @@ public sealed class JaltatecSettings
         Widgets.Modules = new Dictionary<string, bool>(
             (Widgets.Modules ?? new Dictionary<string, bool>()).Where(entry =>
                 WidgetCatalog.IsPackageId(entry.Key)
-                || WidgetCatalog.Modules.Any(module => string.Equals(module.Id, entry.Key, StringComparison.OrdinalIgnoreCase))),
+                || WidgetCatalog.Modules.Any(module => string.Equals(module.Id, entry.Key, StringComparison.OrdinalIgnoreCase)))
+                .DistinctBy(entry => entry.Key, StringComparer.OrdinalIgnoreCase),
             StringComparer.OrdinalIgnoreCase);
 
         // Unknown widgets and unparsable anchors are dropped. Keys take the catalog id spelling

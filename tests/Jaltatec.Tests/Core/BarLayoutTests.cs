@@ -31,6 +31,10 @@ public sealed class BarLayoutTests
         Assert.Contains("clock", BarAreas.Materialize(removed.Widgets).Last(area => area.Anchor == "right").Items);
         var unchanged = BarLayoutEditor.MoveItem(moved, "unknown", "left", null);
         Assert.Equal(left.Items, BarAreas.Resolve(unchanged.Widgets).First(area => area.Anchor == WidgetRegion.Left).Items);
+
+        // An edited file may name one switch in two spellings; the first one is kept.
+        var edited = System.Text.Json.JsonSerializer.Deserialize<JaltatecSettings>("""{"Widgets":{"Modules":{"cpu":false,"CPU":true}}}""")!;
+        Assert.False(BarLayoutEditor.MoveItem(edited, "clock", "left", null).Widgets.IsEnabled("cpu"));
     }
 
     [Fact]
