@@ -231,9 +231,8 @@ public sealed class WindowsMediaWidgetService : IMediaWidgetService, IDisposable
                 switch (command)
                 {
                     case MediaCommand.PlayPause:
-                        // The toggle follows the cached state, which may lag the session until the
-                        // next refresh.
-                        if (_state.IsPlaying) await session.TryPauseAsync();
+                        // The toggle follows the session's own playback status, read fresh here.
+                        if (session.GetPlaybackInfo().PlaybackStatus == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing) await session.TryPauseAsync();
                         else await session.TryPlayAsync();
                         break;
                     case MediaCommand.Play: await session.TryPlayAsync(); break;
