@@ -574,14 +574,14 @@ public sealed partial class SettingsWindow : Window
     }
 
     /// <summary>
-    /// The import button runs the archive import of SettingsWindow.10 (picker, then
+    /// The import button runs the archive import of ImportWidget_Click (picker, then
     /// RunWidgetImportAsync with its replace prompt and result dialog).
     /// </summary>
     private void ImportWidgetZip_Click(object sender, RoutedEventArgs e) => ImportWidget_Click(sender, e);
 
     /// <summary>
     /// Called by the coordinator for a jaltatec:// install link: looks the widget up, asks for
-    /// confirmation, downloads and imports it (SettingsWindow.10).
+    /// confirmation, downloads and imports it (ImportFromMarketplaceAsync).
     /// </summary>
     public Task InstallFromMarketplaceAsync(string widgetId, MarketplaceClient client) =>
         ImportFromMarketplaceAsync(client, widgetId);
