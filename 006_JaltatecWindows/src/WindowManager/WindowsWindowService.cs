@@ -54,11 +54,11 @@ public sealed class WindowsWindowService(ILogger logger) : IWindowService
 
         long start = Stopwatch.GetTimestamp();
         // NoZOrder keeps the topmost placement set by SetTopmost.
-        bool not_activate = User32.SetWindowPos(_hwnd, 0, bounds.Left, bounds.Top, bounds.Width, bounds.Height,
+        bool success = User32.SetWindowPos(_hwnd, 0, bounds.Left, bounds.Top, bounds.Width, bounds.Height,
             User32.SwpNoZOrder | User32.SwpNoActivate);
         ILogger currentWindowLogger = _windowLogger;
         TimingLog.DebugAsync(currentWindowLogger,
-            $"SetWindowPos bounds: hwnd=0x{_hwnd:X}, success={not_activate}, elapsedMs={Stopwatch.GetElapsedTime(start).TotalMilliseconds:F2}.");
+            $"SetWindowPos bounds: hwnd=0x{_hwnd:X}, success={success}, elapsedMs={Stopwatch.GetElapsedTime(start).TotalMilliseconds:F2}.");
     }
 
     public void SetActivatable(bool activatable)
