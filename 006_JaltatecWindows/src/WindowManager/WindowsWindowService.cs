@@ -56,8 +56,7 @@ public sealed class WindowsWindowService(ILogger logger) : IWindowService
         // NoZOrder keeps the topmost placement set by SetTopmost.
         bool success = User32.SetWindowPos(_hwnd, 0, bounds.Left, bounds.Top, bounds.Width, bounds.Height,
             User32.SwpNoZOrder | User32.SwpNoActivate);
-        ILogger currentWindowLogger = _windowLogger;
-        TimingLog.DebugAsync(currentWindowLogger,
+        TimingLog.DebugAsync(_windowLogger,
             $"SetWindowPos bounds: hwnd=0x{_hwnd:X}, success={success}, elapsedMs={Stopwatch.GetElapsedTime(start).TotalMilliseconds:F2}.");
     }
 
@@ -102,8 +101,7 @@ public sealed class WindowsWindowService(ILogger logger) : IWindowService
         int enabled = cloak ? 1 : 0;
         long start = Stopwatch.GetTimestamp();
         int result = DwmApi.DwmSetWindowAttribute(_hwnd, DwmApi.DwmWaCloak, in enabled, sizeof(int));
-        ILogger currentWindowLogger = _windowLogger;
-        TimingLog.DebugAsync(currentWindowLogger,
+        TimingLog.DebugAsync(_windowLogger,
             $"DWM cloak: hwnd=0x{_hwnd:X}, cloak={cloak}, result=0x{result:X8}, elapsedMs={Stopwatch.GetElapsedTime(start).TotalMilliseconds:F2}.");
         // A failed cloak disables cloaking for good. A failed uncloak throws because the window
         // would otherwise stay invisible.
@@ -142,8 +140,7 @@ public sealed class WindowsWindowService(ILogger logger) : IWindowService
         bool success = User32.SetWindowPos(_hwnd, topmost ? User32.HwndTopmost : User32.HwndNotTopmost, 0, 0, 0, 0, flags);
         // Read before any other call can overwrite the last error.
         int error = success ? 0 : Marshal.GetLastWin32Error();
-        ILogger currentWindowLogger = _windowLogger;
-        TimingLog.DebugAsync(currentWindowLogger,
+        TimingLog.DebugAsync(_windowLogger,
             $"SetWindowPos visibility: hwnd=0x{_hwnd:X}, topmost={topmost}, flags=0x{flags:X}, error={error}, elapsedMs={Stopwatch.GetElapsedTime(start).TotalMilliseconds:F2}.");
         if (!success)
         {
