@@ -66,10 +66,10 @@ public static class WindowsTheme
 
         // SMTO_ABORTIFHUNG skips windows that are already hung instead of letting each wait out
         // the 5000 ms timeout.
-        SendMessageTimeout((nint)HwndBroadcast, WmSettingChange, 0, "ImmersiveColorSet",
+        SendMessageTimeout(HwndBroadcast, WmSettingChange, 0, "ImmersiveColorSet",
             SmtoAbortIfHung, BroadcastTimeoutMs, out _);
         // Second area name for the same change; the return values of both sends are ignored.
-        SendMessageTimeout((nint)HwndBroadcast, WmSettingChange, 0, "WindowsThemeElement",
+        SendMessageTimeout(HwndBroadcast, WmSettingChange, 0, "WindowsThemeElement",
             SmtoAbortIfHung, BroadcastTimeoutMs, out _);
     }
 

@@ -65,7 +65,7 @@ public sealed class BluetoothWidget : SampledWidget<BluetoothState> {
         categories,
         ToUInt32(Read(properties, MajorClassProperty)),
         ToUInt32(Read(properties, MinorClassProperty)),
-        Read(properties, AppearanceProperty) is { } appearance ? (ushort?)Convert.ToUInt16(appearance) : null);
+        Read(properties, AppearanceProperty) is { } appearance ? Convert.ToUInt16(appearance) : null);
       int? battery = Read(properties, ContainerProperty) is Guid container && batteries.TryGetValue(container, out var percent)
         ? percent
         : null;
