@@ -217,11 +217,10 @@ public static class AiUsageParsers
         }
 
         var membership = GetString(root, "membershipType") ?? fallbackPlan;
-        var plan2 = Capitalize(membership);
         return new AiProviderSnapshot(
             "cursor",
             true,
-            plan2,
+            Capitalize(membership),
             email,
             windows,
             extra,

@@ -75,11 +75,10 @@ public readonly record struct PrivacyUsageEntry(
             : Path.GetFileNameWithoutExtension(executableFileName);
         // An empty base name, as from a path ending in '\', falls back to the whole raw name.
         var name = string.IsNullOrEmpty(baseName) ? rawName : baseName;
-        var identifier = rawName;
 
         return new PrivacyAppUsage(
             Name: name,
-            Identifier: identifier,
+            Identifier: rawName,
             IsPackaged: IsPackaged,
             StartedAt: DateTime.FromFileTimeUtc(LastUsedTimeStart.Value));
     }

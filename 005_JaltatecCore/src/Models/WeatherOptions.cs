@@ -37,7 +37,7 @@ public sealed record WeatherOptions
 
         // Primary falls back to the first location, or null when none remain. Refresh allows only
         // 15, 30 or 60, else 30; a 75-character name keeps its first 60.
-        var normalized = this with
+        return this with
         {
             Locations = locations,
             PrimaryLocationId = locations.FirstOrDefault(location => string.Equals(location.Id, PrimaryLocationId, StringComparison.OrdinalIgnoreCase))?.Id
@@ -49,8 +49,6 @@ public sealed record WeatherOptions
                 ? null
                 : CurrentLocationName.Trim()[..Math.Min(CurrentLocationName.Trim().Length, 60)]
         };
-
-        return normalized;
     }
 
     /// <summary>
