@@ -149,11 +149,11 @@ public static partial class WidgetManifestParser
         if (entry is not null && !ScriptModulePath.IsValid(entry))
             errors.Add("\"script.entry\" deve ser um caminho relativo .js ou .mjs dentro do pacote.");
         var interval = 30;
-        if (script.TryGetProperty("intervalSeconds", out var interval0))
+        if (script.TryGetProperty("intervalSeconds", out var intervalJson))
         {
             // After a failed TryGetInt32 the variable holds 0. That value is only used with the
             // error already recorded, and Read returns null in that case.
-            if (interval0.ValueKind != JsonValueKind.Number || !interval0.TryGetInt32(out interval) || interval < 5)
+            if (intervalJson.ValueKind != JsonValueKind.Number || !intervalJson.TryGetInt32(out interval) || interval < 5)
                 errors.Add("\"script.intervalSeconds\" deve ser um inteiro ≥ 5.");
         }
         var ui = ReadBoolean(script, "ui", "script", errors);
@@ -698,9 +698,9 @@ public static partial class WidgetManifestParser
                     else if (option.ValueKind == JsonValueKind.Object
                              && option.TryGetProperty("value", out var v) && v.ValueKind == JsonValueKind.String)
                     {
-                        var label0 = option.TryGetProperty("label", out var l) && l.ValueKind == JsonValueKind.String
+                        var optionLabel = option.TryGetProperty("label", out var l) && l.ValueKind == JsonValueKind.String
                             ? l.GetString()! : v.GetString()!;
-                        choices.Add(new WidgetSettingChoice(v.GetString()!, label0));
+                        choices.Add(new WidgetSettingChoice(v.GetString()!, optionLabel));
                     }
                     else errors.Add($"\"{path}.options\" contém opção inválida: {option.GetRawText()}.");
                 }
