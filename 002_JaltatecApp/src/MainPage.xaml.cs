@@ -200,7 +200,7 @@ public sealed partial class MainPage : Page
     /// </summary>
     internal void UpdateModules(JaltatecSettings settings, string? openModuleId)
     {
-        ApplyRightWidgetOrder(settings);
+        ApplyWidgetOrder(settings);
 
         // Configurable modules re-read their options only when the settings
         // snapshot instance changed.
@@ -244,7 +244,7 @@ public sealed partial class MainPage : Page
     {
         // Runs on every widget state update, but returns early unless the settings or the resolved
         // layout changed.
-        ApplyRightWidgetOrder(settings);
+        ApplyWidgetOrder(settings);
         _lastControlCenterWidgets = (state, settings);
         _controlCenter?.UpdateWidgets(state, settings);
     }
@@ -253,7 +253,7 @@ public sealed partial class MainPage : Page
     /// Rebuilds every area, not just the right one. ApplyLayout's dirty checks keep repeated calls
     /// cheap.
     /// </summary>
-    private void ApplyRightWidgetOrder(JaltatecSettings settings)
+    private void ApplyWidgetOrder(JaltatecSettings settings)
         => ApplyLayout(settings);
 
     // The dirty key includes availability: a region whose resolved
@@ -650,19 +650,19 @@ public sealed partial class MainPage : Page
         var flyout = new Flyout { Content = panel };
         flyout.ShouldConstrainToRootBounds = false;
         // Hides first, then commits the text captured at the time of the click or Enter.
-        void Commit_()
+        void CommitRename()
         {
             flyout.Hide();
             var name = box.Text;
             Commit(settings => BarLayoutEditor.RenameArea(settings, host.Id, name));
         }
 
-        save.Click += (_, _) => Commit_();
+        save.Click += (_, _) => CommitRename();
         box.KeyDown += (_, args) =>
         {
             if (args.Key == VirtualKey.Enter)
             {
-                Commit_();
+                CommitRename();
                 args.Handled = true;
             }
         };
@@ -1490,8 +1490,8 @@ public sealed partial class MainPage : Page
         // A stopped or superseded animation leaves the final value rather than a midway
         // translation.
         animation.StopBehavior = AnimationStopBehavior.SetToFinalValue;
-        if (from is { } from_)
-            animation.InsertKeyFrame(0f, from_);
+        if (from is { } start)
+            animation.InsertKeyFrame(0f, start);
         else
         {
             // After a committed move the element's layout origin also

@@ -65,7 +65,7 @@ public sealed class HugeIcon : ContentControl
         HorizontalContentAlignment = HorizontalAlignment.Center;
         VerticalContentAlignment = VerticalAlignment.Center;
         // The Raw view hides the icon from the control and content views of UI Automation.
-        AutomationProperties_SetHidden();
+        HideFromAutomation();
         RegisterCallbacks();
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
@@ -123,7 +123,7 @@ public sealed class HugeIcon : ContentControl
         set => SetValue(StrokeWidthProperty, value);
     }
 
-    private void AutomationProperties_SetHidden()
+    private void HideFromAutomation()
     {
         AutomationProperties.SetAccessibilityView(this, Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw);
     }

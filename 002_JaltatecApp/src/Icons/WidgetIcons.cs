@@ -91,7 +91,7 @@ internal static class WidgetIcons
 	public static bool Apply( HugeIcon icon, FontIcon glyph, string? value,
 		WidgetIconContext? context = null )
 	{
-		var (classification, text, custom, recovered) = Classify( value, context );
+		var (classification, text, custom, recoverablyInvalid) = Classify( value, context );
 		if ( custom is not null )
 		{
 			// The existing CustomIcon is kept when the same source, package directory and manifest
@@ -114,7 +114,7 @@ internal static class WidgetIcons
 			: Visibility.Visible;
 		glyph.Glyph = text ?? string.Empty;
 		glyph.Visibility = text is null ? Visibility.Collapsed : Visibility.Visible;
-		return recovered;
+		return recoverablyInvalid;
 	}
 
 
