@@ -649,7 +649,7 @@ public sealed partial class JaltatecCoordinator
         _openPopovers.RemoveWhere(open => string.Equals(open.ModuleId, id, StringComparison.OrdinalIgnoreCase));
         try
         {
-            ((IDisposable)module.Source).Dispose();
+            module.Source.Dispose();
         }
         catch (Exception exception)
         {
