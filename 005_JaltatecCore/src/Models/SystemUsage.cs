@@ -36,8 +36,8 @@ public readonly record struct CpuTimes(ulong Idle, ulong Kernel, ulong User)
         // Example: idle 60, kernel 80, user 20 gives total 100 and busy (80 − 60 + 20) / 100 =
         // 40%.
         int busy = Percent((kernel - idle + (double)user) / total);
-        int system = Percent(user / total);
-        return new CpuUsage(busy, system, busy - system);
+        int userPercent = Percent(user / total);
+        return new CpuUsage(busy, userPercent, busy - userPercent);
     }
 
     /// <summary>

@@ -886,10 +886,10 @@ public sealed class SettingsViewModel : SettingsObservable
             return;
         }
 
-        var settings = Widgets.FirstOrDefault(widget => string.Equals(widget.Id, id, StringComparison.OrdinalIgnoreCase));
-        if (settings is not null)
+        var item = Widgets.FirstOrDefault(widget => string.Equals(widget.Id, id, StringComparison.OrdinalIgnoreCase));
+        if (item is not null)
         {
-            settings.Enabled = enabled;
+            item.Enabled = enabled;
         }
     }
     private void InitializeHub()
