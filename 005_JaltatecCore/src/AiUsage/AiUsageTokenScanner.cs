@@ -160,7 +160,7 @@ public sealed class AiUsageTokenScanner
 
         var todayTokens = 0L;
         var thirtyDayTokens = 0L;
-        var dailyTokens = new long[30];
+        var dailyTokens = new long[AiCostSummary.HistoryDays];
 
         // All three scans share the same two caches. Each cached entry keeps every provider's
         // rows, so a file parsed once serves any target provider.

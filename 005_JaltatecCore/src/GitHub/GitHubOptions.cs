@@ -15,8 +15,8 @@ public sealed partial record GitHubOptions
     public GitHubContentFilter ContentFilter { get; init; }
     public IReadOnlyList<string> Repositories { get; init; } = [];
     public bool OnlyInvolvedInRepositories { get; init; }
-    public int MaxItemsPerTab { get; init; } = 15;
-    public int RefreshMinutes { get; init; } = 5;
+    public int MaxItemsPerTab { get; init; } = DefaultMaxItems;
+    public int RefreshMinutes { get; init; } = DefaultRefreshMinutes;
     public GitHubBarDisplay BarDisplay { get; init; }
     public bool IncludeDrafts { get; init; } = true;
 
