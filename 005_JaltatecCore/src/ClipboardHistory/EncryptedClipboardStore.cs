@@ -43,7 +43,7 @@ public sealed class EncryptedClipboardStore
                 }
 
                 var data = ProtectedData.Unprotect(File.ReadAllBytes(FilePath), Entropy, DataProtectionScope.CurrentUser);
-                return JsonSerializer.Deserialize<ClipboardHistoryState>((ReadOnlySpan<byte>)data, Options) ?? new ClipboardHistoryState();
+                return JsonSerializer.Deserialize<ClipboardHistoryState>(data, Options) ?? new ClipboardHistoryState();
             }
             catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException or CryptographicException)
             {
