@@ -93,7 +93,7 @@ internal static class WidgetScriptFiles
             var module = parser.ParseModule(source, path);
             // Accepts both "export default ..." and "export { x as default }".
             if (path == script.Entry && !module.Body.Any(node => node is ExportDefaultDeclaration
-                || node is ExportNamedDeclaration ok && ok.Specifiers.Any(specifier => specifier.Exported is Identifier
+                || node is ExportNamedDeclaration named && named.Specifiers.Any(specifier => specifier.Exported is Identifier
                     { Name: "default" })))
                 throw new IOException("script.load-failed: o módulo de entrada deve exportar default.");
             ValidateImports(module, path, files);
