@@ -310,8 +310,8 @@ public static partial class WidgetManifestParser
             errors.Add("\"manifestVersion\" é obrigatório e deve ser um inteiro.");
             manifestVersion = 0;
         }
-        else if (manifestVersion != 1)
-            errors.Add($"\"manifestVersion\" {manifestVersion} não suportado (esperado {1}).");
+        else if (manifestVersion != WidgetApi.ManifestVersion)
+            errors.Add($"\"manifestVersion\" {manifestVersion} não suportado (esperado {WidgetApi.ManifestVersion}).");
 
         var apiText = RequiredString(root, "apiVersion", errors);
         var api = new Version(0, 0);

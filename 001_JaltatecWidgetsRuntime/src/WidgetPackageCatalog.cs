@@ -221,7 +221,7 @@ public sealed class WidgetPackageCatalog : IDisposable
         }
         try
         {
-            byte[] manifestBytes = WidgetScriptFiles.ReadVerified(manifestPath, 65_536);
+            byte[] manifestBytes = WidgetScriptFiles.ReadVerified(manifestPath, WidgetManifestParser.MaxManifestBytes);
             WidgetManifestParseResult parsed = WidgetManifestParser.Parse(manifestBytes, id);
             DeclarativeWidgetManifest? manifest = parsed.Manifest;
             WidgetPackage package = new(id, directory, manifest, parsed.Errors, observed);

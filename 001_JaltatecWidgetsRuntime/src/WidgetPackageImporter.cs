@@ -173,7 +173,7 @@ public static class WidgetPackageImporter
 
             // The manifest is capped at 64 KiB and read outside the expanded total; its copy in
             // the file list is counted again below.
-            var manifestJson = ReadEntry(plan.Manifest, 64 * 1024, out error);
+            var manifestJson = ReadEntry(plan.Manifest, WidgetManifestParser.MaxManifestBytes, out error);
             if (manifestJson is null)
             {
                 return Invalid(error!);
