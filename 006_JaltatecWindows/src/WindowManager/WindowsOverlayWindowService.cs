@@ -30,15 +30,15 @@ public sealed class WindowsOverlayWindowService
         }
         exStyle &= ~User32.WsExAppWindow;
         User32.SetWindowLongPtr(hwnd, User32.GwlExStyle, new nint(exStyle));
-        // -1 is HWND_TOPMOST. SwpFrameChanged applies the style edits.
-        User32.SetWindowPos(hwnd, nint.Zero - 1, 0, 0, 0, 0,
+        // SwpFrameChanged applies the style edits.
+        User32.SetWindowPos(hwnd, User32.HwndTopmost, 0, 0, 0, 0,
             User32.SwpNoMove | User32.SwpNoSize | User32.SwpNoActivate | User32.SwpFrameChanged);
     }
 
     /// <summary>Moves the overlay with topmost z-order so it survives fullscreen apps and taskbar changes.</summary>
     public void SetBounds(PixelRect bounds, int cornerRadiusPixels)
     {
-        User32.SetWindowPos(_hwnd, new nint(-1), bounds.Left, bounds.Top, bounds.Width, bounds.Height,
+        User32.SetWindowPos(_hwnd, User32.HwndTopmost, bounds.Left, bounds.Top, bounds.Width, bounds.Height,
             User32.SwpNoActivate);
         // The region depends on size, so it is rebuilt on every move when DWM rounding is
         // unavailable.

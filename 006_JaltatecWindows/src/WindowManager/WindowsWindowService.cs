@@ -38,8 +38,8 @@ public sealed class WindowsWindowService(ILogger logger) : IWindowService
         exStyle &= ~User32.WsExAppWindow;
         User32.SetWindowLongPtr(hwnd, User32.GwlExStyle, new nint(exStyle));
 
-        // -1 is HWND_TOPMOST. SwpFrameChanged makes the style edits above take effect.
-        User32.SetWindowPos(hwnd, nint.Zero - 1, 0, 0, 0, 0,
+        // SwpFrameChanged makes the style edits above take effect.
+        User32.SetWindowPos(hwnd, User32.HwndTopmost, 0, 0, 0, 0,
             User32.SwpNoMove | User32.SwpNoSize | User32.SwpNoActivate | User32.SwpFrameChanged);
     }
 
