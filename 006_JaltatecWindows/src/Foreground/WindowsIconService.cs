@@ -114,10 +114,10 @@ public sealed class WindowsIconService
     private static int GetTargetIconPixelSize(uint dpi)
     {
         // Resolve 64 DIP at the current DPI, rounded up to a standard shell icon size.
-        uint effectiveDpi = dpi < 96 ? 96 : dpi;
+        uint effectiveDpi = dpi < User32.DefaultDpi ? User32.DefaultDpi : dpi;
         // Below 96 DPI the value is treated as 96. Examples: 120 DPI gives ceil(80) = 80, stored
         // as 96; 144 gives 96; 192 gives 128; 200 gives 134, stored as 256.
-        int rawSize = (int)Math.Ceiling(64.0 * effectiveDpi / 96.0);
+        int rawSize = (int)Math.Ceiling(64.0 * effectiveDpi / User32.DefaultDpi);
         return rawSize switch
         {
             <= 64 => 64,

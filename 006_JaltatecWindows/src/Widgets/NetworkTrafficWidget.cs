@@ -22,7 +22,7 @@ public sealed class NetworkTrafficWidget : SampledWidget<NetworkTrafficState> {
   /// </summary>
   private static readonly long AdapterRefreshMilliseconds = (long)TimeSpan.FromMinutes(5).TotalMilliseconds;
 
-  private readonly MetricHistory<TrafficBytes> _history = new(20);
+  private readonly MetricHistory<TrafficBytes> _history = new(NetworkTrafficState.HistoryCapacity);
   private NetworkInterface[]? _adapters;
   private long _adaptersReadAt;
   /// <summary>
