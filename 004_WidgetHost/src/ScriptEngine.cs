@@ -388,7 +388,7 @@ internal sealed class ScriptEngine
     {
         // An action may return nothing; an update always has to yield an object.
         if (!update && (value.IsUndefined() || value.IsNull())) return null;
-        if (!_ui) return Serialize(value, 64 * 1024, "script.result-too-large", objectOnly: true);
+        if (!_ui) return Serialize(value, ScriptResultJson.MaxBytes, "script.result-too-large", objectOnly: true);
         var json = _engine.Invoke(_stringify, value);
         // JSON.stringify returns undefined for functions, symbols and undefined, so those fail
         // here.
