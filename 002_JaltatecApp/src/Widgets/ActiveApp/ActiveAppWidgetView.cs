@@ -299,16 +299,16 @@ internal sealed class ActiveAppWidgetView : IWidgetModuleView, IPopoverView, IAc
             // which Text always sets.
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            var label0 = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7 };
-            label0.VerticalAlignment = VerticalAlignment.Center;
-            label0.Children.Add(new HugeIcon { Icon = icon, FontSize = 13, VerticalAlignment = VerticalAlignment.Center, Foreground = Brush(toneBrushKey) });
-            label0.Children.Add(Text(label, "JaltatecPopoverLabel"));
+            var labelStack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7 };
+            labelStack.VerticalAlignment = VerticalAlignment.Center;
+            labelStack.Children.Add(new HugeIcon { Icon = icon, FontSize = 13, VerticalAlignment = VerticalAlignment.Center, Foreground = Brush(toneBrushKey) });
+            labelStack.Children.Add(Text(label, "JaltatecPopoverLabel"));
 
             var valueText = Text(value, "JaltatecPopoverValue", weight: FontWeights.SemiBold);
             ToolTipService.SetToolTip(valueText, tooltip);
             Grid.SetColumn(valueText, 1);
 
-            grid.Children.Add(label0);
+            grid.Children.Add(labelStack);
             grid.Children.Add(valueText);
             AutomationProperties.SetName(grid, label + ": " + value);
             return grid;

@@ -242,13 +242,13 @@ internal sealed class GoogleAnalyticsPopover : UserControl
 
         if (rt is not null)
         {
-            var last5 = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5, VerticalAlignment = VerticalAlignment.Center };
+            var fiveMinuteStack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5, VerticalAlignment = VerticalAlignment.Center };
             var count = Text(rt.ActiveUsers5m.ToString("N0", CultureInfo.CurrentCulture), size: 13, weight: FontWeights.SemiBold);
             Typography.SetNumeralAlignment(count, FontNumeralAlignment.Tabular);
-            last5.Children.Add(count);
-            last5.Children.Add(Text(L.T("ga.active5m"), "JaltatecPopoverLabel", size: 11.5));
-            Grid.SetColumn(last5, 1);
-            row.Children.Add(last5);
+            fiveMinuteStack.Children.Add(count);
+            fiveMinuteStack.Children.Add(Text(L.T("ga.active5m"), "JaltatecPopoverLabel", size: 11.5));
+            Grid.SetColumn(fiveMinuteStack, 1);
+            row.Children.Add(fiveMinuteStack);
         }
 
         tile.Children.Add(row);
