@@ -70,9 +70,9 @@ public sealed partial class DiskPopover : UserControl
             // nonzero scale. The label keeps the true peak.
             var maximum = Math.Max(1UL, peak);
             MetricGraph.Update(ActivityCanvas, ReadLine, state.History, HistoryCapacity,
-                maximum, sample => (double)sample.ReadBytesPerSecond);
+                maximum, sample => sample.ReadBytesPerSecond);
             MetricGraph.Update(ActivityCanvas, WriteLine, state.History, HistoryCapacity,
-                maximum, sample => (double)sample.WriteBytesPerSecond);
+                maximum, sample => sample.WriteBytesPerSecond);
         }
 
         // An empty history shows a dash instead of a zero peak.
