@@ -60,7 +60,7 @@ public sealed partial class CpuBarItem : UserControl
         {
             _lastHistory = state.History;
             MetricGraph.Update(HistoryCanvas, HistoryLine, state.History,
-                20, 100, value => value);
+                CpuState.HistoryCapacity, 100, value => value);
         }
     }
 

@@ -77,7 +77,7 @@ public sealed partial class CpuPopover
             {
                 // The graph geometry depends on the canvas size, so a resize redraws the last
                 // series even when no new state has arrived.
-                MetricGraph.Update(HistoryCanvas, HistoryLine, _lastHistory, 20, 100d, static value => value);
+                MetricGraph.Update(HistoryCanvas, HistoryLine, _lastHistory, CpuState.HistoryCapacity, 100d, static value => value);
             }
         };
     }
@@ -136,7 +136,7 @@ public sealed partial class CpuPopover
         if (!Equals(_lastHistory, state.History))
         {
             _lastHistory = state.History;
-            MetricGraph.Update(HistoryCanvas, HistoryLine, state.History, 20, 100d, static value => value);
+            MetricGraph.Update(HistoryCanvas, HistoryLine, state.History, CpuState.HistoryCapacity, 100d, static value => value);
         }
 
         UpdateProcessors(state.LogicalProcessors);

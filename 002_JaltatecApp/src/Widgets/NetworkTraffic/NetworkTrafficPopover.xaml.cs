@@ -51,7 +51,7 @@ public sealed partial class NetworkTrafficPopover : UserControl {
         // The floor of 1 keeps an empty or all-zero history from giving the graph a zero maximum.
         ulong maximum = Math.Max(1UL, scale);
         ScaleText.Text = RateFormatter.Format(scale, _bits, Culture);
-        MetricGraph.Update(TrafficCanvas, DownloadLine, state.History, 20, maximum, sample => sample.Download);
-        MetricGraph.Update(TrafficCanvas, UploadLine, state.History, 20, maximum, sample => sample.Upload);
+        MetricGraph.Update(TrafficCanvas, DownloadLine, state.History, NetworkTrafficState.HistoryCapacity, maximum, sample => sample.Download);
+        MetricGraph.Update(TrafficCanvas, UploadLine, state.History, NetworkTrafficState.HistoryCapacity, maximum, sample => sample.Upload);
     }
 }

@@ -212,7 +212,7 @@ internal sealed class PrivacyWidgetView : IWidgetModuleView, IPopoverView
         var scale = _barItem.XamlRoot?.RasterizationScale ?? 1d;
         // Never below 96: a scale of 1.5 gives 144, 1.25 gives 120, and a missing XamlRoot gives
         // 96.
-        return (uint)Math.Max(96d, Math.Round(DefaultDpi * scale));
+        return (uint)Math.Max(DefaultDpi, Math.Round(DefaultDpi * scale));
     }
 
     private void OnSettingsRequested(string uri)
