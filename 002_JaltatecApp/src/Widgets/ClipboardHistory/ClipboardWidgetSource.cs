@@ -109,7 +109,7 @@ internal sealed class ClipboardWidgetSource : IWidgetSource, IDisposable {
                 if (view.Contains(StandardDataFormats.Text)) {
                     var text = await view.GetTextAsync();
                     // Blank text and text over 100000 characters are not recorded.
-                    if (!string.IsNullOrWhiteSpace(text) && text.Length <= 100000) entry = new ClipEntry { Kind = ClipboardClassifier.Classify(text), Text = text, SourceApp = app, CopiedAt = DateTimeOffset.Now };
+                    if (!string.IsNullOrWhiteSpace(text) && text.Length <= ClipboardHistoryRules.MaxTextLength) entry = new ClipEntry { Kind = ClipboardClassifier.Classify(text), Text = text, SourceApp = app, CopiedAt = DateTimeOffset.Now };
                     
                 }
                 else if (view.Contains(StandardDataFormats.Bitmap))
@@ -145,7 +145,7 @@ internal sealed class ClipboardWidgetSource : IWidgetSource, IDisposable {
             var scale = Math.Min(1.0, 1600.0 / Math.Max(width, height));
             if (scale < 1) { encoder.BitmapTransform.ScaledWidth = (uint)(width * scale); encoder.BitmapTransform.ScaledHeight = (uint)(height * scale); encoder.BitmapTransform.InterpolationMode = BitmapInterpolationMode.Fant; }
             // An encoded PNG over 4 MiB is dropped instead of stored.
-            await encoder.FlushAsync(); if (output.Size > 4L * 1024 * 1024) return null;
+            await encoder.FlushAsync(); if (output.Size > ClipboardHistoryRules.MaxImageBytes) return null;
             var bytes = new byte[output.Size]; output.Seek(0); await output.ReadAsync(bytes.AsBuffer(), (uint)bytes.Length, InputStreamOptions.None);
             return new ClipEntry { Kind = ClipKind.Image, Image = bytes, ImageWidth = (int)width, ImageHeight = (int)height, SourceApp = app, CopiedAt = DateTimeOffset.Now };
         }

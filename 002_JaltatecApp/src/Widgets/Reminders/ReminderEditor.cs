@@ -21,8 +21,8 @@ internal sealed class ReminderEditor : StackPanel
     private readonly Reminder _draft;
     private readonly ElementTheme _theme;
 
-    private readonly TextBox _title = new() { MaxLength = 120 };
-    private readonly TextBox _note = new() { MaxLength = 500, AcceptsReturn = false };
+    private readonly TextBox _title = new() { MaxLength = ReminderSchedule.MaxTitle };
+    private readonly TextBox _note = new() { MaxLength = ReminderSchedule.MaxNote, AcceptsReturn = false };
     private readonly Button _dateButton = new() { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
     private readonly Button _timeButton = new() { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
     private readonly StackPanel _picker = new() { Spacing = 6 };

@@ -148,7 +148,7 @@ internal sealed class RemindersPopover : UserControl
         var box = new TextBox
         {
             PlaceholderText = L.T("reminders.quickAdd"),
-            MaxLength = 120,
+            MaxLength = ReminderSchedule.MaxTitle,
         };
         box.KeyDown += (_, args) =>
         {

@@ -112,7 +112,7 @@ internal sealed class RemindersWidgetSource : IWidgetSource, IDisposable
         else
         {
             // New entries stop at 500; edits to existing ones still go through.
-            if (_reminders.Count >= 500) return;
+            if (_reminders.Count >= ReminderSchedule.MaxReminders) return;
             // A reminder created already completed is marked delivered so Tick never fires it.
             _reminders.Add(normalized with { CreatedAt = _clock(), Notified = normalized.IsCompleted });
         }
@@ -220,8 +220,8 @@ internal sealed class RemindersWidgetSource : IWidgetSource, IDisposable
             SourceId: Id,
             SourceName: Localization.L.T("reminders.title"),
             Key: reminder.Id.ToString(),
-            Title: NotificationText.Clean(reminder.Title, 80) ?? reminder.Title,
-            Body: NotificationText.Clean(reminder.Note ?? FormatWhen(reminder.FireAt), 240),
+            Title: NotificationText.Clean(reminder.Title, NotificationLimits.MaxTitle) ?? reminder.Title,
+            Body: NotificationText.Clean(reminder.Note ?? FormatWhen(reminder.FireAt), NotificationLimits.MaxBody),
             Icon: "AlarmClockIcon",
             DurationMs: 0,
             Priority: NotificationPriority.High,
