@@ -217,7 +217,7 @@ internal sealed class AiUsageOptionsPanel : UserControl
                 list.Children.Add(SettingRow($"{provider} · {item.Label}", item.Home, remove));
             }
             // The limit of eight accounts is kept by hiding the add row once eight exist.
-            if (accounts.Count >= 8) return;
+            if (accounts.Count >= AiAccount.MaxAccounts) return;
             list.Children.Add(RowDivider());
             // Four columns: provider, then label at one share, folder at two shares, then the add
             // button.
@@ -234,7 +234,7 @@ internal sealed class AiUsageOptionsPanel : UserControl
                     .Select(id => new SettingsOption(id, AiProviderIds.Find(id)!.DisplayName)).ToArray(),
                 SelectedIndex = 0,
             };
-            var label = new TextBox { PlaceholderText = L.T("aiUsage.settings.accountLabel"), MaxLength = 40 };
+            var label = new TextBox { PlaceholderText = L.T("aiUsage.settings.accountLabel"), MaxLength = AiAccount.MaxLabel };
             var home = new TextBox { PlaceholderText = L.T("aiUsage.settings.accountFolder") };
             void RefreshHomeHint()
             {

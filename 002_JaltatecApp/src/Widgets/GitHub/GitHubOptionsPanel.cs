@@ -282,7 +282,7 @@ internal sealed class GitHubOptionsPanel : StackPanel
     private void OnRepoInputGotFocus(object sender, RoutedEventArgs args)
     {
         // At the repository limit, no suggestions are offered.
-        if (_viewModel.GitHubOptions.Repositories.Count >= 8) return;
+        if (_viewModel.GitHubOptions.Repositories.Count >= GitHubOptions.MaxRepositories) return;
         // Do not open an empty suggestion list.
         if (_userRepos.Count > 0 && string.IsNullOrWhiteSpace(_repoInput.Text))
         {
@@ -357,9 +357,9 @@ internal sealed class GitHubOptionsPanel : StackPanel
             return;
         }
         var options = _viewModel.GitHubOptions;
-        if (options.Repositories.Count >= 8)
+        if (options.Repositories.Count >= GitHubOptions.MaxRepositories)
         {
-            SetRepoStatus(L.F("github.repoMaxReached", 8)); return;
+            SetRepoStatus(L.F("github.repoMaxReached", GitHubOptions.MaxRepositories)); return;
         }
         if (options.Repositories.Any(item => string.Equals(item, normalized, StringComparison.OrdinalIgnoreCase)))
         {
@@ -388,7 +388,7 @@ internal sealed class GitHubOptionsPanel : StackPanel
         _reposSection.Visibility = personal ? Visibility.Collapsed : Visibility.Visible;
         // The limit of 8 repositories is also enforced in AddRepository and OnRepoInputGotFocus.
         // All three must stay in step.
-        var canAdd = options.Repositories.Count < 8;
+        var canAdd = options.Repositories.Count < GitHubOptions.MaxRepositories;
         _repoInput.IsEnabled = canAdd;
         _addRepo.IsEnabled = canAdd;
         _repoList.Children.Clear();

@@ -194,7 +194,7 @@ internal sealed class WeatherOptionsPanel : StackPanel
                 }
                 // The limit is checked again after the await, because the search box stays enabled
                 // and may have added a city meanwhile.
-                if (options.Locations.Count >= 5)
+                if (options.Locations.Count >= WeatherOptions.MaxLocations)
                 {
                     SetGpsStatus(L.T("weather.removeCityForLocation"));
                     return;
@@ -225,7 +225,7 @@ internal sealed class WeatherOptionsPanel : StackPanel
     private void LoadLocations()
     {
         var options = _viewModel.WeatherOptions;
-        bool canAdd = options.Locations.Count < 5;
+        bool canAdd = options.Locations.Count < WeatherOptions.MaxLocations;
         _loadingLocations = true;
         // The toggle stays on while a lookup is pending, so it shows the request and not the
         // stored list.
