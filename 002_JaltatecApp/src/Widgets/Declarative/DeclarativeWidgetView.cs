@@ -711,7 +711,7 @@ internal sealed partial class DeclarativeWidgetView : IWidgetModuleView, IPopove
 
         // At most 20 distinct sources per popover, failures included. Past that, the slot keeps
         // its placeholder and a warning is logged on each attempt.
-        if (_imageCache.Count >= 20)
+        if (_imageCache.Count >= WidgetManifestParser.MaxPopoverImages)
         {
             _source.Log(WidgetLogLevel.Warning, "image", "Image budget exceeded (20 per popover).");
             return;
@@ -875,7 +875,7 @@ internal sealed partial class DeclarativeWidgetView : IWidgetModuleView, IPopove
         var disabled = ReadBoolean(item.Raw, "disabled");
         // Defaults to 200 and is clamped to 1..500 before the cast truncates: 0 becomes 1, 1000
         // becomes 500, 12.7 becomes 12.
-        var maxLength = (int)Math.Clamp(ReadNumber(item.Raw, "maxLength") ?? 200, 1, 500);
+        var maxLength = (int)Math.Clamp(ReadNumber(item.Raw, "maxLength") ?? 200, 1, WidgetManifestParser.MaxInputLength);
         var placeholderTemplate = ReadString(item.Raw, "placeholder");
         var submitLabelTemplate = ReadString(item.Raw, "submitLabel");
 
