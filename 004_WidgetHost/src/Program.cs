@@ -5,7 +5,7 @@ internal class Program
 {
     private static async Task Main(string[] args)
     {
-        RcWorkaround();
+        WarmUpEngine();
         // The console streams stay open after the protocol is done with them, since it only
         // borrows them from the process.
         var protocol = new ScriptProtocol(Console.OpenStandardInput(), Console.OpenStandardOutput(), useSynchronousIo: true);
@@ -69,7 +69,7 @@ internal class Program
     /// costs are paid at startup. Nothing from it is kept, and any failure is swallowed so that
     /// startup always reaches the hello.
     /// </summary>
-    internal static void RcWorkaround()
+    internal static void WarmUpEngine()
     {
         try
         {
