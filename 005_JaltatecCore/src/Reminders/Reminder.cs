@@ -36,6 +36,10 @@ public sealed partial record Reminder
     // [1, 365].
     public int IntervalDays { get; init; } = 2;
 
+    // Day of month a Monthly reminder keeps after completion has moved Due to a
+    // short month's last day; null means Due's own day.
+    public int? MonthDay { get; init; }
+
     // When > Due the reminder is snoozed: it fires at this moment instead.
     public DateTimeOffset? SnoozedUntil { get; init; }
 

@@ -23,10 +23,10 @@ public static class ReminderSchedule
             case ReminderRecurrence.Monthly:
                 // Same day-of-month (clamped for short months) at the due time;
                 // the time must be recomputed per month (DST offsets).
-                var day = due.Day;
+                var day = reminder.MonthDay ?? due.Day;
                 // The n loop starts at 1, so the due month itself is never returned. The day comes
-                // from Due, not from a clamped month: Jan 31 goes to Feb 28 or 29, then back to
-                // Mar 31. The limit of 1200 months stops the search after 100 years.
+                // from MonthDay or Due, not from a clamped month: Jan 31 goes to Feb 28 or 29, then
+                // back to Mar 31. The limit of 1200 months stops the search after 100 years.
                 for (var n = 1; n < 1200; n++)
                 {
                     // Start from the 1st so that AddMonths never clamps the day itself.
@@ -101,7 +101,7 @@ public static class ReminderSchedule
         var next = NextOccurrence(reminder, anchor);
         // A one-off keeps its Due and stays Notified so it is not announced again.
         return next is { } moved
-            ? reminder with { Due = moved, SnoozedUntil = null, Notified = false, CompletedAt = null }
+            ? reminder with { Due = moved, MonthDay = reminder.MonthDay ?? reminder.Due.Day, SnoozedUntil = null, Notified = false, CompletedAt = null }
             : reminder with { SnoozedUntil = null, Notified = true, CompletedAt = now };
     }
 

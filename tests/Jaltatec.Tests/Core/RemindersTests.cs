@@ -34,6 +34,12 @@ public sealed class RemindersTests
         var snoozed = ReminderSchedule.Snooze(done, now, TimeSpan.FromMinutes(10));
         Assert.Equal((now.AddMinutes(10), oneOff.Due, false), (snoozed.FireAt, snoozed.Due, snoozed.IsCompleted));
         Assert.Equal(ReminderGroup.Today, ReminderSchedule.GroupOf(snoozed, now));
+
+        // A monthly reminder on the 31st goes to February's last day, then back to the 31st.
+        var rent = new Reminder { Title = "Rent", Due = Local(2026, 1, 31), Recurrence = ReminderRecurrence.Monthly };
+        var february = ReminderSchedule.Complete(rent, Local(2026, 1, 31, 12));
+        Assert.Equal(Local(2026, 2, 28), february.Due);
+        Assert.Equal(Local(2026, 3, 31), ReminderSchedule.Complete(february, Local(2026, 2, 28, 12)).Due);
     }
 
     [Theory]

@@ -103,10 +103,10 @@ internal sealed class RemindersWidgetSource : IWidgetSource, IDisposable
         {
             var previous = _reminders[index];
             // Only a change to Due or Recurrence counts as a reschedule; edits to other fields
-            // keep the delivery state.
+            // keep the delivery state. A reschedule measures the month day from the new Due.
             var rescheduled = previous.Due != normalized.Due || previous.Recurrence != normalized.Recurrence;
             _reminders[index] = rescheduled
-                ? normalized with { Notified = false, SnoozedUntil = null, CompletedAt = null }
+                ? normalized with { Notified = false, SnoozedUntil = null, CompletedAt = null, MonthDay = null }
                 : normalized;
         }
         else
